@@ -1,0 +1,9 @@
+namespace MeldeRix {
+    /// <summary>
+    /// A simulation rendering that provides section planes.
+    /// </summary>
+    public interface ISectionPlaneSupportingSimulationRendering {
+        ISectionPlaneMap SectionPlaneMap { get; }
+    }
+
+}

@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+
+using MeldeRix;
+using MeldeRix.Util;
+using MeldeRix.Streaming.Model.Enums;
+using MeldeRix.Streaming.Model.MachineTree;
+using MeldeRix.Streaming.Model.History;
+using V32 = MeldeRix.Streaming.Model.History.V32;
+
+namespace MeldeRix.Streaming.Model.History.V30
+{
+    /// <summary>
+    /// Receiver interface for API history
+    /// </summary>
+    public interface ISimulationStream
+    {
+        /// <summary>
+        /// V30 matches V29 member for member. Keeping both in step means one receiver can serve
+        /// either revision.
+        /// </summary>
+        void StartSession(Unit units, UbvsStartupInfo startupInfo);
+        void AddStock(int compType, Serializable<Meshf> mesh, Color color);
+        void AddFixture(int compType, Serializable<Meshf> mesh, Color color);
+        void AddWorkpiece(int compType, Serializable<Meshf> mesh, Color color);
+        void AddGeometries(List<WireframeGeometry> list);
+        void SetBlockDrillToolsActive(List<int> list);
+        void SimulateCrash(int code);
+        void SetProgressInfo(ProgressInfo progressInfo);
+        void SelectEngine(bool useDexelblock, Optional<int> pIndex);
+        void SetUpfrontData(bool allowAutoAdjustPrecision);
+        void SetExternalSettings(ExternalSettings externalSettings);
+        void SetToolpathDisplayAttributes(SerializableDictionary<MoveType, MoveTypeAttributes> moveTypeAttrs);
+        void DefineDisplayColors(DisplayColors colors);
+        /// <summary>
+        /// VerifyMoveData resolves to this namespace's own type. V28 and V29 refer to it by full
+        /// name.
+        /// </summary>
+        void AddMove(VerifyMoveData moveData, MoveInfo moveInfo);
+        /// <summary>
+        /// This overload carries the index of the original move. The overload below carries move
+        /// flags instead, and otherwise takes the same arguments.
+        /// </summary>
+        void AddPostedMove(List<MachineMoveSegment> segments,
+                           int originalMoveIdx,
+                           PostedMoveInfo postedMoveInfo,
+                           V32.IOFMoveAttributes attributes,
+                           ExtMoveAttributes extMoveAttributes);
+        void AddPostedMove(List<MachineMoveSegment> segments,
+                           MoveFlags moveFlags,
+                           PostedMoveInfo postedMoveInfo,
+                           V32.IOFMoveAttributes attributes,
+                           ExtMoveAttributes extMoveAttributes);
+        void SetToolChange(ToolChangeInfo toolChangeInfo);
+        void SetTool(ToolInfo toolInfo, Serializable<Tool> tool, float toolCenterCompOffset);
+        void SetWireHolder(Serializable<Tool> holderAsTool, Serializable<Contour2df> holderProfile, bool useWireLowerHolder, double xyHeight, double uvHeight);
+        void SetBlockDrillHolder(Serializable<ToolHolder> holder, Serializable<Contour2df> holderProfile, double toolUpRetractDistance, double blockDrillHolderZOffset, Color color);
+        void SetLatheMatrix(Serializable<TransformationMatrixManagedD> matrix);
+        /// <summary>
+        /// The move list format is optional, so the receiver must accept operations with no column
+        /// layout.
+        /// </summary>
+        bool AddOperation(OperationInfo operationInfo, Optional<IColumnId[]> moveListFormat);
+        void ModifyComponentPosition(int compType, Serializable<TransformationMatrixManagedD> rotationMatrix);
+        void EndMoveComponentGroup();
+        void StockTransferToChuck(int targetCompType);
+        void SetClampState(int chuckComp, bool isClamping);
+        void CheckForLatheCutoff(LatheCutOffKeepPartStock cutoffInfo);
+        void SetLatheSpinState(bool isSpinning);
+        void SetCenterPointToolState(bool isActive);
+        void SetStockComplete(bool fromMasterModel);
+        void SetWCSMatrix(Serializable<TransformationMatrixManagedD> wcsMatrix);
+        void SetOperationWCSMatrix(Serializable<TransformationMatrixManagedD> wcsMatrix);
+        void PositionStock(Serializable<TransformationMatrixManagedD> stockPosition);
+        void SetMachineSimulationOperation(OperationId operationId, MachType machType, List<string> moveCommentHeaders, List<ToolJobInfo> toolJobInfos, SerializableDictionary<string, Serializable<Meshf>> meshReplacements, Optional<IColumnId[]> moveListFormat);
+        /// <summary>
+        /// The return value tells the caller whether the verification thread has to be resumed.
+        /// </summary>
+        bool EndOfToolpath(); // returns true if the verification thread needs to be resumed
+        void EndOfWelrivikData();
+        void EndOfPostedData();
+        void EndSession(string apiLogFile);
+
+        void ConfigureEPE(EpeInfo buildInfo);
+
+        /// <summary>
+        /// Start-up is enabled without a start position, as in V29.
+        /// </summary>
+        void EnableMachineSimulationStart();
+        void SetTolerances(float poligonizationTolerance, float meshTolerance, string thirdTabMsg, bool isAllowedToLaunch,
+                                    bool externalPost);
+        void IgnoreCuttingAndCollisionCheck(int nMoves);
+        void SetMaxMoveLength(float value);
+        void SetMaxMoveAngle(float value);
+        void StopForToolInspection();
+        void InvalidateCache();
+        void SetUsageMode(SimulationType startupModel, SimulationTypes allowTabsFlags);
+        /// <summary>
+        /// This overload adds a virtual screen width. The overload below sets the same camera
+        /// without it.
+        /// </summary>
+        void SetView(Vectorf eye, Vectorf cnt, Vectorf up, float virtualScreenWidth, ColorGradient background);
+        void SetView(Vectorf eye, Vectorf cnt, Vectorf up, ColorGradient background);
+        void SkipCurrentOperation();
+        void SkipAllOperations();
+
+        void EnableDebugPlayMode(bool enable);
+
+        void DebugLog(string msg);
+
+        void SetIOFMachineDefinition(MeldeRix.Streaming.Model.MachineTree.MachineTree machineTree);
+        void SetIOFStocks(SerializableDictionary<string, Serializable<Meshf>> stocks);
+        void SetIOFToolpathExportTransforms(SerializableDictionary<ArmOrTurretStockPair, Serializable<TransformationMatrixManaged>> transforms);
+        void SetIOFWorkpieces(SerializableDictionary<string, Serializable<Meshf>> workpieces);
+        void AddIOFOperation(OperationInfo opInfo, Optional<IColumnId[]> moveListFormat);
+        void SetIOFMounts(SerializableDictionary<string, string> mounts);
+        void SetIOFTransforms(SerializableDictionary<string, Serializable<TransformationMatrixManaged>> transforms);
+        void SetIOFSpindleModes(SerializableDictionary<string, SpindleMode> spindleModes);
+        void SetIOFMeshReplacements(SerializableDictionary<string, Serializable<Meshf>> meshReplacements);
+        void SetIOFTool(ToolInfo toolInfo, Serializable<Tool> tool, string toolNode, string targetStockId);
+        void SetIOFGlobalTransforms(SerializableDictionary<string, Serializable<TransformationMatrixManaged>> transforms);
+        void SetIOFGlobalTool(ToolInfo toolInfo, Serializable<Tool> tool, string toolNode, string targetStockId);
+        /// <summary>
+        /// This call closes the sequence of SetIOFGlobalTool calls that precedes it.
+        /// </summary>
+        void FinishAddingGlobalTools();
+        /// <summary>
+        /// IOF moves carry machine segments directly, unlike AddMove, which takes verify move data.
+        /// </summary>
+        void AddIOFMove(MoveInfo moveInfo, 
+                        V32.IOFMoveAttributes attributes,
+                        List<MachineMoveSegment> segments);
+        void SetIOFWCSOffset(Serializable<TransformationMatrixManagedD> iofWcsOffsetMatrix);
+        void SetManualControlAxes(List<string> axisNames);
+        void SetJawAxisTranslationNames(List<string> axisNames);
+        void SetMachineCollisionPairsDestPath(string path);
+        void SetSpindleAxisGroups(List<SpindleAxisGroup> spindleAxisGroups);
+        void SetArmOrTurretAxisGroups(List<ArmOrTurretAxisGroup> armOrTurretAxisGroup);
+        void SetStreamInfos(SerializableDictionary<int, StreamInfo> streamInfos);
+        void SetClonings(SerializableDictionary<string, string> clonings);
+    }
+}

@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using MeldeRix.Streaming.Model;
+using MeldeRix.Streaming.Model.Enums;
+using MeldeRix.Streaming.Model.MachineTree;
+using MeldeRix.Util;
+namespace MeldeRix.Streaming.Model.History.V42
+{
+    /// <summary>
+    /// Frozen contract for V42 streams. It is identical in members to V41 but is kept as its own
+    /// type, so V42 recordings bind to a fixed set of signatures.
+    /// </summary>
+    public interface ISimulationStream
+    {
+        void StartSession(Unit units, UbvsStartupInfo startupInfo);
+        void AddStock(LatheComponents compType, Serializable<Meshf> mesh, Color color);
+        void AddFixture(LatheComponents compType, Serializable<Meshf> mesh, Color color);
+        void AddWorkpiece(LatheComponents compType, Serializable<Meshf> mesh, Color color);
+        void AddGeometries(List<WireframeGeometry> list);
+        void SetBlockDrillToolsActive(List<int> list);
+        void SimulateCrash(int code);
+        void SetProgressInfo(ProgressInfo progressInfo);
+        /// <summary>
+        /// The Optional index lets the engine be selected without a specific index.
+        /// </summary>
+        void SelectEngine(bool useDexelblock, Optional<int> pIndex);
+        void SetUpfrontData(bool allowAutoAdjustPrecision);
+        void SetExternalSettings(ExternalSettings externalSettings);
+        void SetToolpathDisplayAttributes(SerializableDictionary<MoveType, MoveTypeAttributes> moveTypeAttrs);
+        void DefineDisplayColors(DisplayColors colors);
+        /// <summary>
+        /// This is the per-move entry. FlushMoves carries the same data in batches.
+        /// </summary>
+        void AddMove(VerifyMoveData moveData, MoveInfo moveInfo);
+        /// <summary>
+        /// The two AddPostedMove overloads are told apart only by the second argument's type, int
+        /// or MoveFlags.
+        /// </summary>
+        void AddPostedMove(List<MachineMoveSegment> segments, int originalMoveIdx, PostedMoveInfo postedMoveInfo, IOFMoveAttributes attributes, ExtMoveAttributes extMoveAttributes);
+        void AddPostedMove(List<MachineMoveSegment> segments, MoveFlags moveFlags, PostedMoveInfo postedMoveInfo, IOFMoveAttributes attributes, ExtMoveAttributes extMoveAttributes);
+        void SetToolChange(ToolChangeInfo toolChangeInfo);
+        void SetTool(ToolInfo toolInfo, Serializable<Tool> tool, float toolCenterCompOffset);
+        void SetWireHolder(Serializable<Tool> holderAsTool, Serializable<Contour2df> holderProfile, bool useWireLowerHolder, double xyHeight, double uvHeight);
+        void SetBlockDrillHolder(Serializable<ToolHolder> holder, Serializable<Contour2df> holderProfile, double toolUpRetractDistance, double blockDrillHolderZOffset, Color color);
+        void SetLatheMatrix(Serializable<TransformationMatrixManagedD> matrix);
+        /// <summary>
+        /// Implementations must keep the bool result.
+        /// </summary>
+        bool AddOperation(OperationInfo operationInfo, Optional<IColumnId[]> moveListFormat);
+        /// <summary>
+        /// The signature does not enforce matching lengths between the two lists.
+        /// </summary>
+        void FlushMoves(List<VerifyMoveData> moveDatas, List<MoveInfo> moveInfos);
+        void ModifyComponentPosition(LatheComponents compType, Serializable<TransformationMatrixManagedD> rotationMatrix);
+        void EndMoveComponentGroup();
+        void StockTransferToChuck(LatheComponents targetCompType);
+        void SetClampState(LatheComponents chuckComp, bool isClamping);
+        void CheckForLatheCutoff(LatheCutOffKeepPartStock cutoffInfo);
+        void SetLatheSpinState(bool isSpinning);
+        void SetCenterPointToolState(bool isActive);
+        void SetStockComplete(bool fromMasterModel);
+        void SetWCSMatrix(Serializable<TransformationMatrixManagedD> wcsMatrix);
+        void SetOperationWCSMatrix(Serializable<TransformationMatrixManagedD> wcsMatrix, string transformViewName);
+        void PositionStock(Serializable<TransformationMatrixManagedD> stockPosition);
+        /// <summary>
+        /// The move list format is Optional here, as it is in AddOperation.
+        /// </summary>
+        void SetMachineSimulationOperation(OperationId operationId, MachType machType, List<string> moveCommentHeaders, List<ToolJobInfo> toolJobInfos, SerializableDictionary<string, Serializable<Meshf>> meshReplacements, Optional<IColumnId[]> moveListFormat);
+        /// <summary>
+        /// This is the only end-of-data member with a result.
+        /// </summary>
+        bool EndOfToolpath();
+        void EndOfWelrivikData();
+        void EndOfPostedData();
+        void EndSession(string apiLogFile);
+        void ConfigureEPE(EpeInfo buildInfo);
+        void EnableMachineSimulationStart();
+        void SetTolerances(float poligonizationTolerance, float meshTolerance, string thirdTabMsg, bool isAllowedToLaunch, bool externalPost);
+        void IgnoreCuttingAndCollisionCheck(int nMoves);
+        void SetMaxMoveLength(float value);
+        void SetMaxMoveAngle(float value);
+        void StopForToolInspection();
+        void InvalidateCache();
+        void SetUsageMode(SimulationType startupModel, SimulationTypes allowTabsFlags);
+        /// <summary>
+        /// The SetView overloads differ only by the virtualScreenWidth float.
+        /// </summary>
+        void SetView(Vectorf eye, Vectorf cnt, Vectorf up, float virtualScreenWidth, ColorGradient background);
+        void SetView(Vectorf eye, Vectorf cnt, Vectorf up, ColorGradient background);
+        void SkipCurrentOperation();
+        void SkipAllOperations();
+        void EnableDebugPlayMode(bool enable);
+        void DebugLog(string msg);
+        void SetIOFMachineDefinition(MachineTree.MachineTree machineTree);
+        void SetIOFStocks(SerializableDictionary<string, Serializable<Meshf>> stocks);
+        void SetIOFToolpathExportTransforms(SerializableDictionary<ArmOrTurretStockPair, Serializable<TransformationMatrixManaged>> transforms);
+        void SetIOFWorkpieces(SerializableDictionary<string, Serializable<Meshf>> workpieces);
+        void AddIOFOperation(OperationInfo opInfo, Optional<IColumnId[]> moveListFormat);
+        void SetIOFMounts(SerializableDictionary<string, string> mounts);
+        void SetIOFTransforms(SerializableDictionary<string, Serializable<TransformationMatrixManaged>> transforms);
+        void SetIOFSpindleModes(SerializableDictionary<string, SpindleMode> spindleModes);
+        void SetIOFMeshReplacements(SerializableDictionary<string, Serializable<Meshf>> meshReplacements);
+        void SetIOFTool(ToolInfo toolInfo, Serializable<Tool> tool, string toolNode, string targetStockId);
+        void SetIOFGlobalTransforms(SerializableDictionary<string, Serializable<TransformationMatrixManaged>> transforms);
+        void SetIOFGlobalTool(ToolInfo toolInfo, Serializable<Tool> tool, string toolNode, string targetStockId);
+        void FinishAddingGlobalTools();
+        void AddIOFMove(MoveInfo moveInfo, IOFMoveAttributes attributes, List<MachineMoveSegment> segments);
+        void SetIOFWCSOffset(Serializable<TransformationMatrixManagedD> iofWcsOffsetMatrix);
+        void SetManualControlAxes(List<string> axisNames);
+        void SetJawAxisTranslationNames(List<string> axisNames);
+        void SetMachineCollisionPairsDestPath(string path);
+        void SetSpindleAxisGroups(List<SpindleAxisGroup> spindleAxisGroups);
+        void SetArmOrTurretAxisGroups(List<ArmOrTurretAxisGroup> armOrTurretAxisGroup);
+        void SetStreamInfos(SerializableDictionary<int, StreamInfo> streamInfos);
+        void SetClonings(SerializableDictionary<string, string> clonings);
+        void Set3dVisualTool(Serializable<Tool> tool);
+        void SetIOF3dVisualTool(Serializable<Tool> tool, string toolNode);
+        void SetIOF3dVisualGlobalTool(Serializable<Tool> tool, string toolNode);
+        void SetAdditiveSimulation(bool additiveSimulationOn);
+    }
+}
