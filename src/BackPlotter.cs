@@ -248,12 +248,12 @@ namespace MeldeRix
                         // NEXT POINT FOR TOOL
                         if (LineCreator != null)
                         {
-                            if (parameters.GetToolContactPointVis() == CheckState.Checked)
+                            if (parameters.GetToolContactPointVis() == ComponentVisibility.Show)
                             {
                                 DrawLine(LineCreator, simulationPosition, true);
                             }
 
-                            if (parameters.GetToolpathVis() == CheckState.Checked)
+                            if (parameters.GetToolpathVis() == ComponentVisibility.Show)
                             {
                                 DrawLine(LineCreator, simulationPosition, false);
                             }
@@ -261,7 +261,7 @@ namespace MeldeRix
 
                         // FOR wire tools with upper and lower z arms draw
                         // another line for the upper next point
-                        if (tool.Type == ToolType.Wire)
+                        if (tool.Type == UBVSToolType.Wire)
                         {
                             if (UpperWireHolderLineCreator != null)
                                 DrawLine(UpperWireHolderLineCreator, simulationPosition, false);
@@ -282,11 +282,11 @@ namespace MeldeRix
         {
             // Only the async walker can report readiness. Any other line creator draws nothing
             // here.
-            if (!(lineCreator is AsyncOperationWalker.AsyncOperationWalker<IOperation<IMove>, IMove> asyncWalker)
+            if (!(lineCreator is Util.AsyncOperationWalker.AsyncOperationWalker<IOperation<IMove>, IMove> asyncWalker)
                 || !asyncWalker.HasFinished(simulationPosition.OperationIndex, simulationPosition.MoveIndex))
                 return; // lines have not yet been created
 
-            Task<Optional<Vectorf[]>[]> task = lineCreator.GetPolylinesAsync(simulationPosition.OperationIndex, simulationPosition.MoveIndex - 1, simulationPosition.MoveIndex, isToolContactPoint);
+            Task<Optional<Vectorf[]>[]> task = lineCreator.GetPolylinesAsync(simulationPosition.OperationIndex, simulationPosition.MoveIndex - 1, simulationPosition.MoveIndex, isToolContactPoint, System.Threading.CancellationToken.None);
             // The task is never waited on, so a slow polyline never stalls the frame. The
             // highlight simply appears on a later Draw.
             if (task.IsCompleted && !task.IsCanceled &&
@@ -353,7 +353,7 @@ namespace MeldeRix
                 toolpathComplete = localOperations.IsComplete;
 
                 // Building resumes after the highest existing key, or at 0 when there are none.
-                int startIndex = toolpathSections.Keys.MaxOrNone()
+                int startIndex = Util.Extensions.EnumerableExtensions.MaxOrNone(toolpathSections.Keys)
                     .Select(x => x + 1)
                     .GetValueOrDefault();
                 for (int i = startIndex; i < localOperations.Count; i++)

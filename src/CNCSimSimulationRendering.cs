@@ -9,7 +9,6 @@ using MeldeRix.CNCSimVisualization.Experimental;
 using MeldeRix.Simulations;
 using MeldeRix.Util;
 using MeldeRix.Util.Extensions;
-using MeldeRix.Util.Math;
 using MeldeRix.Streaming.Model;
 using OpenTK.Graphics.OpenGL;
 using Arrow = MeldeRix.CNCSimVisualization.Arrow;

@@ -20,7 +20,7 @@ namespace MeldeRix
 			m_machineTreeViewModel = machineTreeViewModel;
 
 			// The INI debug flag switches the measure tool from no rendering to full rendering.
-			var rendererType = UbvsIniParams.SmartMeasure_DebugDraw ? Tool.Renderer.Full : Tool.Renderer.Nothing;
+			var rendererType = UbvsIniParams.SmartMeasure_DebugDraw ? Measure.Tool.Renderer.Full : Measure.Tool.Renderer.Nothing;
 			m_smartMeasure = SmartMeasureFactory.CreateSmartMeasure(machineTreeViewModel, this, rendererType);
 		}
 
@@ -49,7 +49,7 @@ namespace MeldeRix
 			GC.SuppressFinalize(this);
 		}
 
-		public override Tool GetTool()
+		public override Measure.Tool GetTool()
 		{
 			return m_smartMeasure.Tool;
 		}

@@ -140,9 +140,7 @@ namespace MeldeRix
                 }
                 else if (started && calls[i].Method.Name != "SetProgressInfo") // Progress info does not make sense for a single op so we don't copy it
                 {
-                    // Looked up by name only, so an overloaded name on ISimulationStream would
-                    // make GetMethod throw.
-                    AddCachedCall(typeof(MeldeRix.Streaming.Model.ISimulationStream).GetMethod(calls[i].Method.Name), calls[i].Parameters);
+                    AddCachedCall(typeof(MeldeRix.Streaming.Model.ISimulationStream).GetMethod(calls[i].Method.Name, calls[i].Method.ParameterTypes), calls[i].Parameters);
                 }
             }
         }
@@ -162,7 +160,7 @@ namespace MeldeRix
                 {
                     if (calls[i].Method.Name == "SetMachineSimulationOperation")
                     {
-                        if (op.Equals(calls[i].Parameters[0] as OperationInfo))
+                        if (calls[i].Parameters[0] is OperationId id && op.OperationId.IsSameSubOperation(id))
                         {
                             started = true;
                             // Looked up by name and parameter types so overloads resolve to the

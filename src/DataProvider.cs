@@ -218,13 +218,13 @@ namespace MeldeRix
 				DisplayName = feedDiplayName,
 			};
 			feed.LineDisplayAttributes.Color = (Color)
-				SimulationSettings.Settings.Instance.RenderingSettings.LinearFeedMoveColor.Value;
+				Settings.Instance.RenderingSettings.LinearFeedMoveColor.Value;
 			MoveTypeAttributes rapid = new MoveTypeAttributes()
 			{
 				DisplayName = rapidDiplayName,
 			};
 			rapid.LineDisplayAttributes.Color = (Color)
-				SimulationSettings.Settings.Instance.RenderingSettings.RapidMoveColor.Value;
+				Settings.Instance.RenderingSettings.RapidMoveColor.Value;
 			ToolpathDisplayAttributes = new Dictionary<MoveType, MoveTypeAttributes>()
 			{
 				{ MoveType.Feed, feed },

@@ -4,6 +4,7 @@ using MeldeRix.Scene;
 using MeldeRix.Simulations;
 using MeldeRix.Streaming.Model;
 using MeldeRix.Util;
+using MeldeRix.Util.Extensions;
 using OpenTK;
 using OpenTK.Graphics.OpenGL;
 using System;
@@ -307,7 +308,7 @@ namespace MeldeRix
         m_cachedStockTransforms[stockId.Value] = stockTransformForToolpath;
       }
 
-      return m_cachedStockTransforms.GetValueOrDefault(stockId.Value);
+      return DictionaryExtensions.GetValueOrDefault(m_cachedStockTransforms, stockId.Value);
     }
 
     /// <summary>

@@ -1,4 +1,4 @@
-using MeldeRix.Measure.Tool;
+using static MeldeRix.Measure.Tool;
 using MeldeRix.Simulations;
 using MeldeRix.Streaming.Model;
 using MeldeRix.Streaming.Model.Enums;

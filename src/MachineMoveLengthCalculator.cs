@@ -220,7 +220,7 @@ namespace MeldeRix
                 // Mount all mount pairs in this operation
                 foreach (KeyValuePair<string, string> mount in operation.Mounts)
                 {
-                    var mountingItem = simulator.GetMountingEntity(mount.Key);
+                    var mountingItem = Util.Extensions.SimulatorExtensions.GetMountingEntity(simulator, mount.Key);
                     var mountedItem = nodeCache.GetNodeByName(mount.Value);
                     // A mount pair is skipped when either name does not resolve. Only pairs that
                     // were actually mounted are remembered for unmounting.

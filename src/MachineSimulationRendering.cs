@@ -4,6 +4,7 @@ using MeldeRix.Interop.Managed.Scene;
 using MeldeRix.Scene;
 using MeldeRix.Simulations;
 using MeldeRix.Util;
+using MeldeRix.Util.Extensions;
 using OpenTK;
 using OpenTK.Graphics.OpenGL;
 using System;
@@ -176,7 +177,7 @@ namespace MeldeRix
             if (stock.IsMounted && !stock.IsEmpty)
             {
               // The |= keeps wasPainted true once any stock has drawn.
-              wasPainted |= stock.DrawStockForBoundingBoxDetection(ViewModel, excludeIPW: false, useOffset: false, out modelviewMatrix, out projMatrix);
+              wasPainted |= stock.DrawStockForBoundingBoxDetection(ViewModel, useInitialBoundingBox: false, drawBackFacesOnly: false, out modelviewMatrix, out projMatrix);
             }
           }
 
@@ -254,7 +255,7 @@ namespace MeldeRix
         m_cachedStockTransforms[stockId.Value] = stockTransformForToolpath;
       }
 
-      return m_cachedStockTransforms.GetValueOrDefault(stockId.Value);
+      return DictionaryExtensions.GetValueOrDefault(m_cachedStockTransforms, stockId.Value);
     }
 
     protected override TransformationMatrixManaged GetToolFocusTransform()

@@ -34,7 +34,6 @@ using MeldeRix.Exceptions;
 using MeldeRix.Streaming;
 using MeldeRix.Streaming.Model;
 using MeldeRix.Streaming.Model.Enums;
-using MeldeRix.Streaming.Model.Performance;
 using MeldeRix.Util;
 using EventLogLevel = MeldeRix.CNCSim.EventLogLevel;
 using NGETriangle = MeldeRix.CNCSim.Triangulation.NGETriangle;
@@ -158,6 +157,7 @@ namespace MeldeRix
         MillFixture = 8,
         CenterPoint = 9,
         MasterModel = 10,
+        Unknown = 11,
     }
 
     /// <summary>
@@ -168,6 +168,7 @@ namespace MeldeRix
         KeepPart = 0,
         KeepStock = 1,
         KeepBoth = 2,
+        KeepNone = 3,
     }
 
     // enum to control the rendering of the Toolpath based on the move type
@@ -361,7 +362,9 @@ namespace MeldeRix
         /*! The engine will do a complete simulation and additionaly work on the CNC controller attached*/
         MachineSimulation,
         /*! The simulator will just advance the CNC Controller attached to the Machine*/
-        JogMachine
+        JogMachine,
+        Measure,
+        IOF
     };
 
     [Serializable]
@@ -389,6 +392,7 @@ namespace MeldeRix
     [Flags]
     public enum SmartMeasureVisibility
     {
+        None = 0x00,
         ArcRadiusAndCurvature = 0x01,
         Thickness = 0x02,
         Depth = 0x04,
@@ -433,6 +437,7 @@ namespace MeldeRix
         Trace,
         /*! to be used when you do not use a segmentation line. The complete line will be rendered according to the backplot and verif behaviors. To be used with glVLine_NSeg */
         Complete,
+        FromStart,
     };
 
     /// <summary>
@@ -775,7 +780,7 @@ namespace MeldeRix.Simulations
     {
         Frame GetFrame(VerifyMove verifyMove, LatheComponents latheComponent);
         Frame GetThreadingFrame(VerifyMove verifyMove, LatheComponents latheComponent, bool revertRotation);
-        Frame GetWireHolderFrame(VerifyMove verifyMove, LatheComponents component, bool isUpperHolder);
+        Frame GetWireHolderFrame(VerifyMove verifyMove, LatheComponents component, bool isUpper);
         Frame GetBlockDrillFrame(VerifyMove verifyMove, LatheComponents component, Point2d<float> offsetOnHolder, float zOffset);
 
         TransformationMatrixManaged GetToolMatrix(VerifyMove verifyMove);
@@ -1728,6 +1733,10 @@ namespace MeldeRix.Streaming.Model.Enums
         Lathe = 2,
         [EnumMember]
         BlockDrill = 3,
+        [EnumMember]
+        WedmControllerDefined = 4,
+        [EnumMember]
+        Broach = 5,
     }
 
     /// <summary>

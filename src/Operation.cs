@@ -10,7 +10,7 @@ namespace MeldeRix
     /// Operation holds information about the current operation and the moves.
     /// </summary>
     /// <typeparam name="MoveT"></typeparam>
-    public abstract class Operation<MoveT> : IOperation<MoveT> where MoveT : Move
+    public abstract class Operation<MoveT> : IOperation<MoveT>, IDisposable where MoveT : Move
     {
         private readonly bool disposed;
         /// <summary>

@@ -74,9 +74,9 @@ namespace MeldeRix
             if (rendering.m_paramAdapter.ShouldUseReceivedColors())
             {
                 if (node.IsWorkpiece)
-                    return dataProvider.WorkpieceColors.GetValueOrDefault(node.Comp);
+                    return Util.Extensions.DictionaryExtensions.GetValueOrDefault(dataProvider.WorkpieceColors, node.Comp);
                 else
-                    return dataProvider.StockAndFixtureColors.GetValueOrDefault(node.Comp);
+                    return Util.Extensions.DictionaryExtensions.GetValueOrDefault(dataProvider.StockAndFixtureColors, node.Comp);
             }
             else
             {

@@ -7,6 +7,8 @@ namespace MeldeRix
     using MeldeRix.Util;
     using OpenTK.Graphics.OpenGL;
     using System.Diagnostics.CodeAnalysis;
+    using GeometryNode = MeldeRix.CNCSim.GeometryNode;
+    using StockNode = MeldeRix.CNCSim.StockNode;
 
     public class RenderableNode : RenderableItem
     {

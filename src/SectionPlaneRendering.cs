@@ -4,7 +4,6 @@ using OpenTK.Graphics.OpenGL;
 using MeldeRix.Simulations;
 using MeldeRix.Util;
 using MeldeRix.Util.Extensions;
-using MeldeRix.Util.ComponentModel;
 
 
 namespace MeldeRix
@@ -223,7 +222,7 @@ namespace MeldeRix
             // picked pixels keep an exact ID color.
             if (!MainRendering.UpdatePickingColorIfRequired(pickingIdentifier, renderingOptions))
             {
-                GL.BlendFunc(BlendingFactor.SrcAlpha, BlendingFactor.OneMinusSrcAlpha);
+                GL.BlendFunc(BlendingFactorSrc.SrcAlpha, BlendingFactorDest.OneMinusSrcAlpha);
                 GL.Enable(EnableCap.Blend);
                 // Depth writes are off so the translucent plane does not hide geometry drawn
                 // behind it later.
@@ -342,7 +341,7 @@ namespace MeldeRix
                                     }
                                     else
                                     {
-                                        mesh = stock.GetMesh();
+                                        mesh = stock.GetMesh(0.0f);
                                     }
                                 }
                             }

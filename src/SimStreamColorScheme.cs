@@ -1,4 +1,3 @@
-using MeldeRix.GraphicsRenderers.OpenGl.Shaders;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;

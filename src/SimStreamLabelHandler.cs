@@ -1,13 +1,12 @@
 using System.Drawing;
 using MeldeRix.CNCSimVisualization;
-using MeldeRix.Streaming.Model.User;
 
 namespace MeldeRix {
     /// <summary>
     /// Label handler with two appearances. The picking mode draws labels in one flat color without
     /// pins, for click selection.
     /// </summary>
-    public class SimStreamLabelHandler : LabelHandler, System.IDisposable {
+    public class SimStreamLabelHandler : LabelHandler, IVerifyLabelHandler, System.IDisposable {
         private bool disposed;
         private readonly Verification verifier;
 
@@ -127,6 +126,10 @@ namespace MeldeRix {
         /// </summary>
         protected override string GetLineDelimiter() {
             return lineDelimiter;
+        }
+
+        void IVerifyLabelHandler.RegisterNewPointLabel(Point3d<float> pos, LatheComponents comp) {
+            RegisterNewPointLabel(pos, comp);
         }
     }
 }

@@ -137,7 +137,7 @@ namespace MeldeRix
         public void Move(int labelId, Point2d<int> offset)
         {
             BoundingBoxf2D bb = m_labels[labelId].BoundingBox;
-            m_labels[labelId].BoundingBox = bb.Translate(new Point2d<float>(offset.X, offset.Y));
+            m_labels[labelId].BoundingBox = Util.Extensions.BoundingBoxExtensions.Translate(bb, new Point2d<float>(offset.X, offset.Y));
         }
 
         /// <summary>
@@ -333,7 +333,7 @@ namespace MeldeRix
                 if (IsPartVisible(SmartMeasureVisibility.Details))
                 {
                     Point2d<int> measurementConnectingPointOnScreen = GetMeasurementConnectingPointOnScreen(kvp.Key);
-                    BoundingBoxf2D transformedBoundingBox = kvp.Value.BoundingBox.Translate(new Point2d<float>(measurementConnectingPointOnScreen.X, measurementConnectingPointOnScreen.Y));
+                    BoundingBoxf2D transformedBoundingBox = Util.Extensions.BoundingBoxExtensions.Translate(kvp.Value.BoundingBox, new Point2d<float>(measurementConnectingPointOnScreen.X, measurementConnectingPointOnScreen.Y));
                     // The test is half-open: left and bottom are inclusive, right and top
                     // exclusive. For a box spanning x 20..80, x = 80 misses.
                     if (transformedBoundingBox.LowerLeft.X <= pos.X && transformedBoundingBox.UpperRight.X > pos.X &&
@@ -388,7 +388,7 @@ namespace MeldeRix
             bool simulationPositionChanged = !Object.Equals(m_previousSimulationPosition, SimulationPosition);
             m_previousSimulationPosition = SimulationPosition;
 
-            Tool smartMeasureTool = m_smartMeasureAccess.GetTool();
+            Measure.Tool smartMeasureTool = m_smartMeasureAccess.GetTool();
             Size windowSize = m_smartMeasureAccess.GetWindowSize();
 
             // Ensures that the draw is ready for custom draws, by this we can mix our custom draw stuff with SmartMeasures draw routines.
@@ -509,7 +509,7 @@ namespace MeldeRix
                     Point2d<float> destination = new Point2d<float>(connectingPointOnScreen.X, connectingPointOnScreen.Y);
                     int[] viewport = new int[4];
                     OpenTK.Graphics.OpenGL.GL.GetInteger(GetPName.Viewport, viewport);
-                    BoundingBoxf2D sourceBoundingBox = smartMeasureLabel.BoundingBox.Translate(destination);
+                    BoundingBoxf2D sourceBoundingBox = Util.Extensions.BoundingBoxExtensions.Translate(smartMeasureLabel.BoundingBox, destination);
                     // OpenGL viewport Y grows upward, while label boxes use Y growing downward, so
                     // both corners are flipped against the viewport height. For example, with a
                     // height of 600, y = 20 becomes 580.

@@ -1,9 +1,5 @@
 using System.Collections.Generic;
-using mw.ToolpathAnalysis.Materialremovalanalysis;
 using MeldeRix.CNCSimVisualization;
-using MeshRendererPlugin;
-using CncSimUtil;
-using MeshRendererUser;
 using MeldeRix.Util;
 
 namespace MeldeRix

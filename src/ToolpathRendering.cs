@@ -1,5 +1,4 @@
 using MeldeRix.CNCSimVisualization;
-using MeldeRix.Machines.Abstractions;
 using System.Collections.Generic;
 
 namespace MeldeRix

@@ -524,15 +524,4 @@ namespace MeldeRix
 
 }
 
-namespace MeldeRix.Graphics.CameraAnimation
-{
-    /// <summary>
-    /// Produces the intermediate camera views between two views.
-    /// </summary>
-    public interface IComplexCameraViewInterpolator
-    {
-        List<CameraView> Interpolate(CameraView from, CameraView to);
-    }
-}
-
 #pragma warning restore 0436

@@ -79,7 +79,7 @@ namespace MeldeRix {
 
             // Needs the backplotter built above, so it must come after it.
             m_toolpathComponent = new ToolpathRendering(m_simulation.SimulationData, m_simulation.SimulationParameters, MainRendering,
-                                                         m_backplotter, lightLinesEnabled: false);
+                                                         m_backplotter, ignoreVisibility: false);
 
             // These handlers are removed only by Dispose(true); the finalizer path leaves them
             // attached.

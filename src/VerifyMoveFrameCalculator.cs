@@ -9,7 +9,7 @@ using MeldeRix.Util.AsyncOperationWalker;
 
 namespace MeldeRix
 {
-	public class VerifyMoveFrameCalculator : TypedAsyncOperationWalker<VerifyOperation, VerifyMove, VerifyMoveFrameCalculator.CalculatorSettings, VerifyMoveFrameCalculator.Walk, VerifyMoveFrameCalculator.IResult>
+	public partial class VerifyMoveFrameCalculator : TypedAsyncOperationWalker<VerifyOperation, VerifyMove, VerifyMoveFrameCalculator.CalculatorSettings, VerifyMoveFrameCalculator.Walk, VerifyMoveFrameCalculator.IResult>
 	{
 		public VerifyMoveFrameCalculator(CalculatorSettings settings) : base(settings)
 		{

@@ -1,6 +1,5 @@
 using MeldeRix.Util;
 using MeldeRix.Streaming.Model.Enums;
-using MeldeRix.Streaming.Formatting;
 using MeldeRix.Streaming.Model;
 using OpenTK;
 
@@ -8,7 +7,7 @@ namespace MeldeRix
 {
   public static class VerifyMoveUtil
   {
-    public static VerifyMove GetMove(IOperationList<VerifyOperation, VerifyMove> operations, SimulationPosition simulationPosition)
+    public static VerifyMove GetMove(this IOperationList<VerifyOperation, VerifyMove> operations, SimulationPosition simulationPosition)
     {
       var op = operations[simulationPosition.OperationIndex];
       if (simulationPosition.InterpolationFactor != 1.0f)

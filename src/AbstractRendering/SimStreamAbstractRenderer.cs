@@ -640,7 +640,7 @@ namespace MeldeRix.AbstractRendering
 
         private static Tuple<Optional<int>, Optional<int>> FindLowerAndUpperBound(IEnumerable<int> collection, int value)
         {
-            var lower = collection.Where(x => x <= value).MaxOrNone();
+            var lower = Util.Extensions.EnumerableExtensions.MaxOrNone(collection.Where(x => x <= value));
             // The upper bound skips the key already chosen as the lower bound. For keys {2, 5, 9}:
             // a value of 5 gives (5, 9), 6 gives (5, 9), 1 gives (none, 2) and 10 gives (9, none).
             // An empty collection gives (none, none).
@@ -671,7 +671,7 @@ namespace MeldeRix.AbstractRendering
 
             // Receive from cutsim or get stock color
             var stockRgb = paramAdapter.ShouldUseReceivedColors()
-                ? dataProvider.StockAndFixtureColors.GetValueOrDefault(verifier.GetComponentId())
+                ? Util.Extensions.DictionaryExtensions.GetValueOrDefault(dataProvider.StockAndFixtureColors, verifier.GetComponentId())
                 : paramAdapter.GetStockColor();
 
             var newStockColor = Color.FromArgb(stockColorAlpha, stockRgb);

@@ -1,7 +1,6 @@
 using System;
 using System.Xml.Serialization;
 using System.Drawing;
-using ixtador.Rendering.Simulation;
 using MeldeRix.Util;
 
 namespace MeldeRix.SimulationSettings

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Xml.Serialization;
-using ixtador.Rendering.Simulation;
 using MeldeRix.Util;
 
 namespace MeldeRix.SimulationSettings

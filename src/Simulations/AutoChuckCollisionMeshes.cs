@@ -1,7 +1,6 @@
 using MeldeRix;
 using MeldeRix.Simulations;
 using MeldeRix.Simulations.Verification;
-using MeldeRix.Simulations.Graphics;
 
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
 using System.Xml.Serialization;
 using MeldeRix.CNCSim;
-using MeldeRix.Machine;
 
 namespace MeldeRix.Simulations
 {

@@ -4,9 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using MeldeRix.Visual3D;
-using SimulationData;
 using MeldeRix.CNCSim;
-using MeldeRix.Streaming.Logging;
 using MeldeRix.Streaming.Model;
 using MeldeRix.Streaming.Model.MachineTree;
 using MeldeRix.Simulations.Caching;
@@ -15,6 +13,12 @@ using MeldeRix.Meshing;
 using MeldeRix.WrappingClasses.HelperInterfaces;
 using MeldeRix.Base;
 using MeldeRix.Util.ObjectMesh;
+using SimulatorOptions = MeldeRix.Simulations.Caching.SimulatorOptions;
+using GeometryNode = MeldeRix.CNCSim.GeometryNode;
+using TransformationNode = MeldeRix.CNCSim.TransformationNode;
+using StockNode = MeldeRix.CNCSim.StockNode;
+using ToolNode = MeldeRix.CNCSim.ToolNode;
+using SafetyDistances = MeldeRix.Simulations.Caching.SafetyDistances;
 
 namespace MeldeRix.Simulations
 {
@@ -383,7 +387,7 @@ namespace MeldeRix.Simulations
                                     {
                                         // stock and fixture: always zero distance
                                         // workpiece and fixture: always zero distance
-                                        Simulator.SetSafetyDistances(pair, SafetyDistances.CreateEmpty());
+                                        Simulator.SetSafetyDistances(pair, CNCSim.SafetyDistances.CreateEmpty());
                                     }
                                 }
                             }

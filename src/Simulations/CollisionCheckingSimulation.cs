@@ -4,12 +4,9 @@ using MeldeRix.Streaming.Model.Enums;
 using MeldeRix.Util;
 using MeldeRix.Verify;
 using MeldeRix.Util.Extensions;
-using ixtador;
-using ixtador.extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Vectorf = ixtador.Vectorf;
 
 
 namespace MeldeRix.Simulations
@@ -208,7 +205,7 @@ namespace MeldeRix.Simulations
                         entry.IsWorkpiece && SimulationParameters.GetWorkpieceVis() == ComponentVisibility.Hide ||
                         entry.IsFixture && SimulationParameters.GetFixtureVis() == ComponentVisibility.Hide))
                     {
-                        BoundingBoxf bb = entry.Mesh.BoundingBox.Transformed(GetTransform(entry.Comp));
+                        BoundingBoxf bb = Util.Extensions.BoundingBoxExtensions.Transformed(entry.Mesh.BoundingBox, GetTransform(entry.Comp));
                         bboxCalculator.Add(bb);
                     }
                 }
@@ -458,7 +455,7 @@ namespace MeldeRix.Simulations
                 return null;
             }         
 
-            return curTool.GetBoundingBox().Transformed(nativeVerifyMoveFunctions.GetToolMatrix(curMove));
+            return Util.Extensions.BoundingBoxExtensions.Transformed(curTool.GetBoundingBox(), nativeVerifyMoveFunctions.GetToolMatrix(curMove));
         }
 
         protected virtual CollisionCheckingSimulationStock CreateStock(LatheComponents stockComp)
@@ -1116,7 +1113,7 @@ namespace MeldeRix.Simulations
 
         protected VerifyMove GetMove(SimulationPosition simulationPosition)
         {
-            return VerifyMoveUtil.GetMove(Operations, simulationPosition);
+            return VerifyMoveUtil.GetMove(SimulationData.VerifyOperations, simulationPosition);
         }
 
         /// <summary>

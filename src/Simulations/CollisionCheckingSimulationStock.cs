@@ -1,8 +1,7 @@
-using mwCNCIsratFHUMachineDataBaseModelsNetGenLibrary;
 using System.Collections.Generic;
 using MeldeRix;
 using MeldeRix.Util;
-using static MeldeRix.CNCSim;
+using MeldeRix.CNCSim;
 
 namespace MeldeRix.Simulations
 {

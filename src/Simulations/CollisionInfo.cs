@@ -1,6 +1,5 @@
 using MeldeRix;
-using mwCNCIsratFHUMachineDataBaseModelsNetGenLibrary;
-using static MeldeRix.CNCSim;
+using MeldeRix.CNCSim;
 
 namespace MeldeRix.Simulations
 {

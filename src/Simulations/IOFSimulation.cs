@@ -6,12 +6,11 @@ using MeldeRix.Streaming.Model;
 using MeldeRix.Streaming.Model.Enums;
 using MeldeRix.Util;
 using MeldeRix.Util.Extensions;
-using MeldeRix.WrappingClasses.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MeldeRix.WrappingClasses.GPU;
 using MeldeRix.WrappingClasses.HelperInterfaces;
+using ChannelOptions = MeldeRix.CNCSim.ChannelOptions;
 
 namespace MeldeRix.Simulations
 {
@@ -55,6 +54,10 @@ namespace MeldeRix.Simulations
         private readonly Dictionary<SimulationBoundingBoxType, BoundingBoxf> m_cachedBoundingBoxes = new Dictionary<SimulationBoundingBoxType, BoundingBoxf>();
         private readonly List<PairAndKindOfIgnorance> m_ignoredCollisionPairs = new List<PairAndKindOfIgnorance>();
         private readonly List<KeyValuePair<string, string>> m_steadyRestBetweenArmsCollisionPairs = new List<KeyValuePair<string, string>>();
+        /// <summary>
+        /// Spindle axes currently synchronized to a feed axis for thread cutting.
+        /// </summary>
+        private readonly List<string> m_threadingRotAxisNodeNames = new List<string>();
         /// <summary>
         /// Starts at -1, a value the settings bit mask (0..31) never produces, so the first
         /// UpdateCollisions always rebuilds.
@@ -923,7 +926,7 @@ namespace MeldeRix.Simulations
                 String toolNodeName = tool.Key;
                 if (((ToolNode)NodeCache.GetNodeByName(toolNodeName)).IsToolSet)
                 {
-                    if (!ToolUtils.ValidateToolForCollisionChecker(tool.Value.Tool, profTol, colTol))
+                    if (!ToolUtils.ValidateToolForCollisionChecker(tool.Value.Tool.aTool, profTol, colTol))
                     {
                         return true;
                     }
@@ -1412,7 +1415,7 @@ namespace MeldeRix.Simulations
                         }
                         else
                         {
-                            mountInfo = new MountInfo(Simulator.GetMountingEntity(mountPair.Key), target);
+                            mountInfo = new MountInfo(Util.Extensions.SimulatorExtensions.GetMountingEntity(Simulator, mountPair.Key), target);
                             m_mounts.Add(mountPair.Key, mountInfo);
                         }
 

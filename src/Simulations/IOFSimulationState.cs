@@ -2,6 +2,9 @@ using System.Collections.Generic;
 using MeldeRix.Util;
 using MeldeRix.CNCSim;
 using MeldeRix.Streaming.Model;
+using MeldeRix.CNCSimVisualization;
+using MeldeRix.Visualization.Framework;
+using OpenTK.Graphics.OpenGL;
 
 namespace MeldeRix.Simulations
 {
@@ -20,13 +23,68 @@ namespace MeldeRix.Simulations
         }
     }
 
+    /// <summary>
+    /// Snapshot of an IOF stock for drawing and matrix lookup, taken by IOFStock.UpdateState.
+    /// </summary>
     public class IOFStockState
     {
+        private readonly StockNode node;
+
         public Optional<string> OpName { get; }
 
         public IOFStockState(Optional<string> opName)
         {
             OpName = opName;
+        }
+
+        public IOFStockState(StockNode node, string name, bool isMounted, bool isEmpty, bool useOffset, float toolpathOffsetData, TransformationMatrixManaged stockToolpathMatrixForThreadingMove)
+        {
+            this.node = node;
+            NodeId = node.Id;
+            Name = name;
+            IsMounted = isMounted;
+            IsEmpty = isEmpty;
+            UseOffset = useOffset;
+            ToolpathOffsetData = toolpathOffsetData;
+            StockToolpathMatrixForThreadingMove = stockToolpathMatrixForThreadingMove;
+        }
+
+        public int NodeId { get; }
+        public string Name { get; }
+        public bool IsMounted { get; }
+        public bool IsEmpty { get; }
+        /// <summary>
+        /// When set, the toolpath of the stock is drawn shifted back along X by ToolpathOffsetData.
+        /// </summary>
+        public bool UseOffset { get; }
+        public float ToolpathOffsetData { get; }
+        public TransformationMatrixManaged StockToolpathMatrixForThreadingMove { get; }
+
+        /// <summary>
+        /// excludeIPW draws the initial stock instead of the in-process workpiece; useOffset shifts
+        /// the stock back along X by ToolpathOffsetData, as the toolpath is, when UseOffset is set.
+        /// </summary>
+        public bool DrawStockForBoundingBoxDetection(MachineTreeViewModel viewModel, bool excludeIPW, bool useOffset, out double[] lastStockModelView, out double[] lastStockProjection)
+        {
+            bool applyOffset = useOffset && UseOffset;
+            if (applyOffset)
+            {
+                GL.PushMatrix();
+                GL.Translate(-ToolpathOffsetData, 0, 0);
+            }
+
+            bool drawn = viewModel.DrawStockForBoundingBoxDetection(node, excludeIPW, false, out lastStockModelView, out lastStockProjection);
+
+            if (applyOffset)
+            {
+                GL.PopMatrix();
+            }
+            return drawn;
+        }
+
+        public bool GetCachedGlobalVisualMatrix(MachineTreeViewModel viewmodel, out TransformationMatrix matrix)
+        {
+            return viewmodel.GetCachedGlobalVisualMatrix(node, out matrix);
         }
     }
 
@@ -42,6 +100,11 @@ namespace MeldeRix.Simulations
         {
             Tool = tool;
             TargetStockId = targetStockId;
+        }
+
+        public bool GetCachedGlobalVisualMatrix(MachineTreeViewModel viewmodel, out TransformationMatrix matrix)
+        {
+            return viewmodel.GetCachedGlobalVisualMatrix(Tool, out matrix);
         }
     }
 }

@@ -9,6 +9,7 @@ using MeldeRix.Util;
 using MeldeRix.Util.Extensions;
 using StockNode = MeldeRix.CNCSim.StockNode;
 using TransformationNode = MeldeRix.CNCSim.TransformationNode;
+using SimulatorOptions = MeldeRix.Simulations.Caching.SimulatorOptions;
 
 namespace MeldeRix.Simulations
 {

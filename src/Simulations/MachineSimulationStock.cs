@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using StockNode = MeldeRix.CNCSim.StockNode;
+using SimulatorOptions = MeldeRix.Simulations.Caching.SimulatorOptions;
 
 namespace MeldeRix.Simulations
 {

@@ -115,7 +115,7 @@ namespace MeldeRix.Simulations
 
                 if (throwExceptionIfNotFound && node == null)
                 {
-                    throw new NodeNotFoundException(name);
+                    throw new NodeNotFoundException(name, null);
                 }
 
                 // A failed lookup is not cached, so the next call searches again; null is returned
@@ -154,6 +154,15 @@ namespace MeldeRix.Simulations
             // The cast throws InvalidCastException if the name belongs to a node that is not an
             // axis.
             return (AxisNode)GetNodeByName(name, checkForChangedName: false, throwExceptionIfNotFound);
+        }
+
+        /// <summary>
+        /// Gets the axis of the given type with the given Name; throws if it is missing or of
+        /// another type.
+        /// </summary>
+        public T GetAxisByName<T>(string name) where T : AxisNode
+        {
+            return (T)GetAxisByName(name, true);
         }
 
         public void Preload()

@@ -2,7 +2,6 @@ using System;
 
 using MeldeRix;
 using MeldeRix.Simulations.Verification;
-using MeldeRix.Simulations.Graphics;
 
 namespace MeldeRix.Simulations
 {

@@ -3,6 +3,8 @@ using System.Linq;
 using MeldeRix.CNCSim;
 using MeldeRix.Simulations.Caching;
 using MeldeRix.Util;
+using SimulatorOptions = MeldeRix.Simulations.Caching.SimulatorOptions;
+using SafetyDistances = MeldeRix.Simulations.Caching.SafetyDistances;
 
 namespace MeldeRix.Simulations
 {

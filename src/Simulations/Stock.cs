@@ -33,7 +33,7 @@ namespace MeldeRix.Simulations
         public virtual void DeleteCapturedFramesAfter(int stepIdx) { }
         public virtual void GoToCachedTriangulationFrame(int stepIdx) { }
 
-        public abstract void HandleTouchingChunks(IEnumerable<Vectorf> point, float pointTolerance, bool globalCoordinates, TouchingChunkAction action);
+        public virtual void HandleTouchingChunks(IEnumerable<Vectorf> point, float pointTolerance, bool globalCoordinates, TouchingChunkAction action) { }
 
         Vectorf m_initialMeshCenter;
         /// <summary>

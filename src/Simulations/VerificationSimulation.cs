@@ -272,7 +272,7 @@ namespace MeldeRix.Simulations
                     && (bboxType != SimulationBoundingBoxType.Stock || kin.IsStock || kin.IsFixture)
                     && (bboxType != SimulationBoundingBoxType.Visible || kin.IsStock == false || SimulationParameters.GetStockVis() != ComponentVisibility.Hide))
                 {
-                    BoundingBoxf bbf = kin.Mesh.BoundingBox.Transformed(GetTransform(kin.Comp));
+                    BoundingBoxf bbf = Util.Extensions.BoundingBoxExtensions.Transformed(kin.Mesh.BoundingBox, GetTransform(kin.Comp));
                     boundingBoxCalculator.Add(bbf);
                 }
             }

@@ -3,7 +3,6 @@ using MeldeRix.Util;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MeldeRix.Util.Debugging;
 
 namespace MeldeRix.Simulations
 {

@@ -66,11 +66,11 @@ namespace MeldeRix.Streaming
             {
                 // Reads in chunks of at most 81920 bytes so a large length prefix does not
                 // allocate its full size before the data is present.
-                byte[] buffer = new byte[Math.Min(length, 81920)];
+                byte[] buffer = new byte[System.Math.Min(length, 81920)];
                 int remaining = length;
                 while (remaining > 0)
                 {
-                    int r = stream.Read(buffer, 0, Math.Min(buffer.Length, remaining));
+                    int r = stream.Read(buffer, 0, System.Math.Min(buffer.Length, remaining));
                     if (r == 0)
                     {
                         return null;

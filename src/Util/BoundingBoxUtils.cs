@@ -1,3 +1,5 @@
+using MeldeRix.Util.Extensions;
+
 namespace MeldeRix.Util
 {
     public static class BoundingBoxUtils

@@ -2,17 +2,20 @@ using MeldeRix.Simulations;
 using MeldeRix.Streaming.Model;
 using MeldeRix.Streaming.Model.MachineTree;
 using MeldeRix.Util.Extensions;
-using mwEntities;
 using MeldeRix.CNCSim;
 using MeldeRix.CNCSimVisualization;
-using MeldeRix.IOFUtils;
-using MeldeRix.Math.Util;
 using System;
 using System.IO;
 using System.Linq;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Xml;
+using StockNode = MeldeRix.CNCSim.StockNode;
+using TransformationNode = MeldeRix.CNCSim.TransformationNode;
+using AxisNode = MeldeRix.CNCSim.AxisNode;
+using RotationAxisNode = MeldeRix.CNCSim.RotationAxisNode;
+using GeometryNode = MeldeRix.CNCSim.GeometryNode;
+using ToolNode = MeldeRix.CNCSim.ToolNode;
 
 namespace MeldeRix.Util
 {
@@ -51,12 +54,12 @@ namespace MeldeRix.Util
         /// The type test comes first, so a non-axis node carrying the same string is never reported
         /// as a bar feed node.
         /// </summary>
-        public static bool IsBarFeedTranslationNode(MachineItemNode node)
+        public static bool IsBarFeedTranslationNode(this MachineItemNode node)
         {
             return node is AxisNode && node.CustomData == BAR_FEED_TRANSLATION_NODE;
         }
 
-        public static bool IsFixtureNode(MachineItemNode node)
+        public static bool IsFixtureNode(this MachineItemNode node)
         {
             return node is MachineGeometryNode && node.CustomData == FIXTURE_NODE;
         }
@@ -84,17 +87,17 @@ namespace MeldeRix.Util
             node.CustomData = TAIL_STOCK_NODE;
         }
 
-        public static bool IsWorkpieceNode(MachineItemNode node)
+        public static bool IsWorkpieceNode(this MachineItemNode node)
         {
             return node is MachineGeometryNode && node.CustomData == WORKPIECE_NODE;
         }
 
-        public static void SetIsWorkpieceNode(MachineGeometryNode node)
+        public static void SetIsWorkpieceNode(this MachineGeometryNode node)
         {
             node.CustomData = WORKPIECE_NODE;
         }
 
-        public static bool IsWorkpieceTransformNode(MachineItemNode node)
+        public static bool IsWorkpieceTransformNode(this MachineItemNode node)
         {
             return node is TransformationNode && node.CustomData == WORKPIECE_TRANSFORM_NODE;
         }
@@ -103,7 +106,7 @@ namespace MeldeRix.Util
         /// Unlike the MachineItemNode overload, no type test is needed here because the parameter
         /// is already a TransformationNode.
         /// </summary>
-        public static bool IsWorkpieceTransformNode(TransformationNode node)
+        public static bool IsWorkpieceTransformNode(this TransformationNode node)
         {
             return node.CustomData == WORKPIECE_TRANSFORM_NODE;
         }
@@ -135,7 +138,7 @@ namespace MeldeRix.Util
         /// Housing parts are recognised by the "mh_" name prefix, not by CustomData, so a housing
         /// node can also carry a tag.
         /// </summary>
-        public static bool IsMachineHousingNode(MachineItemNode node)
+        public static bool IsMachineHousingNode(this MachineItemNode node)
         {
             return node is MachineGeometryNode && node.Name.StartsWith("mh_");
         }
@@ -180,7 +183,7 @@ namespace MeldeRix.Util
         ///<summary>
         ///Goes up in the hierarchy from the given node and returns the first TransformationNode that is a workpiece transform node.
         ///</summary>
-        public static TransformationNode FindWorkpieceTransformNode(MachineItemNode node)
+        public static TransformationNode FindWorkpieceTransformNode(this MachineItemNode node)
         {
             // The search starts at the given node and walks toward the root, so the nearest
             // workpiece transform wins when several are nested.
@@ -595,7 +598,7 @@ namespace MeldeRix.Util
             return false;
         }
 
-        public static BoundingBoxf GetFixtureBoundingBox(MachineItemNode node)
+        public static BoundingBoxf GetFixtureBoundingBox(this MachineItemNode node)
         {
             // Accepts either the workpiece transform itself or any node below it.
             TransformationNode workpieceTransformNode = IsWorkpieceTransformNode(node) ? (TransformationNode)node : FindWorkpieceTransformNode(node);
@@ -631,7 +634,7 @@ namespace MeldeRix.Util
         /// The type checks run in this order because a stock or tool node is tested before the
         /// general geometry case; untagged geometry is classed as machine.
         /// </summary>
-        public static MachinePart ConvertToMachinePart(MachineItemNode node)
+        public static MachinePart ConvertToMachinePart(this MachineItemNode node)
         {
             if (node is StockNode)
                 return MachinePart.Stock;
@@ -807,7 +810,7 @@ namespace MeldeRix.Util
         /// problem case and its last value changes by more than 180 degrees between the previous
         /// move and this one.
         /// </summary>
-        public static bool IsSpecialShortestPathCommandCaseWhenWeDoNotInterpolateMoves(MachineMove move, MachineMove prevMove,
+        public static bool IsSpecialShortestPathCommandCaseWhenWeDoNotInterpolateMoves(this MachineMove move, MachineMove prevMove,
             MachineOperation operation, NodeCache nodeCache)
         {
             if (move.ShortestPathRotationCommands.Count > 0) 
@@ -909,7 +912,7 @@ namespace MeldeRix.Util
             // Check if current angle is the same as modulo 360 deg and after completing the move, so we can compare safely...
             var axisValue = shortestPathAxis.Value;
             // Wraps the angle into [0, 360), for example -30 becomes 330 and 900 becomes 180.
-            axisValue -= 360 * System.Math.Floor(axisValue / 360);
+            axisValue -= (float)(360 * System.Math.Floor(axisValue / 360));
             //and..
             var segment = move.Segments.Last();
             foreach (var axisValuePair in segment.AxisValues)
@@ -935,7 +938,7 @@ namespace MeldeRix.Util
         /// <summary>
         /// Returns a List containing all the nodes of type MachineItemNode used for fixture chucking
         /// </summary>
-        public static List<MachineItemNode> GetChuckJawsGeometrysNodesRelatedToUsedSimulationStock(IOFStock stock)
+        public static List<MachineItemNode> GetChuckJawsGeometrysNodesRelatedToUsedSimulationStock(this IOFStock stock)
         {
             List<MachineItemNode> nodes = new List<MachineItemNode>();
             
@@ -1202,12 +1205,12 @@ namespace MeldeRix.Util
             return bboxCalculator.BoundingBox;
         }
 
-        public static bool IsHavingStockInChildrens(RotationAxisNode rotAxis)
+        public static bool IsHavingStockInChildrens(this RotationAxisNode rotAxis)
         {
             return rotAxis.FindAllBelow<StockNode>().Any();
         }
 
-        public static bool IsAxisHavingStockInChildrens(AxisNode axis)
+        public static bool IsAxisHavingStockInChildrens(this AxisNode axis)
         {
             return axis.FindAllBelow<StockNode>().Any();
         }

@@ -1,7 +1,5 @@
 using MeldeRix.Streaming.Model;
-using MeldeRix.Streaming.Model.CNCSimulationData;
 using MeldeRix.Streaming.Model.MachineTree;
-using MeldeRix.Streaming.Model.SimulationData;
 using MeldeRix.Util.Extensions;
 using System.Collections.Generic;
 using System.Drawing;

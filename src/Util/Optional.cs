@@ -78,6 +78,17 @@ namespace MeldeRix.Util
 		}
 
         /// <summary>
+        /// Creates an Optional instance from a value that may be null: null gives an empty
+        /// optional.
+        /// </summary>
+        public static Optional<T> CreateNullable<T>(T value)
+        {
+            if (value == null)
+                return None<T>();
+            return Some(value);
+        }
+
+        /// <summary>
         /// Yields one item when a value is present and none otherwise, so an optional can be
         /// enumerated like a 0-or-1 collection.
         /// </summary>

@@ -7,9 +7,9 @@ using MeldeRix.CNCSim;
 using MeldeRix.Rendering;
 using MeldeRix.Simulations;
 using MeldeRix.Simulations.Caching;
-using MeldeRix.Simulations.Features.Run.Collision;
 using MeldeRix.Streaming.Model;
 using MeldeRix.Streaming.Model.Enums;
+using SimulatorOptions = MeldeRix.Simulations.Caching.SimulatorOptions;
 
 namespace MeldeRix.Util
 {
@@ -20,7 +20,7 @@ namespace MeldeRix.Util
     public static class SimulationMoveUtils
     {
         //This is needed in case the thread is being cut using reverse spindle method where we (interpolate) do not have enough data on the toolpath
-        public static bool IsSpecialThreadOffsetCommandCaseWhenWeDoNotInterpolateMoves(MachineMove move)
+        public static bool IsSpecialThreadOffsetCommandCaseWhenWeDoNotInterpolateMoves(this MachineMove move)
         {
             // Any thread command with a nonzero offset makes this true; a move with no thread
             // commands returns false.
@@ -360,7 +360,7 @@ namespace MeldeRix.Util
             }
         }
 
-        public static SpindleState ConvertSpindleMode(SpindleMode spindleMode)
+        public static SpindleState ConvertSpindleMode(this SpindleMode spindleMode)
         {
             switch (spindleMode)
             {

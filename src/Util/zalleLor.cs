@@ -1275,6 +1275,15 @@ namespace MeldeRix.Util
             return exception.ToString() + (exception.InnerException != null ? Environment.NewLine  + GetExtendedStackTrace(exception.InnerException) : "");
         }
 
+        /// <summary>
+        /// Keeps the exception's current stack trace when it is thrown again later.
+        /// </summary>
+        public static void PreserveStackTrace(Exception exception)
+        {
+            typeof(Exception).GetMethod("InternalPreserveStackTrace", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                ?.Invoke(exception, null);
+        }
+
         public static void EatCancellation(Action action, out bool cancelled)
         {
             try

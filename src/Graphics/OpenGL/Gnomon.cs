@@ -82,7 +82,7 @@ namespace MeldeRix.Graphics.OpenGL
 			}
 			if (text!=null)
 			{
-				text.Dispose();
+				text.FreeResources();
 				text = null;
 			}
 		}
@@ -275,19 +275,19 @@ namespace MeldeRix.Graphics.OpenGL
 		private void DrawXLetter()
 		{
 			text.Color = XAxisArrowColor;
-			text.glDrawText3D((int)-75.0f, (int)5.0f, 0.0f, 20.0f, 0f, 0f, 0f, true, true, "X");
+			text.Draw("X", (int)-75.0f, (int)5.0f, 0.0f, 0f, 0f, 0f, true, true);
 		}
 
 		private void DrawYLetter()
 		{
 			text.Color = YAxisArrowColor;
-			text.glDrawText3D((int)5.0f, -75.0f, 0.0f, 20.0f, 0, 0, 0, true, true, "Y");
+			text.Draw("Y", (int)5.0f, -75.0f, 0.0f, 0, 0, 0, true, true);
 		}
 
 		private void DrawZLetter()
 		{
 			text.Color = ZAxisArrowColor;
-			text.glDrawText3D((int)(5.0f), (int)5.0f, -75.0f, 20.0f, 0, 180, 0, true, true, "Z");
+			text.Draw("Z", (int)(5.0f), (int)5.0f, -75.0f, 0, 180, 0, true, true);
 		}
 
 		/// <summary>

@@ -195,12 +195,12 @@ namespace MeldeRix.Rendering.Toolpath
 
         protected override void InternalDoRendering()
         {
-            if (Parameters.GetToolpathVis() == VisibilityMode.Visible)
+            if (Parameters.GetToolpathVis() == ComponentVisibility.Show)
             {
                 InternalCommonRendering(slicesLock, slices);
             }
 
-            if (Parameters.GetToolContactPointVis() == VisibilityMode.Visible)
+            if (Parameters.GetToolContactPointVis() == ComponentVisibility.Show)
             {
                 InternalCommonRendering(slicesTCPLock, slicesTCP);
             }
@@ -315,7 +315,7 @@ namespace MeldeRix.Rendering.Toolpath
                 // On the newest move of an operation that is still streaming, this waits until the
                 // line creator has finished the next move. Count and IsComplete are read again on
                 // each pass, so isLast goes false as soon as more moves arrive.
-                while (isLast && !isCompleteSnapshot && !LineCreator.HasFinished(OperationIndex, toIndex + 1))
+                while (isLast && !isCompleteSnapshot && !((IToolpathCreator)LineCreator).HasFinished(OperationIndex, toIndex + 1))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
 

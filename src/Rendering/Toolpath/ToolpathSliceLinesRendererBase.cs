@@ -17,7 +17,7 @@ namespace MeldeRix.Rendering.Toolpath
     public abstract class ToolpathSliceLinesRendererBase : ToolpathSliceRenderer, IPickableToolpathSegment
     {
         public ToolpathSliceLinesRendererBase(SlicingToolpathRenderer container, int firstIndex, int lastIndex, Streaming.Model.LineDisplayAttributes lineDisplay) // so, really firstMoveIndex, lastMoveIndex
-            : base(container, firstIndex, lastIndex, supportsPickingPass: true)
+            : base(container, firstIndex, lastIndex, useColor: true)
         {
             DisplayAttributes = lineDisplay;
         }

@@ -20,7 +20,7 @@ namespace MeldeRix.Rendering.Toolpath
         private readonly Optional<Vectorf>[] points;
 
         public ToolpathSlicePointsRenderer(SlicingToolpathRenderer container, Optional<Vectorf>[] points, int firstIndex, int lastIndex) // so, really firstMoveIndex, lastMoveIndex
-            : base(container, firstIndex, lastIndex, supportsPickingPass: false)
+            : base(container, firstIndex, lastIndex, useColor: false)
         {
             this.points = points;
         }

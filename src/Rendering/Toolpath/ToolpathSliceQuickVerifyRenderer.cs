@@ -16,7 +16,7 @@ namespace MeldeRix.Rendering.Toolpath
         private readonly ToolWithMetaData tool;
 
         public ToolpathSliceQuickVerifyRenderer(SlicingToolpathRenderer container, ITool tool, int firstIndex, int lastIndex) // so, really firstMoveIndex, lastMoveIndex
-            : base(container, firstIndex, lastIndex, supportsPickingPass: false)
+            : base(container, firstIndex, lastIndex, useColor: false)
         {
             // The cast throws if the tool is not a ToolWithMetaData.
             this.tool = (ToolWithMetaData)tool;

@@ -6,7 +6,6 @@ using MeldeRix.Streaming.Model.Enums;
 using MeldeRix.Util;
 using OpenTK.Graphics.OpenGL;
 using MeldeRix.OpenGl;
-using MeldeRix.Util.Caching;
 
 namespace MeldeRix.Rendering.Toolpath
 {

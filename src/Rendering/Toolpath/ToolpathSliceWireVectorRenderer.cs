@@ -64,7 +64,7 @@ namespace MeldeRix.Rendering.Toolpath
                 vertexData.HandleRenderData(endPos.X, endPos.Y, endPos.Z);
 
                 var compDir = move.MoveInfo.Value.ccDir;
-                if (compDir == CutterCompensationDir.Neutral)
+                if (compDir == CutterCompensationDir.Off)
                 {
                     continue;
                 }

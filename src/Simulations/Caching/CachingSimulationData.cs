@@ -1,10 +1,8 @@
 using System;
 using System.Xml.Serialization;
 using MeldeRix.CNCSim;
-using MeldeRix.OpenTK;
 using MeldeRix.Simulations.Caching;
 using MeldeRix.Util;
-using MeldeRix.Util.Debugging;
 
 namespace MeldeRix.Simulations.Caching
 {

@@ -2,6 +2,7 @@ namespace MeldeRix.Streaming.Model
 {
     using System.Runtime.Serialization;
     using History;
+    using MeldeRix.Util;
 
     /// <summary>
     /// Current move record; upgraded from the V40 layout.

@@ -1,4 +1,3 @@
-using MeldeRix.Math;
 using System;
 using System.Runtime.Serialization;
 namespace MeldeRix.Streaming.Model

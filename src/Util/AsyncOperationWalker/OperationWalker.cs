@@ -1,4 +1,3 @@
-using MeldeRix.CAS;
 using MeldeRix.CNCSim;
 using MeldeRix.Simulations;
 

@@ -1,7 +1,5 @@
-using MeldeRix.Streaming.History.Converter;
 using MeldeRix.Streaming.Model.History.V23;
 using MeldeRix.Streaming.Model.History.V30;
-using MeldeRix.Streaming.Model.Serialization.V0;
 using MeldeRix.Util;
 using System;
 using System.Runtime.Serialization;

@@ -1,4 +1,3 @@
-using MeldeRix.Streaming.History.Converter;
 using MeldeRix.Streaming.Model.History.V36;
 using MeldeRix.Streaming.Model.History.V37;
 using System;

@@ -1,4 +1,3 @@
-using MeldeRix.Streaming.History.Converter;
 using MeldeRix.Streaming.Model.History.V16;
 using MeldeRix.Streaming.Model.History.V32;
 using MeldeRix.Util;

@@ -1,7 +1,5 @@
-using MeldeRix.Streaming.History.Converter;
 using MeldeRix.Streaming.Model.History.V27;
 using MeldeRix.Streaming.Model.History.V34;
-using MeldeRix.Streaming.Model.Serialization.V0;
 using MeldeRix.Util;
 using System;
 using System.Collections.Generic;
@@ -554,6 +552,7 @@ namespace MeldeRix.Streaming.Model.History
         } // End of class
 
         [DataContract(Namespace = "UBVS")]
+        [NewVersionOf(typeof(V27.StockNode))]
         public class StockNode : GeometryNode
         {
             [DataMember]
@@ -583,6 +582,7 @@ namespace MeldeRix.Streaming.Model.History
         }
 
         [DataContract(Namespace = "UBVS")]
+        [NewVersionOf(typeof(V27.ToolNode))]
         public class ToolNode : Node
         {
             public String WelrivikToolName;
@@ -620,6 +620,7 @@ namespace MeldeRix.Streaming.Model.History
         }
 
         [DataContract(Namespace = "UBVS")]
+        [NewVersionOf(typeof(V27.WorkpieceNode))]
         public class WorkpieceNode : GeometryNode
         {
             public WorkpieceNode(Node parent, string id, String associatedStockId, Meshf mesh, Color color, Boolean enableSpinningSenseIndication)

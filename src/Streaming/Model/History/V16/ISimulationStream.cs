@@ -91,7 +91,7 @@ namespace MeldeRix.Streaming.Model.History.V16
         void EnableDebugPlayMode(bool enable);
         void DebugLog(string msg);
 
-        void SetIOFMachineDefinition(MachineTree machineTree);
+        void SetIOFMachineDefinition(V27.MachineTree machineTree);
         void SetIOFStocks(Dictionary<string, Serializable<Meshf>> stocks);
         /// <summary>
         /// These transforms are keyed by an arm-or-turret and stock pair rather than by string,

@@ -121,7 +121,7 @@ namespace MeldeRix.Streaming.Model.History.V16
 	[TargetsVersion("Extended MoveList")]
 	internal class SimulationStreamAdapter : V17.SimulationStreamAdapter, ISimulationStream
 	{
-		public SimulationStreamAdapter(ISimulationStream proxy) : base(proxy) { }
+		public SimulationStreamAdapter(Model.ISimulationStream proxy) : base(proxy) { }
 
 		public void AddIOFMove(V17.MoveInfo moveInfo, IOFMoveAttributes attributes, List<MachineMoveSegment> segments)
 		{

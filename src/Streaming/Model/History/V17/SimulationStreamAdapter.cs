@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.Text;
-using ManagedSimulationManaged;
 using MeldeRix.Streaming.Model.Enums;
 using MeldeRix.Streaming.Model.History.V18;
 using MeldeRix.Streaming.Model.History.V23;
@@ -164,9 +163,9 @@ namespace MeldeRix.Streaming.Model.History.V17
 	[TargetsVersion("Xml Serialization")]
 	internal class SimulationStreamAdapter : V18.SimulationStreamAdapter, ISimulationStream
 	{
-		public SimulationStreamAdapter(ISimulationStream proxy) : base(proxy) { }
+		public SimulationStreamAdapter(Model.ISimulationStream proxy) : base(proxy) { }
 
-		public void AddIOFMove(MoveInfo moveInfo, IOFMoveAttributes attributes, List<MachineMoveSegment> segments)
+		public void AddIOFMove(MoveInfo moveInfo, V32.IOFMoveAttributes attributes, List<MachineMoveSegment> segments)
 		{
 			AddIOFMove(ForwardConverter.Convert<Model.MoveInfo, MoveInfo>(moveInfo), attributes, segments);
 		}
@@ -187,7 +186,7 @@ namespace MeldeRix.Streaming.Model.History.V17
 		}
 
 		/// <summary>
-		/// A null op yields a default id and MachType.Invalid.
+		/// A null op yields a default id and the default MachType.
 		/// </summary>
 		public void SetMachineSimulationOperation(
 			OperationInfo op,
@@ -204,7 +203,7 @@ namespace MeldeRix.Streaming.Model.History.V17
 
 			// Move comment headers exist only on WelrivikOperationInfo; for other types null is
 			// passed.
-			SetMachineSimulationOperation(operationId, (MachType?)op?.machType ?? MachType.Invalid, (op as WelrivikOperationInfo)?.MoveCommentHeaders, toolJobInfos, meshReplacements);
+			SetMachineSimulationOperation(operationId, (MachType?)op?.machType ?? default(MachType), (op as WelrivikOperationInfo)?.MoveCommentHeaders, toolJobInfos, meshReplacements);
 		}
 	}
 }

@@ -80,7 +80,7 @@ namespace MeldeRix.Streaming.Model.History.V18
         void EnableDebugPlayMode(bool enable);
         void DebugLog(string msg);
 
-        void SetIOFMachineDefinition(MachineTree machineTree);
+        void SetIOFMachineDefinition(V27.MachineTree machineTree);
         void SetIOFStocks(Dictionary<string, Serializable<Meshf>> stocks);
         void SetIOFToolpathExportTransforms(Dictionary<ArmOrTurretStockPair, Serializable<TransformationMatrixManaged>> transforms);
         void SetIOFWorkpieces(Dictionary<string, Serializable<Meshf>> workpieces);

@@ -14,46 +14,46 @@ namespace MeldeRix.Streaming.Model.History.V18
 	[TargetsVersion("MoveCommentHeaders for extended move list")]
 	internal class SimulationStreamAdapter : V19.SimulationStreamAdapter, ISimulationStream
 	{
-		public SimulationStreamAdapter(ISimulationStream proxy) : base(proxy) { }
+		public SimulationStreamAdapter(Model.ISimulationStream proxy) : base(proxy) { }
 
 		public void SetIOFGlobalTransforms(Dictionary<string, Serializable<TransformationMatrixManaged>> transforms)
 		{
-			SetIOFGlobalTransforms(SerializableDictionary.CreateWithNullCheck(transforms));
+			base.SetIOFGlobalTransforms(SerializableDictionary.CreateWithNullCheck(transforms));
 		}
 
 		public void SetIOFMeshReplacements(Dictionary<string, Serializable<Meshf>> meshReplacements)
 		{
-			SetIOFMeshReplacements(SerializableDictionary.CreateWithNullCheck(meshReplacements));
+			base.SetIOFMeshReplacements(SerializableDictionary.CreateWithNullCheck(meshReplacements));
 		}
 
 		public void SetIOFMounts(Dictionary<string, string> mounts)
 		{
-			SetIOFMounts(SerializableDictionary.CreateWithNullCheck(mounts));
+			base.SetIOFMounts(SerializableDictionary.CreateWithNullCheck(mounts));
 		}
 
 		public void SetIOFSpindleModes(Dictionary<string, SpindleMode> spindleModes)
 		{
-			SetIOFSpindleModes(SerializableDictionary.CreateWithNullCheck(spindleModes));
+			base.SetIOFSpindleModes(SerializableDictionary.CreateWithNullCheck(spindleModes));
 		}
 
 		public void SetIOFStocks(Dictionary<string, Serializable<Meshf>> stocks)
 		{
-			SetIOFStocks(SerializableDictionary.CreateWithNullCheck(stocks));
+			base.SetIOFStocks(SerializableDictionary.CreateWithNullCheck(stocks));
 		}
 
 		public void SetIOFToolpathExportTransforms(Dictionary<ArmOrTurretStockPair, Serializable<TransformationMatrixManaged>> transforms)
 		{
-			SetIOFToolpathExportTransforms(SerializableDictionary.CreateWithNullCheck(transforms));
+			base.SetIOFToolpathExportTransforms(SerializableDictionary.CreateWithNullCheck(transforms));
 		}
 
 		public void SetIOFTransforms(Dictionary<string, Serializable<TransformationMatrixManaged>> transforms)
 		{
-			SetIOFTransforms(SerializableDictionary.CreateWithNullCheck(transforms));
+			base.SetIOFTransforms(SerializableDictionary.CreateWithNullCheck(transforms));
 		}
 
 		public void SetIOFWorkpieces(Dictionary<string, Serializable<Meshf>> workpieces)
 		{
-			SetIOFWorkpieces(SerializableDictionary.CreateWithNullCheck(workpieces));
+			base.SetIOFWorkpieces(SerializableDictionary.CreateWithNullCheck(workpieces));
 		}
 
 		/// <summary>
@@ -61,22 +61,22 @@ namespace MeldeRix.Streaming.Model.History.V18
 		/// </summary>
 		public void SetMachineSimulationOperation(
 			OperationId operationId,
-			MachType machType,
+			V17.MachType machType,
 			List<string> moveCommentHeaders,
 			List<ToolJobInfo> toolJobInfos,
 			Dictionary<string, Serializable<Meshf>> meshReplacements)
 		{
-			SetMachineSimulationOperation(operationId, machType, moveCommentHeaders, toolJobInfos, SerializableDictionary.CreateWithNullCheck(meshReplacements));
+			base.SetMachineSimulationOperation(operationId, machType, moveCommentHeaders, toolJobInfos, SerializableDictionary.CreateWithNullCheck(meshReplacements));
 		}
 
 		public void SetStreamInfos(Dictionary<int, StreamInfo> streamInfos)
 		{
-			SetStreamInfos(SerializableDictionary.CreateWithNullCheck(streamInfos));
+			base.SetStreamInfos(SerializableDictionary.CreateWithNullCheck(streamInfos));
 		}
 
 		public void SetToolpathDisplayAttributes(Dictionary<MoveType, MoveTypeAttributes> moveTypeAttrs)
 		{
-			SetToolpathDisplayAttributes(SerializableDictionary.CreateWithNullCheck(moveTypeAttrs));
+			base.SetToolpathDisplayAttributes(SerializableDictionary.CreateWithNullCheck(moveTypeAttrs));
 		}
 	}
 }

@@ -1,6 +1,5 @@
 using MeldeRix.Streaming.Model.History.V32;
 using System.Collections.Generic;
-using ManagedSimulationManaged;
 using MeldeRix.Streaming.Model.Enums;
 using MeldeRix.Streaming.Model.History.V17;
 using MeldeRix.Streaming.Model.History.V18;
@@ -15,7 +14,7 @@ namespace MeldeRix.Streaming.Model.History.V19
 	[TargetsVersion("Unify models namespaces")]
 	internal class SimulationStreamAdapter : V20.SimulationStreamAdapter, ISimulationStream
 	{
-		public SimulationStreamAdapter(ISimulationStream proxy) : base(proxy) { }
+		public SimulationStreamAdapter(Model.ISimulationStream proxy) : base(proxy) { }
 
 		/// <summary>
 		/// Older clients have no move list format, so None is passed.
@@ -36,12 +35,12 @@ namespace MeldeRix.Streaming.Model.History.V19
 		/// </summary>
 		public void SetMachineSimulationOperation(
 			OperationId operationId,
-			MachType machType,
+			V17.MachType machType,
 			List<string> moveCommentHeaders,
 			List<ToolJobInfo> toolJobInfos,
 			SerializableDictionary<string, Serializable<Meshf>> meshReplacements)
 		{
-			SetMachineSimulationOperation(operationId, machType, moveCommentHeaders, toolJobInfos, meshReplacements, Optional.None<IColumnId[]>());
+			SetMachineSimulationOperation(operationId, (Enums.MachType)machType, moveCommentHeaders, toolJobInfos, meshReplacements, Optional.None<IColumnId[]>());
 		}
 	}
 }

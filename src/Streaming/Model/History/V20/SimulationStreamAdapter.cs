@@ -1,6 +1,5 @@
 using MeldeRix.Streaming.Model.History.V32;
 
-using ManagedSimulationManaged;
 using MeldeRix.Base;
 using MeldeRix.Streaming.Model.Enums;
 using MeldeRix.Streaming.Model.History.V19;
@@ -13,7 +12,7 @@ namespace MeldeRix.Streaming.Model.History.V20
 	[TargetsVersion("Format for extended MoveList")]
 	internal class SimulationStreamAdapter : V21.SimulationStreamAdapter, ISimulationStream
 	{
-		public SimulationStreamAdapter(ISimulationStream proxy) : base(proxy) { }
+		public SimulationStreamAdapter(Model.ISimulationStream proxy) : base(proxy) { }
 
 		/// <summary>
 		/// No engine index is passed, so the engine choice rests only on the dexel block flag.

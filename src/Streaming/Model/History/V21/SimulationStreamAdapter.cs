@@ -9,7 +9,7 @@ namespace MeldeRix.Streaming.Model.History.V21
 	[TargetsVersion("Add Precision Index update")]
 	internal class SimulationStreamAdapter : V22.SimulationStreamAdapter, ISimulationStream
 	{
-		public SimulationStreamAdapter(ISimulationStream proxy) : base(proxy) { }
+		public SimulationStreamAdapter(Model.ISimulationStream proxy) : base(proxy) { }
 
 		/// <summary>
 		/// Older clients cannot pass the added final flag, so it is always false here.

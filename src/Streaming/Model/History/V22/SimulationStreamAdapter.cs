@@ -14,7 +14,7 @@ namespace MeldeRix.Streaming.Model.History.V22
 	[TargetsVersion("Add External Post flag")]
 	internal class SimulationStreamAdapter : V23.SimulationStreamAdapter, ISimulationStream
 	{
-		public SimulationStreamAdapter(ISimulationStream proxy) : base(proxy) { }
+		public SimulationStreamAdapter(Model.ISimulationStream proxy) : base(proxy) { }
 
 
 		/// <summary>
@@ -32,7 +32,7 @@ namespace MeldeRix.Streaming.Model.History.V22
 		/// Clients that are not IOF get an empty cloning map set before the machine definition is
 		/// applied; IOF clients leave clonings untouched.
 		/// </summary>
-		public override void SetIOFMachineDefinition(MachineTree machineTree)
+		public override void SetIOFMachineDefinition(V27.MachineTree machineTree)
 		{
 			if (!iofFlavour)
 				SetClonings(new SerializableDictionary<string, string>());

@@ -17,7 +17,7 @@ namespace MeldeRix.Streaming.Model.History.V23
 	[TargetsVersion("Add cloning feature")]
 	internal class SimulationStreamAdapter : V24.SimulationStreamAdapter, ISimulationStream
 	{
-		public SimulationStreamAdapter(ISimulationStream proxy) : base(proxy) { }
+		public SimulationStreamAdapter(Model.ISimulationStream proxy) : base(proxy) { }
 
 		/// <summary>
 		/// Lifts the legacy move data to the newer form before forwarding; the move info passes
@@ -34,7 +34,7 @@ namespace MeldeRix.Streaming.Model.History.V23
 	/// </summary>
 	[System.Serializable]
 	[DataContract(Namespace = "UBVS")]
-	public class CNCData : V29.TriviallyClonable<CNCData>
+	public class CNCData : TriviallyClonable<CNCData>
 	{
 		[DataMember]
 		public Vectorf Position { get; set; }
@@ -56,7 +56,7 @@ namespace MeldeRix.Streaming.Model.History.V23
 	/// </summary>
 	[System.Serializable]
 	[DataContract(Namespace = "UBVS")]
-	public class VerifyMoveData : V29.TriviallyClonable<VerifyMoveData>
+	public class VerifyMoveData : TriviallyClonable<VerifyMoveData>
 	{
 		[DataMember]
 		public CNCData CNCData { get; set; }

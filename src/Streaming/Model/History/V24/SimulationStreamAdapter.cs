@@ -8,6 +8,6 @@ namespace MeldeRix.Streaming.Model.History.V24
 	[TargetsVersion("Made Points On Surface visible")]
 	internal class SimulationStreamAdapter : V25.SimulationStreamAdapter, ISimulationStream
 	{
-		public SimulationStreamAdapter(ISimulationStream proxy) : base(proxy) { }
+		public SimulationStreamAdapter(Model.ISimulationStream proxy) : base(proxy) { }
 	}
 }

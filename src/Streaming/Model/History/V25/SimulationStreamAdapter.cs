@@ -13,17 +13,17 @@ namespace MeldeRix.Streaming.Model.History.V25
 	[TargetsVersion("MW_SIMULATION_START and MW_STOP support for EPE")]
 	internal class SimulationStreamAdapter : V26.SimulationStreamAdapter, ISimulationStream
 	{
-		public SimulationStreamAdapter(ISimulationStream proxy) : base(proxy) { }
+		public SimulationStreamAdapter(Model.ISimulationStream proxy) : base(proxy) { }
 
-		public void AddPostedMove(List<MachineMoveSegment> segments, int originalMoveIdx, PostedMoveInfo postedMoveInfo, IOFMoveAttributes attributes)
+		public void AddPostedMove(List<MachineMoveSegment> segments, int originalMoveIdx, PostedMoveInfo postedMoveInfo, V32.IOFMoveAttributes attributes)
 		{
 			// An empty list, not null, so conversion and later consumers always see a collection.
-			AddPostedMove(segments, originalMoveIdx, postedMoveInfo, attributes, new ExtMoveAttributes() { KeepPartPositions = new List<KeepPartPosition>() });
+			AddPostedMove(segments, originalMoveIdx, postedMoveInfo, attributes, new V26.ExtMoveAttributes() { KeepPartPositions = new List<KeepPartPosition>() });
 		}
 
-		public void AddPostedMove(List<MachineMoveSegment> segments, MoveFlags moveFlags, PostedMoveInfo postedMoveInfo, IOFMoveAttributes attributes)
+		public void AddPostedMove(List<MachineMoveSegment> segments, MoveFlags moveFlags, PostedMoveInfo postedMoveInfo, V32.IOFMoveAttributes attributes)
 		{
-			AddPostedMove(segments, moveFlags, postedMoveInfo, attributes, new ExtMoveAttributes() { KeepPartPositions = new List<KeepPartPosition>() });
+			AddPostedMove(segments, moveFlags, postedMoveInfo, attributes, new V26.ExtMoveAttributes() { KeepPartPositions = new List<KeepPartPosition>() });
 		}
 	}
 }

@@ -4,7 +4,6 @@ using MeldeRix.Streaming.Model.History.V27;
 using MeldeRix.Streaming.Model.History.V28;
 using MeldeRix.Streaming.Model.History.V32;
 using MeldeRix.Util;
-using ManagedSimulationManaged;
 
 #pragma warning disable 1591
 
@@ -13,7 +12,7 @@ namespace MeldeRix.Streaming.Model.History.V26
 	[TargetsVersion("MW_KEEP_PART and MW_KEEP_PART_ALONG_LINE support for EPE")]
 	internal class SimulationStreamAdapter : V27.SimulationStreamAdapter, ISimulationStream
 	{
-		public SimulationStreamAdapter(ISimulationStream proxy) : base(proxy) { }
+		public SimulationStreamAdapter(Model.ISimulationStream proxy) : base(proxy) { }
 
 		/// <summary>
 		/// Converts the legacy attributes to the newer form and marks the move as a stop when its
@@ -21,7 +20,7 @@ namespace MeldeRix.Streaming.Model.History.V26
 		/// moves through both overloads, so a list of {0, 3} flags the first and fourth moves
 		/// posted after the operation started.
 		/// </summary>
-		public void AddPostedMove(List<MachineMoveSegment> segments, int originalMoveIdx, PostedMoveInfo postedMoveInfo, IOFMoveAttributes attributes, ExtMoveAttributes extMoveAttributes)
+		public void AddPostedMove(List<MachineMoveSegment> segments, int originalMoveIdx, PostedMoveInfo postedMoveInfo, V32.IOFMoveAttributes attributes, ExtMoveAttributes extMoveAttributes)
 		{
 			var stopExtendedAttributes = ForwardConverter.Convert<V28.ExtMoveAttributes, ExtMoveAttributes>(extMoveAttributes);
 			// Has is false when no stop list was given, so without SetMachineSimulationStopAt no
@@ -39,7 +38,7 @@ namespace MeldeRix.Streaming.Model.History.V26
 		/// Same stop rule as the overload that takes an original move index; both share one
 		/// counter.
 		/// </summary>
-		public void AddPostedMove(List<MachineMoveSegment> segments, MoveFlags moveFlags, PostedMoveInfo postedMoveInfo, IOFMoveAttributes attributes, ExtMoveAttributes extMoveAttributes)
+		public void AddPostedMove(List<MachineMoveSegment> segments, MoveFlags moveFlags, PostedMoveInfo postedMoveInfo, V32.IOFMoveAttributes attributes, ExtMoveAttributes extMoveAttributes)
 		{
 			var stopExtendedAttributes = ForwardConverter.Convert<V28.ExtMoveAttributes, ExtMoveAttributes>(extMoveAttributes);
 			if (stopsForCurrentOperation.Has(x => x.Contains(postedMoveIdx)))

@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Runtime.Serialization;
-using MeldeRix.Streaming.Model.History.V31.Toolpath;
 
 namespace MeldeRix.Streaming.Model.History.V27
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Runtime = System.Runtime.Serialization;
 using System.Drawing;
-using MeldeRix.Streaming.Model.History.V31.Toolpath;
 
 namespace MeldeRix.Streaming.Model.History.V27
 {

@@ -1,6 +1,4 @@
 using System;
-using MeldeRix.Streaming.History;
-using MeldeRix.Streaming.Model.History.V23.Utilities;
 
 namespace MeldeRix.Streaming.Model.History.V27
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using MeldeRix.Streaming.Model.History.V23.Utilities;
 using MeldeRix.Streaming.Model.History.V27;
 
 namespace MeldeRix.Streaming.Model.History.V28

@@ -64,7 +64,7 @@ namespace MeldeRix.Streaming.Model.History.V28
         /// The move list format is optional. Operations may arrive without column layout
         /// information, and the receiver must handle that case.
         /// </summary>
-        bool AddOperation(OperationInfo operationInfo, Optional<MeldeRix.Streaming.Model.History.IColumnId[]> moveListFormat);
+        bool AddOperation(OperationInfo operationInfo, Optional<MeldeRix.IColumnId[]> moveListFormat);
         void ModifyComponentPosition(int compType, Serializable<TransformationMatrixManagedD> rotationMatrix);
         void EndMoveComponentGroup();
         void StockTransferToChuck(int targetCompType);
@@ -76,7 +76,7 @@ namespace MeldeRix.Streaming.Model.History.V28
         void SetWCSMatrix(Serializable<TransformationMatrixManagedD> wcsMatrix);
         void SetOperationWCSMatrix(Serializable<TransformationMatrixManagedD> wcsMatrix);
         void PositionStock(Serializable<TransformationMatrixManagedD> stockPosition);
-        void SetMachineSimulationOperation(OperationId operationId, MachType machType, List<string> moveCommentHeaders, List<ToolJobInfo> toolJobInfos, SerializableDictionary<string, Serializable<Meshf>> meshReplacements, Optional<MeldeRix.Streaming.Model.History.IColumnId[]> moveListFormat);
+        void SetMachineSimulationOperation(OperationId operationId, MachType machType, List<string> moveCommentHeaders, List<ToolJobInfo> toolJobInfos, SerializableDictionary<string, Serializable<Meshf>> meshReplacements, Optional<MeldeRix.IColumnId[]> moveListFormat);
         /// <summary>
         /// The return value tells the caller whether the verification thread has to be resumed.
         /// Returning false leaves it as it is.
@@ -117,7 +117,7 @@ namespace MeldeRix.Streaming.Model.History.V28
         void SetIOFStocks(SerializableDictionary<string, Serializable<Meshf>> stocks);
         void SetIOFToolpathExportTransforms(SerializableDictionary<ArmOrTurretStockPair, Serializable<TransformationMatrixManaged>> transforms);
         void SetIOFWorkpieces(SerializableDictionary<string, Serializable<Meshf>> workpieces);
-        void AddIOFOperation(OperationInfo opInfo, Optional<MeldeRix.Streaming.Model.History.IColumnId[]> moveListFormat);
+        void AddIOFOperation(OperationInfo opInfo, Optional<MeldeRix.IColumnId[]> moveListFormat);
         void SetIOFMounts(SerializableDictionary<string, string> mounts);
         void SetIOFTransforms(SerializableDictionary<string, Serializable<TransformationMatrixManaged>> transforms);
         void SetIOFSpindleModes(SerializableDictionary<string, SpindleMode> spindleModes);

@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
-using MeldeRix.Streaming.History;
 using MeldeRix.Streaming.Model.Enums;
-using MeldeRix.Streaming.Model.History.V23.Utilities;
 using MeldeRix.Streaming.Model.History.V29;
 using MeldeRix.Streaming.Model.History.V31;
-using MeldeRix.Streaming.Model.History.V31.Toolpath;
 using MeldeRix.Streaming.Model.History.V34;
 using MeldeRix.Streaming.Model.History.V37;
 
@@ -55,7 +52,7 @@ namespace MeldeRix.Streaming.Model.History.V28
             postedMoveIdx ++;
         }
 
-        public override void SetMachineSimulationOperation(V23.OperationId operationId, MachType machType, System.Collections.Generic.List<string> moveCommentHeaders, System.Collections.Generic.List<ToolJobInfo> toolJobInfos, SerializableDictionary<string, Serializable<Meshf>> meshReplacements, MeldeRix.Util.Optional<IColumnId[]> moveListFormat)
+        public override void SetMachineSimulationOperation(OperationId operationId, MachType machType, System.Collections.Generic.List<string> moveCommentHeaders, System.Collections.Generic.List<ToolJobInfo> toolJobInfos, SerializableDictionary<string, Serializable<Meshf>> meshReplacements, MeldeRix.Util.Optional<IColumnId[]> moveListFormat)
         {
             base.SetMachineSimulationOperation(operationId, machType, moveCommentHeaders, toolJobInfos, meshReplacements, moveListFormat);
 

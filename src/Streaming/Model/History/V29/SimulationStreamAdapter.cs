@@ -1,11 +1,8 @@
 using System;
 using System.Linq;
-using MeldeRix.Streaming.History;
 using MeldeRix.Streaming.Model.Enums;
-using MeldeRix.Streaming.Model.History.V23.Utilities;
 using MeldeRix.Streaming.Model.History.V30;
 using MeldeRix.Streaming.Model.History.V31;
-using MeldeRix.Streaming.Model.History.V31.Toolpath;
 using MeldeRix.Streaming.Model.History.V37;
 
 namespace MeldeRix.Streaming.Model.History.V29

@@ -1,12 +1,8 @@
 using System;
-using MeldeRix.Streaming.History;
 using MeldeRix.Streaming.Model.Enums;
 using MeldeRix.Streaming.Model.History.V23;
-using MeldeRix.Streaming.Model.History.V23.Utilities;
 using MeldeRix.Streaming.Model.History.V27;
 using MeldeRix.Streaming.Model.History.V31;
-using MeldeRix.Streaming.Model.History.V31.Enums;
-using MeldeRix.Streaming.Model.History.V31.Toolpath;
 using MeldeRix.Streaming.Model.History.V32;
 using MeldeRix.Streaming.Model.History.V36;
 using MeldeRix.Streaming.Model.History.V37;
@@ -33,7 +29,7 @@ namespace MeldeRix.Streaming.Model.History.V30
         /// Converts a V30 move forward to the V40 shape and passes it to the inherited overload;
         /// moveInfo is forwarded unchanged.
         /// </summary>
-        public void AddMove(V30.VerifyMoveData moveData, V36.MoveInfo moveInfo)
+        public void AddMove(V30.VerifyMoveData moveData, Model.MoveInfo moveInfo)
         {
             AddMove(ForwardConverter.Convert<V40.VerifyMoveData, V30.VerifyMoveData>(moveData), moveInfo);
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.Serialization;
 using MeldeRix.Streaming.Model.History.V23;
-using MeldeRix.Streaming.Model.History.V23.Utilities;
 using MeldeRix.Util;
 
 namespace MeldeRix.Streaming.Model.History.V30

@@ -24,7 +24,7 @@ namespace MeldeRix.Streaming.Model.History.V32
         /// Opens the session. Units and startup information come first, so the geometry, tool and
         /// move calls that follow rely on the unit system fixed here.
         /// </summary>
-        void StartSession(MeldeRix.Streaming.Model.Unit units, UbvsStartupInfo startupInfo);
+        void StartSession(MeldeRix.Unit units, UbvsStartupInfo startupInfo);
 
         /// <summary>Specify a stock geometry.</summary>
         /**

@@ -26,7 +26,7 @@ namespace MeldeRix.Streaming.Model.History.V33
         /// Opens the session. Units and startup information come first, so every later geometry or
         /// move call depends on them.
         /// </summary>
-        void StartSession(MeldeRix.Streaming.Model.Unit units, UbvsStartupInfo startupInfo);
+        void StartSession(MeldeRix.Unit units, UbvsStartupInfo startupInfo);
 
         /// <summary>Specify a stock geometry.</summary>
         /**

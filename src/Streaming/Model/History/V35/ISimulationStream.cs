@@ -25,7 +25,7 @@ namespace MeldeRix.Streaming.Model.History.V35
         /// <summary>
         /// Opens the session. The units set here apply to every later call.
         /// </summary>
-        void StartSession(MeldeRix.Streaming.Model.Unit units, UbvsStartupInfo startupInfo);
+        void StartSession(MeldeRix.Unit units, UbvsStartupInfo startupInfo);
 
         /// <summary>Specify a stock geometry.</summary>
         /**

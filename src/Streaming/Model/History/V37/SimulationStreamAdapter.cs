@@ -8,7 +8,7 @@ namespace MeldeRix.Streaming.Model.History.V37
      * 
      */
     [TargetsVersion("Added AdditiveCommands")]
-    class SimulationStreamAdapter : Model.History.V38.SimulationStreamAdapter, Model.ISimulationStream
+    class SimulationStreamAdapter : Model.History.V38.SimulationStreamAdapter, ISimulationStream
     {
 
         /// <summary>

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using MeldeRix.Streaming.Model.History.V6;
-using MeldeRix.Streaming.Model.History.V7;
 
 namespace MeldeRix.Streaming.Model.History.V38 {
     /// <summary>
@@ -19,7 +17,7 @@ namespace MeldeRix.Streaming.Model.History.V38 {
         /// <summary>
         /// Call stream.StartSession instead of Simulation.StartNewSession!
         /// </summary>
-        void StartSession(MeldeRix.Streaming.Model.Unit units, UbvsStartupInfo startupInfo);
+        void StartSession(MeldeRix.Unit units, UbvsStartupInfo startupInfo);
         /// <summary>
         /// Call stream.AddStock instead of Simulation.AddStock!
         /// </summary>
@@ -170,7 +168,7 @@ namespace MeldeRix.Streaming.Model.History.V38 {
         /// <summary>
         /// Call stream.setMachineSimulationOperation instead of Simulation.SetMachineSimulationOperation!
         /// </summary>
-        void SetMachineSimulationOperation(MeldeRix.Streaming.Model.History.V6.OperationId operationId,
+        void SetMachineSimulationOperation(MeldeRix.Streaming.Model.OperationId operationId,
             MeldeRix.Streaming.Model.Enums.MachType machType, List<string> moveCommentHeaders,
             List<ToolJobInfo> toolJobInfos, SerializableDictionary<string, Serializable<Meshf>> meshReplacements,
             MeldeRix.Util.Optional<IColumnId[]> moveListFormat);

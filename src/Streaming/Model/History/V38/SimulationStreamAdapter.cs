@@ -11,7 +11,7 @@ namespace MeldeRix.Streaming.Model.History.V38
      * 
      */
     [TargetsVersion("Added Flush All Moves from chook")]
-    class SimulationStreamAdapter : Model.History.V39.SimulationStreamAdapter, Model.ISimulationStream
+    class SimulationStreamAdapter : Model.History.V39.SimulationStreamAdapter, ISimulationStream
     {
 
         /// <summary>

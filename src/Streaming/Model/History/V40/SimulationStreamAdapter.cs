@@ -14,7 +14,7 @@ namespace MeldeRix.Streaming.Model.History.V40
      * 
      */
     [TargetsVersion("Added SeepAngle in Arc attribute used by CncSim for EPE")]
-    class SimulationStreamAdapter : Model.History.V41.SimulationStreamAdapter, Model.ISimulationStream
+    class SimulationStreamAdapter : Model.History.V41.SimulationStreamAdapter, ISimulationStream
     {
 
         public SimulationStreamAdapter(MeldeRix.Streaming.Model.ISimulationStream proxy)

@@ -9,7 +9,7 @@ namespace MeldeRix.Streaming.Model.History.V41
     /// Converts V41 attributes forward at every entry point that takes IOFMoveAttributes.
     /// </summary>
     [TargetsVersion("Added NoCuttingOrCC flag to each CNCData move")]
-    class SimulationStreamAdapter : Model.History.V42.SimulationStreamAdapter, Model.ISimulationStream
+    class SimulationStreamAdapter : Model.History.V42.SimulationStreamAdapter, ISimulationStream
     {
 
         public SimulationStreamAdapter(MeldeRix.Streaming.Model.ISimulationStream proxy)

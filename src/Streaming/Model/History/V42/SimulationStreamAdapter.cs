@@ -8,7 +8,7 @@ namespace MeldeRix.Streaming.Model.History.V42
      * 
      */
     [TargetsVersion("Added AxesWithDisabledWarnings in IOFMoveAttributes")]
-    class SimulationStreamAdapter : Model.History.V43.SimulationStreamAdapter, Model.ISimulationStream
+    class SimulationStreamAdapter : Model.History.V43.SimulationStreamAdapter, ISimulationStream
     {
 
         /// <summary>

@@ -10,7 +10,7 @@ namespace MeldeRix.Streaming.Model.History.V44
     /// before passing it to the proxy.
     /// </summary>
     [TargetsVersion("Added FlushAllPosedMoves from chook")]
-    internal class SimulationStreamAdapter : SimulationStreamProxy, Model.ISimulationStream
+    internal class SimulationStreamAdapter : SimulationStreamProxy, ISimulationStream
     {
         public SimulationStreamAdapter(MeldeRix.Streaming.Model.ISimulationStream proxy)
             : base(proxy)
@@ -23,7 +23,7 @@ namespace MeldeRix.Streaming.Model.History.V44
         /// </summary>
         public void StartSession(Unit units, MeldeRix.Streaming.Model.History.V44.UbvsStartupInfo startupInfo)
         {
-            base.StartSession(units, ForwardConverter.Convert<Model.UbvsStartupInfo, UbvsStartupInfo>(startupInfo));
+            StartSession(units, ForwardConverter.Convert<Model.UbvsStartupInfo, UbvsStartupInfo>(startupInfo));
         }
     }
     

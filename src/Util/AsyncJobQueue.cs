@@ -6,10 +6,10 @@ using System.Threading;
 
 namespace MeldeRix.Util
 {
-    public class JobQueueThread<T> : IDisposable
+    public class AsyncJobQueue<T> : IDisposable
     {
-        public delegate void JobQueueProcessHandler(object sender, T item);
-        public event JobQueueProcessHandler ProcessItem;
+        public delegate void AsyncJobQueueProcessHandler(object sender, T item);
+        public event AsyncJobQueueProcessHandler ProcessItem;
         public bool JobInProgress { get; private set; }
         public bool KeepBackgroundThreadRunning { get; set; }
 
@@ -33,8 +33,16 @@ namespace MeldeRix.Util
         public bool SynchronizedProcessing = false;
         #endregion
 
-        public JobQueueThread()
+        private readonly IExceptionHandler exceptionHandler;
+
+        /// <summary>
+        /// Signalled while no item is queued or in progress.
+        /// </summary>
+        public WaitHandle FinishedAllJobs => jobInProgressEvent;
+
+        public AsyncJobQueue(IExceptionHandler exceptionHandler)
         {
+            this.exceptionHandler = exceptionHandler;
         }
 
         public void EnqueueItem(T item)
@@ -75,7 +83,7 @@ namespace MeldeRix.Util
 
         #region IDisposable methods
 
-        ~JobQueueThread()
+        ~AsyncJobQueue()
         {
             Dispose(false);
         }
@@ -168,7 +176,14 @@ namespace MeldeRix.Util
                 if (areMoreObjectsInQueue)
                 {
                     mustRaiseEmptyQueue = true;
-                    if (ProcessItem != null) ProcessItem(this, jobItem);
+                    try
+                    {
+                        if (ProcessItem != null) ProcessItem(this, jobItem);
+                    }
+                    catch (Exception e)
+                    {
+                        exceptionHandler.ReportException(e);
+                    }
                 }
                 else
                 {

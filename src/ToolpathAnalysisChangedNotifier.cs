@@ -1,0 +1,21 @@
+using System;
+using MeldeRix.Rendering.Toolpath;
+using MeldeRix.Util;
+
+namespace MeldeRix
+{
+    /// <summary>
+    /// Tells the backplotters that the toolpath analysis (colouring by feed rate, operation, tool,
+    /// segment length or WCS) changed. The main rendering hands one out when a simulation is
+    /// registered without a notifier of its own.
+    /// </summary>
+    public class ToolpathAnalysisChangedNotifier : IToolpathAnalysisChangedNotifier
+    {
+        public event EventHandler<ToolpathAnalysisChangedEventArgs> Changed;
+
+        public void NotifyChanged(ToolpathAnalysisOptions toolpathAnalysisOptions)
+        {
+            Changed?.Invoke(this, new ToolpathAnalysisChangedEventArgs(toolpathAnalysisOptions));
+        }
+    }
+}

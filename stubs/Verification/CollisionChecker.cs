@@ -1,0 +1,160 @@
+// Stand-in for the maker's collision checker (part of the material-removal engine): plain stand-in written from the project's calls.
+// It keeps the objects, their positions, enable flags and the pairs to check; CheckCollision
+// runs no collision search and so raises no events.
+using System;
+using System.Collections.Generic;
+
+namespace MeldeRix.Verify
+{
+    /// <summary>Two checker objects that collide.</summary>
+    public class CollisionInformation
+    {
+        public CollisionInformation(int firstId, int secondId)
+        {
+            FirstId = firstId;
+            SecondId = secondId;
+        }
+
+        public int FirstId { get; }
+        public int SecondId { get; }
+    }
+
+    /// <summary>Two checker objects closer than the pair's threshold.</summary>
+    public class CollisionProximityInformation
+    {
+        public CollisionProximityInformation(int firstId, int secondId, double threshold)
+        {
+            FirstId = firstId;
+            SecondId = secondId;
+            Threshold = threshold;
+        }
+
+        public int FirstId { get; }
+        public int SecondId { get; }
+        public double Threshold { get; }
+    }
+
+    public class CollisionChecker : IDisposable
+    {
+        public delegate void CollisionCheckFailedHandler(CollisionInformation collisionInformation, uint depth);
+
+        public delegate void ProximityEventHandler(CollisionProximityInformation collisionProximityInformation);
+
+        private class CheckerObject
+        {
+            public Meshf Mesh;
+            public Tool Tool;
+            public double ProfileTolerance;
+            public bool Enabled = true;
+            public TransformationMatrixManaged Position;
+        }
+
+        private readonly Dictionary<int, CheckerObject> objects = new Dictionary<int, CheckerObject>();
+        private readonly Dictionary<(int, int), double> pairs = new Dictionary<(int, int), double>();
+        private int nextId = 1;
+        private bool disposed;
+
+        /// <summary>
+        /// Tolerance of the checks; the log file (may be null) is not written by the stand-in. The
+        /// two flags switch checking of the swept volume between two positions for moving and
+        /// static objects.
+        /// </summary>
+        public CollisionChecker(double tolerance, string logFile, bool checkBetweenMovesMoving, bool checkBetweenMovesStatic)
+        {
+            Tolerance = tolerance;
+            CheckBetweenMovesMoving = checkBetweenMovesMoving;
+            CheckBetweenMovesStatic = checkBetweenMovesStatic;
+        }
+
+        // The stand-in finds no collisions, so these are never raised.
+#pragma warning disable CS0067
+        public event CollisionCheckFailedHandler CollisionCheckFailed;
+
+        public event ProximityEventHandler InProximity;
+#pragma warning restore CS0067
+
+        public double Tolerance { get; }
+        public bool CheckBetweenMovesMoving { get; }
+        public bool CheckBetweenMovesStatic { get; }
+        public bool ForceStaticModeForPairsWithoutTools { get; set; }
+
+        /// <summary>Adds a mesh object at the identity position; returns its id.</summary>
+        public int AddObject(Meshf mesh)
+        {
+            return Add(new CheckerObject { Mesh = mesh });
+        }
+
+        /// <summary>Adds a tool object meshed with the profile tolerance; returns its id.</summary>
+        public int AddObject(Tool tool, double profileTolerance)
+        {
+            return Add(new CheckerObject { Tool = tool, ProfileTolerance = profileTolerance });
+        }
+
+        /// <summary>Removes the object and every pair it belongs to.</summary>
+        public void RemoveObject(int id)
+        {
+            objects.Remove(id);
+            var stale = new List<(int, int)>();
+            foreach ((int, int) pair in pairs.Keys)
+            {
+                if (pair.Item1 == id || pair.Item2 == id)
+                {
+                    stale.Add(pair);
+                }
+            }
+            foreach ((int, int) pair in stale)
+            {
+                pairs.Remove(pair);
+            }
+        }
+
+        public void EnableObject(int id, bool enabled)
+        {
+            if (objects.TryGetValue(id, out CheckerObject obj))
+            {
+                obj.Enabled = enabled;
+            }
+        }
+
+        /// <summary>Checks the two objects against each other, alerting within the safety distance.</summary>
+        public void AddCollisionPair(int firstId, int secondId, double safetyDistance)
+        {
+            pairs[(System.Math.Min(firstId, secondId), System.Math.Max(firstId, secondId))] = safetyDistance;
+        }
+
+        /// <summary>The object moved from one position to the other; the last position is kept.</summary>
+        public void ObjectChanged(int id, TransformationMatrixManaged from, TransformationMatrixManaged to)
+        {
+            if (objects.TryGetValue(id, out CheckerObject obj))
+            {
+                obj.Position = to;
+            }
+        }
+
+        /// <summary>
+        /// Checks the enabled pairs at the current positions; with proximityOnly, collisions are
+        /// not reported. The stand-in searches for no collisions and raises no events.
+        /// </summary>
+        public void CheckCollision(bool proximityOnly)
+        {
+        }
+
+        public void Dispose()
+        {
+            if (disposed)
+            {
+                return;
+            }
+            objects.Clear();
+            pairs.Clear();
+            disposed = true;
+        }
+
+        private int Add(CheckerObject obj)
+        {
+            int id = nextId++;
+            objects.Add(id, obj);
+            return id;
+        }
+    }
+}
