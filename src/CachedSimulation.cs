@@ -134,7 +134,7 @@ namespace MeldeRix
                         break;
                     }
                 }
-                else if (calls[i].Method.Name == "EndOfToolpath")
+                else if (started && calls[i].Method.Name == "EndOfToolpath")
                 {
                     break;
                 }

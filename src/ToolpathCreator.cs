@@ -95,7 +95,7 @@ namespace MeldeRix
     /// GetOrientationsAsync give one element per move of from..to.
     /// </remarks>
     public abstract class ToolpathCreator<TSettings, TWalk>
-        : TypedAsyncOperationWalker<IOperation<IMove>, IMove, TSettings, TWalk, ToolpathWalk>, IToolpathCreator
+        : TypedAsyncOperationWalker<IOperation<IMove>, IMove, TSettings, TWalk, ToolpathWalk>, IToolpathCreator, IDisposable
         where TSettings : OperationWalkerSettings<IOperation<IMove>, IMove>
         where TWalk : ToolpathWalk
     {

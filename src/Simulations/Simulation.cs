@@ -22,6 +22,7 @@ namespace MeldeRix.Simulations
         private SimulationPosition m_maxSimulationPosition;
         private List<ReportItem> m_pendingReports = new List<ReportItem>();
         private readonly Queue<int> m_capturedSteps = new Queue<int>();
+        private readonly QueueDispatcher m_ownDispatcher;
 
         protected bool useGPUSimulation;
         protected bool canUseGPUSimulation;
@@ -39,6 +40,8 @@ namespace MeldeRix.Simulations
             ExpensiveComputationHandler = expCompHandler;
             SimType = simType;
             IsAutoStartEnabled = simParams.IsEnabledAutoStart();
+            m_ownDispatcher = new QueueDispatcher(GetType().Name, ExceptionHandler.GlobalInstance);
+            SimulationThreadDispatcher = m_ownDispatcher;
         }
 
         ~Simulation()
@@ -72,6 +75,9 @@ namespace MeldeRix.Simulations
 
         public IExpensiveComputationHandler ExpensiveComputationHandler { get; }
 
+        /// <summary>
+        /// A queue dispatcher of the simulation's own unless another one is set.
+        /// </summary>
         public IDispatcher SimulationThreadDispatcher { get; set; }
 
         public bool IsAutoStartEnabled { get; set; }
@@ -163,13 +169,14 @@ namespace MeldeRix.Simulations
             {
                 List<Stock> stocks = InternalInitializeSimulation(doNotUseGPU).ToList();
                 m_stocks = stocks;
+                SetPositions(null);
+                // Set before the stocks initialize, since they load their meshes only into an
+                // initialized simulation.
+                IsInitialized = true;
                 foreach (Stock stock in stocks)
                 {
                     stock.Initialize();
                 }
-
-                SetPositions(null);
-                IsInitialized = true;
             }
 
             Initialized?.Invoke(this, EventArgs.Empty);
@@ -371,6 +378,10 @@ namespace MeldeRix.Simulations
 
         protected virtual void Dispose(bool disposing)
         {
+            if (disposing)
+            {
+                m_ownDispatcher.Dispose();
+            }
         }
 
         /// <summary>

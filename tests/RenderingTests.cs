@@ -1,0 +1,296 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading;
+using MeldeRix.AbstractRendering;
+using MeldeRix.Graphics.OpenGL;
+using MeldeRix.Simulations;
+using MeldeRix.SimulationSettings;
+using MeldeRix.Streaming.Model;
+using MeldeRix.Streaming.Model.Enums;
+using MeldeRix.Util;
+using Xunit;
+
+namespace MeldeRix.Tests
+{
+    /// <summary>
+    /// The rules under the drawing: picking ids and colours, the toolpath creators' polylines,
+    /// section plane updates, vertex data conversion and the overlay screen matrix.
+    /// </summary>
+    public class RenderingTests
+    {
+        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
+
+        [Fact]
+        public void PickingColorTable_RoundTripsObjectsThroughColours()
+        {
+            var table = new PickingColorTable();
+            var first = new object();
+            var second = new object();
+
+            Color firstColor = table.GetPickingColor(first);
+            Color secondColor = table.GetPickingColor(second);
+
+            Assert.Equal(firstColor, table.GetPickingColor(first));
+            Assert.NotEqual(firstColor, secondColor);
+
+            OpenGLUtilities.ColorToId(out int firstId, firstColor.R, firstColor.G, firstColor.B);
+            OpenGLUtilities.ColorToId(out int secondId, secondColor.R, secondColor.G, secondColor.B);
+            Assert.True(firstId >= OpenGLUtilities.FirstUnreservedId);
+            Assert.Same(first, table.GetItem(firstId));
+            Assert.Same(second, table.GetItem(secondId));
+            // The cleared background (black) names nothing.
+            Assert.Null(table.GetItem(0));
+        }
+
+        [Fact]
+        public void VerifyToolpathCreator_GivesThePolylinesBetweenMoves()
+        {
+            var operations = CreateOperations(
+                Line(0, 0, 0),
+                Line(10, 0, 0),
+                Line(10, 10, 0),
+                QuarterArcTo(0, 20, 0, center: new Vectorf(0, 10, 0)));
+            using (var creator = new VerifyToolpathCreator(operations, ExceptionHandler.GlobalInstance, CreateParameters(), false))
+            {
+                // The range the segment caches ask for: from the first move to the move count.
+                var lines = creator.GetPolylinesAsync(0, 0, 4, false, CancellationToken.None).Result;
+                Assert.Equal(3, lines.Length);
+                AssertPoints(lines[0], (0, 0, 0), (10, 0, 0));
+                AssertPoints(lines[1], (10, 0, 0), (10, 10, 0));
+
+                // The arc is split into chords; every point lies on the circle.
+                Vectorf[] arc = lines[2].Value;
+                Assert.True(arc.Length > 2);
+                AssertPoint(arc.First(), 10, 10, 0);
+                AssertPoint(arc.Last(), 0, 20, 0);
+                foreach (var point in arc)
+                {
+                    Assert.Equal(10f, (point - new Vectorf(0, 10, 0)).Length, 3);
+                }
+
+                // The current move as the backplotter asks for it: the line ending at move 2.
+                var current = creator.GetPolylinesAsync(0, 1, 2, false, CancellationToken.None).Result;
+                Assert.Single(current);
+                AssertPoints(current[0], (10, 0, 0), (10, 10, 0));
+
+                var points = creator.GetPointsAsync(0, 0, 4, CancellationToken.None).Result;
+                Assert.Equal(4, points.Length);
+                AssertPoint(points[3].Value, 0, 20, 0);
+                var orientations = creator.GetOrientationsAsync(0, 1, 1, CancellationToken.None).Result;
+                AssertPoint(orientations.Single().Value, 0, 0, 1);
+
+                Assert.True(creator.HasFinished(0, 3));
+                Assert.IsType<Arc3d>(creator.GetGeometry(0, 3, false).Value);
+                Assert.IsType<Line3d>(creator.GetGeometry(0, 1, false).Value);
+                Assert.False(creator.GetGeometry(0, 0, false).HasValue);
+            }
+        }
+
+        [Fact]
+        public void VerifyToolpathCreator_JoinsToolContactPoints()
+        {
+            VerifyMoveData first = Line(0, 0, 5);
+            first.CNCData.ToolContactPoint = Optional.Some(new Vectorf(0, 0, 0));
+            VerifyMoveData second = Line(10, 0, 5);
+            second.CNCData.ToolContactPoint = Optional.Some(new Vectorf(10, 0, 0));
+            var operations = CreateOperations(first, second, Line(20, 0, 5));
+
+            using (var creator = new VerifyToolpathCreator(operations, ExceptionHandler.GlobalInstance, CreateParameters(), false))
+            {
+                var contactLines = creator.GetPolylinesAsync(0, 0, 2, true, CancellationToken.None).Result;
+                Assert.Equal(2, contactLines.Length);
+                AssertPoints(contactLines[0], (0, 0, 0), (10, 0, 0));
+                // The third move has no contact point.
+                Assert.False(contactLines[1].HasValue);
+            }
+        }
+
+        [Fact]
+        public void VerifyToolpathCreator_WaitsForStreamedMoves()
+        {
+            var operations = new OperationList<VerifyOperation, VerifyMove>(false);
+            var operation = new VerifyOperation(new OperationInfo(), Optional.None<ToolWithMetaData>(), Optional.None<ToolChangeInfo>());
+            operations.AddOperation(operation);
+            operation.AddMove(CreateMove(Line(0, 0, 0)));
+            operation.AddMove(CreateMove(Line(0, 5, 0)));
+
+            using (var creator = new VerifyToolpathCreator(operations, ExceptionHandler.GlobalInstance, CreateParameters(), false))
+            {
+                var firstLines = creator.GetPolylinesAsync(0, 0, 1, false, CancellationToken.None).Result;
+                AssertPoints(firstLines.Single(), (0, 0, 0), (0, 5, 0));
+
+                operation.AddMove(CreateMove(Line(5, 5, 0)));
+                var task = creator.GetPolylinesAsync(0, 1, 2, false, CancellationToken.None);
+                Assert.True(task.Wait(Timeout));
+                AssertPoints(task.Result.Single(), (0, 5, 0), (5, 5, 0));
+
+                operation.Complete();
+                operations.Complete();
+                Assert.True(creator.Wait(Timeout));
+                Assert.True(creator.IsComplete);
+            }
+        }
+
+        [Fact]
+        public void ToolpathCreatorProvider_SharesOneVerifyCreator()
+        {
+            var data = CreateDataProvider();
+            using (var provider = new ToolpathCreatorProvider(data, new SimStreamParameterAdapter(data), ExceptionHandler.GlobalInstance))
+            {
+                Assert.Same(provider.GetVerifyTPCreator(), provider.GetVerifyTPCreator());
+                Assert.NotSame(provider.GetVerifyTPCreator(), provider.GetVerifyWireTPCreator());
+                // The backplotter recognises the walker behind a line creator.
+                Assert.IsAssignableFrom<Util.AsyncOperationWalker.AsyncOperationWalker<IOperation<IMove>, IMove>>(provider.GetVerifyTPCreator());
+            }
+        }
+
+        [Fact]
+        public void SectionPlaneMap_KeepsPlanesThroughTheMovingCenter()
+        {
+            var map = new SectionPlaneMap(Color.Red);
+            var stock = new StockId(LatheComponents.LeftStock);
+
+            map.CreateSectionPlanesIfNotExistOrUpdateShift(stock, new Vectorf(1, 2, 3));
+            PlanePair planes = map.GetSectionPlanes(stock);
+            Assert.False(planes.First.Enabled);
+            Assert.Equal(1f, planes.First.Shift);
+            Assert.Equal(2f, planes.Second.Shift);
+            Assert.Equal(Color.Red, planes.First.Color);
+
+            map.CreateSectionPlanesIfNotExistOrUpdateShift(stock, new Vectorf(4, 2, 3));
+            Assert.Same(planes, map.GetSectionPlanes(stock));
+            Assert.Equal(4f, planes.First.Shift);
+            Assert.Equal(2f, planes.Second.Shift);
+
+            // A stock asked for first gets planes through the origin, moved later to its center.
+            var other = new StockId(LatheComponents.RightStock);
+            Assert.Equal(0f, map.GetSectionPlanes(other).First.Shift);
+            map.CreateSectionPlanesIfNotExistOrUpdateShift(other, new Vectorf(5, 6, 7));
+            Assert.Equal(5f, map.GetSectionPlanes(other).First.Shift);
+            Assert.Equal(6f, map.GetSectionPlanes(other).Second.Shift);
+        }
+
+        [Fact]
+        public void VertexDataConverter_CopiesNativeVertices()
+        {
+            var source = new[]
+            {
+                new TriangleVertexData { R = 1, A = 1, PositionX = 1, PositionY = 2, PositionZ = 3, NormalZ = 1 },
+                new TriangleVertexData { G = 1, A = 1, PositionX = 4, PositionY = 5, PositionZ = 6, NormalX = 1 },
+            };
+            var lines = new[] { new LineVertexData { B = 1, PositionX = 7 } };
+            var converter = new VertexDataConverter();
+
+            GCHandle handle = GCHandle.Alloc(source, GCHandleType.Pinned);
+            GCHandle lineHandle = GCHandle.Alloc(lines, GCHandleType.Pinned);
+            try
+            {
+                Assert.Equal(source, converter.ConvertTriangles(handle.AddrOfPinnedObject(), 2));
+                Assert.Equal(lines, converter.ConvertLines(lineHandle.AddrOfPinnedObject(), 1));
+                Assert.Empty(converter.ConvertLines(IntPtr.Zero, 0));
+            }
+            finally
+            {
+                handle.Free();
+                lineHandle.Free();
+            }
+        }
+
+        [Fact]
+        public void ScreenCoordinatesMatrix_MapsPixelsAroundTheViewportCenter()
+        {
+            // An orthographic projection of 200 x 100 scene units, shifted by 10 units in x.
+            var projection = new TransformationMatrixManaged();
+            projection[0, 0] = 2f / 200f;
+            projection[1, 1] = 2f / 100f;
+            projection[2, 2] = -2f / 50f;
+            projection[0, 3] = 0.1f;
+            projection[2, 3] = -1f;
+
+            TransformationMatrixManaged screen = SimStreamRendering.GetScreenCoordinatesMatrix(projection, 800, 400);
+
+            // 400 pixels right of the centre is the right edge (plus the projection's offset).
+            AssertPoint(TransformationMatrixManaged.TransformPoint(screen, new Vectorf(400, 200, 0)), 1.1f, 1, -1);
+            // A point the overlay scales into pixels lands where the projection puts it.
+            var scale = (projection * screen.Inverted()).TransformVector(new Vectorf(1, 1, 1));
+            var scenePoint = new Vectorf(30, -20, 5);
+            var scaled = new Vectorf(scenePoint.X * scale.X, scenePoint.Y * scale.Y, scenePoint.Z * scale.Z);
+            Vectorf expected = TransformationMatrixManaged.TransformPoint(projection, scenePoint);
+            AssertPoint(TransformationMatrixManaged.TransformPoint(screen, scaled), expected.X, expected.Y, expected.Z);
+        }
+
+        internal static VerifyMoveData Line(float x, float y, float z)
+        {
+            return new VerifyMoveData
+            {
+                CNCData = new CNCData { Position = new Vectorf(x, y, z), Orientation = new Vectorf(0, 0, 1), FeedRate = 100 }
+            };
+        }
+
+        private static VerifyMoveData QuarterArcTo(float x, float y, float z, Vectorf center)
+        {
+            VerifyMoveData data = Line(x, y, z);
+            data.ArcData = Optional.Some(new ArcData { Center = center, Normal = new Vectorf(0, 0, 1), SweepAngle = 90 });
+            return data;
+        }
+
+        private static VerifyMove CreateMove(VerifyMoveData data)
+        {
+            var positions = Enum.GetValues(typeof(LatheComponents)).Cast<LatheComponents>()
+                .ToDictionary(x => x, x => new TransformationMatrixManaged());
+            return new VerifyMove(Optional.None<MoveInfo>(), MoveFlags.None, Optional.Some(data), positions);
+        }
+
+        private static OperationList<VerifyOperation, VerifyMove> CreateOperations(params VerifyMoveData[] moves)
+        {
+            var operations = new OperationList<VerifyOperation, VerifyMove>(false);
+            var operation = new VerifyOperation(new OperationInfo(), Optional.None<ToolWithMetaData>(), Optional.None<ToolChangeInfo>());
+            foreach (var move in moves)
+            {
+                operation.AddMove(CreateMove(move));
+            }
+            operation.Complete();
+            operations.AddOperation(operation);
+            operations.Complete();
+            return operations;
+        }
+
+        private static DataProvider CreateDataProvider()
+        {
+            var helper = new SimulationSettingsProviderHelper();
+            var data = new DataProvider((INativeEngineAccessor)null)
+            {
+                Settings = new SimulationSettingsProvider(Unit.mm) { Helper = helper },
+            };
+            data.Settings.Instance = helper.CreateDefaults(Unit.mm);
+            return data;
+        }
+
+        private static ISimStreamParameterAdapter CreateParameters()
+        {
+            DataProvider data = CreateDataProvider();
+            data.Settings.Instance.Tolerances.ArcInterpolationTolerance = 0.01f;
+            return new SimStreamParameterAdapter(data);
+        }
+
+        private static void AssertPoints(Optional<Vectorf[]> line, params (float X, float Y, float Z)[] expected)
+        {
+            Assert.True(line.HasValue);
+            Assert.Equal(expected.Length, line.Value.Length);
+            for (int i = 0; i < expected.Length; i++)
+            {
+                AssertPoint(line.Value[i], expected[i].X, expected[i].Y, expected[i].Z);
+            }
+        }
+
+        private static void AssertPoint(Vectorf point, float x, float y, float z)
+        {
+            Assert.Equal(x, point.X, 3);
+            Assert.Equal(y, point.Y, 3);
+            Assert.Equal(z, point.Z, 3);
+        }
+    }
+}
