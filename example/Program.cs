@@ -13,8 +13,9 @@ namespace MeldeRix.Example
 {
 	/// <summary>
 	/// A host: creates the plug-in's start class and streams one session into it, the API log
-	/// named on the command line or, with none, a short milling session of its own, which the
-	/// plug-in writes to example.apilog at EndSession. Then prints what the plug-in holds.
+	/// named on the command line or, with none (or a usage mode such as Verify), a short milling
+	/// session of its own, which the plug-in writes to example.apilog at EndSession. Then prints
+	/// what the plug-in holds.
 	/// </summary>
 	public static class Program
 	{
@@ -23,7 +24,7 @@ namespace MeldeRix.Example
 		public static int Main(string[] args)
 		{
 			var ubvs = new WelrivikUbvs(new ConsoleListener());
-			if (args.Length > 0)
+			if (args.Length > 0 && !Enum.TryParse(args[0], out SimulationType _))
 			{
 				// Read from memory: the log's EndSession names the file the plug-in writes to, which
 				// may be this one.
@@ -34,16 +35,17 @@ namespace MeldeRix.Example
 			}
 			else
 			{
-				StreamSession(ubvs, ApiLogFile);
+				StreamSession(ubvs, ApiLogFile, args.Length > 0 ? (SimulationType)Enum.Parse(typeof(SimulationType), args[0]) : SimulationType.Backplot);
 			}
 			PrintSession(ubvs.DataProvider);
+			Console.WriteLine($"  simulation: {ubvs.Simulation?.SimType} at {ubvs.Simulation?.CurrentPosition}, at max step {ubvs.Simulation?.IsAtMaxStep}");
 			return 0;
 		}
 
 		/// <summary>
 		/// A 100 x 80 x 30 block, a 10 mm end mill, and one pocket pass with an arc.
 		/// </summary>
-		private static void StreamSession(ISimulationStream host, string apiLogFile)
+		public static void StreamSession(ISimulationStream host, string apiLogFile, SimulationType usageMode)
 		{
 			host.StartSession(Unit.mm, new UbvsStartupInfo { clearCachedOperations = true });
 			host.AddStock(LatheComponents.LeftStock, CreateBlock(new Vectorf(0, 0, -30), new Vectorf(100, 80, 0)), Color.FromArgb(246, 109, 109));
@@ -75,7 +77,7 @@ namespace MeldeRix.Example
 			host.AddMove(Move(80, 70, 20, 0, true), new MoveInfo { type = MoveType.Retract });
 			host.EndOfToolpath();
 			host.EndOfWelrivikData();
-			host.SetUsageMode(SimulationType.Backplot, SimulationTypes.Backplot | SimulationTypes.Verify);
+			host.SetUsageMode(usageMode, SimulationTypes.Backplot | SimulationTypes.Verify);
 			host.EndSession(apiLogFile);
 		}
 

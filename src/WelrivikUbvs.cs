@@ -1,3 +1,4 @@
+using MeldeRix.AbstractRendering;
 using MeldeRix.Simulations;
 using MeldeRix.SimulationSettings;
 using MeldeRix.Streaming;
@@ -5,6 +6,7 @@ using MeldeRix.Streaming.Model;
 using MeldeRix.Streaming.Model.Enums;
 using MeldeRix.Util;
 using MeldeRix.Util.Extensions;
+using MeldeRix.WrappingClasses.HelperInterfaces;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -177,6 +179,65 @@ namespace MeldeRix
 		/// </summary>
 		private void RunSession(SimulationType startupModel, SimulationTypes allowTabsFlags)
 		{
+			Simulation?.Dispose();
+			Simulation = CreateSimulation(startupModel, new SimStreamParameterAdapter(DataProvider));
+			Simulation.Report += (sender, e) => listener.LogInfo(e.ReportItem.ToDebugString());
+			Simulation.SignalEvent += (sender, e) => listener.SignalEvent(Simulation.GetCategory(), e.Message);
+			Simulation.InitializeSimulation(false);
+			Simulation.InitializeTargets();
+			if (Simulation.IsAutoStartEnabled)
+			{
+				RunToEnd();
+			}
+			listener.FireOnEndOfProcessing();
+		}
+
+		/// <summary>
+		/// The simulation of the session's usage mode, created by SetUsageMode.
+		/// </summary>
+		public Simulation Simulation { get; private set; }
+
+		/// <summary>
+		/// IOF sessions run on the IOF simulation; otherwise the usage mode picks the simulation.
+		/// </summary>
+		private Simulation CreateSimulation(SimulationType startupModel, ISimStreamParameterAdapter parameters)
+		{
+			var expensiveComputationHandler = new ExpensiveComputationHandler();
+			if (DataProvider.IOFFlavour)
+			{
+				return new IOFSimulation(DataProvider, parameters, expensiveComputationHandler, startupModel,
+				                         new InterpolationUtilsProvider(), nativeEngineAccessor);
+			}
+			switch (startupModel)
+			{
+				case SimulationType.Verify:
+					return new VerificationSimulation(DataProvider, parameters, expensiveComputationHandler,
+					                                  new NativeVerifyMoveFunctions(), new VertexDataConverter());
+				case SimulationType.MachineSimulation:
+					return new MachineSimulation(DataProvider, parameters, expensiveComputationHandler, startupModel,
+					                             new InterpolationUtilsProvider(), nativeEngineAccessor);
+				default:
+					return new CollisionCheckingSimulation(DataProvider, parameters, expensiveComputationHandler,
+					                                       startupModel, new NativeVerifyMoveFunctions());
+			}
+		}
+
+		/// <summary>
+		/// Steps the simulation through every move from its current position to the last one.
+		/// </summary>
+		private void RunToEnd()
+		{
+			Simulation.OnSimulationStarting();
+			Optional<SimulationPosition> next = Simulation.CurrentPosition == null
+				? SimulationPosition.FromIndex(Simulation.Operations, 0)
+				: Simulation.CurrentPosition.Next();
+			while (next.HasValue)
+			{
+				Simulation.NextStep(next.Value, false);
+				next = Simulation.CurrentPosition.Next();
+			}
+			Simulation.Flush();
+			Simulation.OnSimulationStopped();
 		}
 
 		public void InvalidateCache()
