@@ -1,8 +1,6 @@
 using System;
-using MeldeRix.Streaming.Interpolation.Adaptive;
 using MeldeRix.Streaming.Model;
 using MeldeRix.Util;
-using MeldeRix.Util.Managed;
 
 namespace MeldeRix
 {

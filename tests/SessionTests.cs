@@ -103,5 +103,26 @@ namespace MeldeRix.Tests
             Assert.True(simulation.IsAtMaxStep);
             Assert.False(simulation.CurrentPosition.Next().HasValue);
         }
+
+        [Fact]
+        public void BookmarkAppliedReturnsToItsPositionAsFurthestStep()
+        {
+            var simulation = (VerificationSimulation)Stream(SimulationType.Verify).Simulation;
+            simulation.ResetSimulation();
+            for (int i = 0; i <= 2; i++)
+            {
+                simulation.NextStep(SimulationPosition.FromIndex(simulation.Operations, i), false);
+            }
+            simulation.BookmarkRegister.Create();
+            for (int i = 3; i <= 5; i++)
+            {
+                simulation.NextStep(SimulationPosition.FromIndex(simulation.Operations, i), false);
+            }
+
+            simulation.BookmarkRegister.Apply(simulation.BookmarkRegister.Bookmarks.Values.Single());
+
+            Assert.Equal(2, simulation.CurrentPosition.Index);
+            Assert.True(simulation.IsAtMaxStep);
+        }
     }
 }

@@ -12,7 +12,6 @@ using MeldeRix.Meshing;
 
 using MeldeRix.WrappingClasses.HelperInterfaces;
 using MeldeRix.Base;
-using MeldeRix.Util.ObjectMesh;
 using SimulatorOptions = MeldeRix.Simulations.Caching.SimulatorOptions;
 using GeometryNode = MeldeRix.CNCSim.GeometryNode;
 using TransformationNode = MeldeRix.CNCSim.TransformationNode;

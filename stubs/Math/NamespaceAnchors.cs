@@ -1,18 +1,8 @@
 // Stand-in for namespaces of the maker's math library that src imports with `using` but takes no
-// type from (ToolpathGeometry.cs, Simulations/Stock.cs, Simulations/CNCSimSimulation.cs). Each holds
-// only an empty internal class, so the namespace exists and the `using` compiles. MeldeRix.Math,
+// type from (ToolpathGeometry.cs, Simulations/CNCSimSimulation.cs). Each holds only an empty
+// internal class, so the namespace exists and the `using` compiles. MeldeRix.Math,
 // MeldeRix.Math.Util and MeldeRix.Util.Math are left out on purpose: any of them would make
 // `Math.Abs(...)` in files under namespace MeldeRix bind to that namespace instead of System.Math.
-
-namespace MeldeRix.Util.Managed
-{
-    internal static class MathNamespaceAnchor { }
-}
-
-namespace MeldeRix.Streaming.Interpolation.Adaptive
-{
-    internal static class MathNamespaceAnchor { }
-}
 
 namespace MeldeRix.Numerics
 {
@@ -20,11 +10,6 @@ namespace MeldeRix.Numerics
 }
 
 namespace MeldeRix.Meshing
-{
-    internal static class MathNamespaceAnchor { }
-}
-
-namespace MeldeRix.Util.ObjectMesh
 {
     internal static class MathNamespaceAnchor { }
 }
