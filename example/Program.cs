@@ -1,6 +1,8 @@
+using MeldeRix.Simulations;
 using MeldeRix.Streaming;
 using MeldeRix.Streaming.Model;
 using MeldeRix.Streaming.Model.Enums;
+using MeldeRix.Streaming.Model.MachineTree;
 using MeldeRix.Util;
 using MeldeRix.Util.Extensions;
 using System;
@@ -14,8 +16,9 @@ namespace MeldeRix.Example
 	/// <summary>
 	/// A host: creates the plug-in's start class and streams one session into it, the API log
 	/// named on the command line or, with none (or a usage mode such as Verify), a short milling
-	/// session of its own, which the plug-in writes to example.apilog at EndSession. Then prints
-	/// what the plug-in holds.
+	/// session of its own; IOF and MachineSimulation stream sessions of their own on a small
+	/// machine. The plug-in writes the session to example.apilog at EndSession. Then prints what
+	/// the plug-in holds.
 	/// </summary>
 	public static class Program
 	{
@@ -24,7 +27,15 @@ namespace MeldeRix.Example
 		public static int Main(string[] args)
 		{
 			var ubvs = new WelrivikUbvs(new ConsoleListener());
-			if (args.Length > 0 && !Enum.TryParse(args[0], out SimulationType _))
+			if (args.Length > 0 && args[0] == "IOF")
+			{
+				StreamIOFSession(ubvs, ApiLogFile);
+			}
+			else if (args.Length > 0 && args[0] == "MachineSimulation")
+			{
+				StreamMachineSession(ubvs, ApiLogFile);
+			}
+			else if (args.Length > 0 && !Enum.TryParse(args[0], out SimulationType _))
 			{
 				// Read from memory: the log's EndSession names the file the plug-in writes to, which
 				// may be this one.
@@ -39,7 +50,27 @@ namespace MeldeRix.Example
 			}
 			PrintSession(ubvs.DataProvider);
 			Console.WriteLine($"  simulation: {ubvs.Simulation?.SimType} at {ubvs.Simulation?.CurrentPosition}, at max step {ubvs.Simulation?.IsAtMaxStep}");
+			if (ubvs.Simulation is CNCSimSimulation machine)
+			{
+				PrintMachine(machine);
+			}
 			return 0;
+		}
+
+		/// <summary>
+		/// The tool node's global matrix at the end and the machine moves' lengths.
+		/// </summary>
+		private static void PrintMachine(CNCSimSimulation simulation)
+		{
+			Console.WriteLine($"  tool node: {simulation.NodeCache.GetNodeByName("Tool").GlobalMatrix}");
+			using (var session = simulation.MoveLengthCalculator.GetLockedSessionAsync().Result)
+			{
+				for (Optional<SimulationPosition> position = SimulationPosition.FromIndex(simulation.Operations, 0); position.HasValue; position = position.Value.Next())
+				{
+					Console.WriteLine($"    move {position.Value}: length {session.Data.MoveResults.GetResult(position.Value).Result.Length}");
+				}
+				Console.WriteLine($"  machine moves' length: {session.Data.OperationResults.GetResult(0).Result.Length}");
+			}
 		}
 
 		/// <summary>
@@ -48,6 +79,13 @@ namespace MeldeRix.Example
 		public static void StreamSession(ISimulationStream host, string apiLogFile, SimulationType usageMode)
 		{
 			host.StartSession(Unit.mm, new UbvsStartupInfo { clearCachedOperations = true });
+			StreamMillingData(host);
+			host.SetUsageMode(usageMode, SimulationTypes.Backplot | SimulationTypes.Verify);
+			host.EndSession(apiLogFile);
+		}
+
+		private static void StreamMillingData(ISimulationStream host)
+		{
 			host.AddStock(LatheComponents.LeftStock, CreateBlock(new Vectorf(0, 0, -30), new Vectorf(100, 80, 0)), Color.FromArgb(246, 109, 109));
 			host.SetWCSMatrix(TransformationMatrixManaged.Create3dTranslation(10, 5, 0).Cast());
 
@@ -77,8 +115,120 @@ namespace MeldeRix.Example
 			host.AddMove(Move(80, 70, 20, 0, true), new MoveInfo { type = MoveType.Retract });
 			host.EndOfToolpath();
 			host.EndOfWelrivikData();
-			host.SetUsageMode(usageMode, SimulationTypes.Backplot | SimulationTypes.Verify);
+		}
+
+		/// <summary>
+		/// An IOF session on the machine of <see cref="CreateMachine"/>: a 40 mm block stock, the
+		/// end mill on the spindle, and one operation of X and C moves 10 above the stock, the third
+		/// beyond X's upper limit.
+		/// </summary>
+		public static void StreamIOFSession(ISimulationStream host, string apiLogFile)
+		{
+			host.StartSession(Unit.mm, new UbvsStartupInfo { clearCachedOperations = true, IOFFlavour = true });
+			host.SetIOFMachineDefinition(CreateMachine());
+			SetMachineData(host);
+			host.SetIOFStocks(new SerializableDictionary<string, Serializable<Meshf>> { ["Stock"] = CreateBlock(new Vectorf(30, 20, -30), new Vectorf(70, 60, 0)) });
+			host.SetIOFWorkpieces(new SerializableDictionary<string, Serializable<Meshf>> { ["Stock"] = CreateBlock(new Vectorf(35, 25, -30), new Vectorf(65, 55, -5)) });
+			host.SetIOFTool(CreateToolInfo(), CreateEndMill(), "Tool", "Stock");
+			host.AddIOFOperation(new OperationInfo { OperationNo = 1, OperationId = new OperationId { Id = 1 } }, Optional.None<IColumnId[]>());
+			host.AddIOFMove(new MoveInfo { type = MoveType.Rapid }, new IOFMoveAttributes(), Segments(Segment(-30, 0, 10, 0)));
+			host.AddIOFMove(new MoveInfo { type = MoveType.Feed }, new IOFMoveAttributes(), Segments(Segment(30, 0, 10, 0)));
+			host.AddIOFMove(new MoveInfo { type = MoveType.Feed }, new IOFMoveAttributes(), Segments(Segment(60, 0, 10, 90)));
+			host.AddIOFMove(new MoveInfo { type = MoveType.Feed }, new IOFMoveAttributes(), Segments(Segment(10, 0, 10, 180)));
+			host.EndOfPostedData();
+			host.EndOfWelrivikData();
+			host.SetUsageMode(SimulationType.MachineSimulation, SimulationTypes.MachineSimulation);
 			host.EndSession(apiLogFile);
+		}
+
+		/// <summary>
+		/// The milling session on the machine of <see cref="CreateMachine"/>: each verify move
+		/// posted as X, Y, Z and C values, the arc as two segments.
+		/// </summary>
+		public static void StreamMachineSession(ISimulationStream host, string apiLogFile)
+		{
+			host.StartSession(Unit.mm, new UbvsStartupInfo { clearCachedOperations = true });
+			StreamMillingData(host);
+			host.SetIOFMachineDefinition(CreateMachine());
+			SetMachineData(host);
+			host.SetMachineSimulationOperation(new OperationId { Id = 1 }, MachType.HeadTable, new List<string>(),
+				new List<ToolJobInfo> { new ToolJobInfo { ToolNodeName = "Tool", ToolNumber = 1 } },
+				new SerializableDictionary<string, Serializable<Meshf>>(), Optional.None<IColumnId[]>());
+			host.AddPostedMove(Segments(Posted(10, 10, 20)), 0, new PostedMoveInfo(), null, new ExtMoveAttributes());
+			var moves = new List<List<MachineMoveSegment>>
+			{
+				Segments(Posted(10, 10, -5)),
+				Segments(Posted(60, 10, -5)),
+				Segments(Posted(60 + 20 * (float)Math.Cos(Math.PI / 4), 30 - 20 * (float)Math.Sin(Math.PI / 4), -5), Posted(80, 30, -5)),
+				Segments(Posted(80, 70, -5)),
+				Segments(Posted(80, 70, 20)),
+			};
+			host.FlushAllPostedMoves(moves, new List<int> { 1, 2, 3, 4, 5 }, moves.Select(x => new PostedMoveInfo()).ToList(),
+				moves.Select(x => (IOFMoveAttributes)null).ToList(), moves.Select(x => new ExtMoveAttributes()).ToList());
+			host.EndOfPostedData();
+			host.SetUsageMode(SimulationType.MachineSimulation, SimulationTypes.MachineSimulation);
+			host.EndSession(apiLogFile);
+		}
+
+		/// <summary>
+		/// Table side: a rotary axis C about Z carrying a setup that puts the milling block's
+		/// centre (50, 40) on C, with the stock "Stock", its workpiece and a plate under them.
+		/// Spindle side: linear axes X, Y, Z (-50..50) carrying the tool node "Tool".
+		/// </summary>
+		private static MachineTree CreateMachine()
+		{
+			var machine = new MachineTree { MachineName = "XYZC mill" };
+			var c = new RotationAxisNode(machine.Root, "C", -360, 360, 0, 0, new Vectorf(0, 0, 1), new Vectorf(0, 0, 0));
+			var setup = new WorkpieceTransformNode(c, "Setup", TransformationMatrixManaged.Create3dTranslation(-50, -40, 0));
+			new StockNode(setup, "Stock", new Meshf(Unit.mm), Color.Gray, Color.FromArgb(246, 109, 109), 0.1f);
+			new WorkpieceNode(setup, "Workpiece", "Stock", new Meshf(Unit.mm), Color.Green, false);
+			new FixtureNode(setup, "Plate", CreateBlock(new Vectorf(0, 0, -40), new Vectorf(100, 80, -30)), Color.DimGray, false);
+			var x = new AxisNode(machine.Root, "X", -50, 50, 0, 0, new Vectorf(1, 0, 0));
+			var y = new AxisNode(x, "Y", -50, 50, 0, 0, new Vectorf(0, 1, 0));
+			var z = new AxisNode(y, "Z", -50, 50, 0, 0, new Vectorf(0, 0, 1));
+			new ToolNode(z, "Tool", Color.Gray, Color.Gold, Color.DimGray, Color.SteelBlue);
+			return machine;
+		}
+
+		/// <summary>
+		/// One arm (X, Y, Z; stream 1), one spindle (C), and steps of at most 5 mm or 2 degrees.
+		/// </summary>
+		private static void SetMachineData(ISimulationStream host)
+		{
+			host.SetArmOrTurretAxisGroups(new List<ArmOrTurretAxisGroup> { new ArmOrTurretAxisGroup { GroupName = "Arm", AxesInOrderAsFoundInMachine = new List<string> { "X", "Y", "Z" }, StreamId = 1 } });
+			host.SetSpindleAxisGroups(new List<SpindleAxisGroup> { new SpindleAxisGroup { GroupName = "Spindle", AxesInOrderAsFoundInMachine = new List<string> { "C" } } });
+			host.SetStreamInfos(new SerializableDictionary<int, StreamInfo> { [1] = new StreamInfo { Name = "Arm" } });
+			host.SetMaxMoveLength(5);
+			host.SetMaxMoveAngle(2);
+		}
+
+		private static List<MachineMoveSegment> Segments(params MachineMoveSegment[] segments)
+		{
+			return segments.ToList();
+		}
+
+		private static MachineMoveSegment Segment(float x, float y, float z, float c)
+		{
+			return new MachineMoveSegment(new List<AxisValue> { new AxisValue("X", x), new AxisValue("Y", y), new AxisValue("Z", z), new AxisValue("C", c) });
+		}
+
+		/// <summary>
+		/// The axis values of a milling-session position (the setup puts (50, 40) on C).
+		/// </summary>
+		private static MachineMoveSegment Posted(float x, float y, float z)
+		{
+			return Segment(x - 50, y - 40, z, 0);
+		}
+
+		private static ToolInfo CreateToolInfo()
+		{
+			return new ToolInfo { ToolNumber = 1, ToolLabel = "T1 end mill D10", ActiveOperationCuttingTool = true, CuttingPartColor = Color.Gold };
+		}
+
+		private static EndMill CreateEndMill()
+		{
+			var holder = new ToolHolder(Unit.mm, new Point2d<double>(16, 0), new Point2d<double>(16, 30), new Point2d<double>(25, 30), new Point2d<double>(25, 60));
+			return new EndMill(10, holder, 20, 50, new ToolArbor(Unit.mm), Unit.mm);
 		}
 
 		private static VerifyMoveData Move(float x, float y, float z, float feedRate, bool isRapid)

@@ -60,6 +60,7 @@ namespace MeldeRix
             private CNCSim.Simulator m_simulator;
             private NodeCache m_nodeCache;
             private CNCSim.MachineItemNode m_toolNode;
+            private CNCSim.MachineItemNode m_stockNode;
             private readonly List<MountInfo> m_mountInfos = new List<MountInfo>();
             /// <summary>
             /// Tool tip at the end of the previous move of the current operation.
@@ -94,6 +95,7 @@ namespace MeldeRix
             public override Task OperationBeginAsync(IOperation<IMove> operation, int opIdx, CancellationToken token)
             {
                 m_toolNode = null;
+                m_stockNode = null;
                 m_previousPoint = Optional.None<Vectorf>();
                 var machineOperation = operation as MachineOperation;
                 if (m_simulator == null || machineOperation == null)
@@ -112,6 +114,7 @@ namespace MeldeRix
                 }
 
                 m_toolNode = Settings.FindToolNode(m_simulator, machineOperation);
+                m_stockNode = Settings.FindStockNode(m_simulator);
                 return Task.CompletedTask;
             }
 
@@ -174,8 +177,7 @@ namespace MeldeRix
             /// </summary>
             private TransformationMatrixManaged GetStockFrame()
             {
-                CNCSim.MachineItemNode stockNode = Settings.FindStockNode(m_simulator);
-                return stockNode != null ? stockNode.GlobalMatrix.Inverted() : new TransformationMatrixManaged();
+                return m_stockNode != null ? m_stockNode.GlobalMatrix.Inverted() : new TransformationMatrixManaged();
             }
         }
     }

@@ -35,7 +35,17 @@ namespace MeldeRix
 
         public override Task ProcessMoveAsync(IOperation<IMove> operation, int opIdx, IMove move, int moveIdx, CancellationToken token)
         {
-            ToolpathMoveData data = CreateMoveData(operation, opIdx, move, moveIdx) ?? ToolpathMoveData.Empty;
+            ToolpathMoveData data;
+            try
+            {
+                data = CreateMoveData(operation, opIdx, move, moveIdx) ?? ToolpathMoveData.Empty;
+            }
+            catch (Exception e) when (!(e is OperationCanceledException))
+            {
+                // A move that cannot be computed is left out; the rest of the toolpath still shows.
+                Settings.ExceptionHandler.ReportException(e);
+                data = ToolpathMoveData.Empty;
+            }
             lock (m_lock)
             {
                 while (m_operations.Count <= opIdx)

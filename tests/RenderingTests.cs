@@ -135,6 +135,53 @@ namespace MeldeRix.Tests
         }
 
         [Fact]
+        public void MachineToolpathCreator_FollowsTheToolInTheStockFrame()
+        {
+            // Stock on a rotary table C (about Z); tool 50 above the table on a linear axis X.
+            var machine = new Streaming.Model.MachineTree.MachineTree { MachineName = "XC" };
+            var c = new Streaming.Model.MachineTree.RotationAxisNode(machine.Root, "C", -360, 360, 0, 0, new Vectorf(0, 0, 1), new Vectorf(0, 0, 0));
+            new Streaming.Model.MachineTree.StockNode(c, "Stock", new Meshf(Unit.mm), Color.Gray, Color.Red, 0.1f);
+            var x = new Streaming.Model.MachineTree.AxisNode(machine.Root, "X", -50, 50, 0, 0, new Vectorf(1, 0, 0));
+            var spindle = new Streaming.Model.MachineTree.TransformationNode(x, "Spindle", TransformationMatrixManaged.Create3dTranslation(0, 0, 50));
+            new Streaming.Model.MachineTree.ToolNode(spindle, "Tool", Color.Gray, Color.Gold, Color.DimGray, Color.SteelBlue);
+
+            var operations = new OperationList<MachineOperation, MachineMove>(false);
+            var operation = new MachineOperation(new OperationInfo(), Optional.None<ToolWithMetaData>(), Optional.None<ToolChangeInfo>());
+            operation.AddMove(MachineMove.CreateForIOF(new MoveInfo(), Segments((-30, 0)), MoveFlags.Rapid));
+            operation.AddMove(MachineMove.CreateForIOF(new MoveInfo(), Segments((30, 0)), MoveFlags.None));
+            // X stays, the table turns a quarter: the tool circles the stock centre.
+            operation.AddMove(MachineMove.CreateForIOF(new MoveInfo(), Segments((30, 45), (30, 90)), MoveFlags.None));
+            operation.Complete();
+            operations.AddOperation(operation);
+            operations.Complete();
+
+            var settings = new MachineToolpathCreator.CreatorSettings(operations, ExceptionHandler.GlobalInstance, machine, false,
+                (simulator, op) => simulator.GetNodesByName("Tool").First(),
+                simulator => simulator.GetNodesByName("Stock").First());
+            using (var creator = new MachineToolpathCreator(settings))
+            {
+                var lines = creator.GetPolylinesAsync(0, 0, 2, false, CancellationToken.None).Result;
+                Assert.Equal(2, lines.Length);
+                AssertPoints(lines[0], (-30, 0, 50), (30, 0, 50));
+                // One point per segment, all at radius 30 about the table axis.
+                Vectorf[] turn = lines[1].Value;
+                Assert.Equal(3, turn.Length);
+                AssertPoint(turn[0], 30, 0, 50);
+                AssertPoint(turn[2], 0, -30, 50);
+                Assert.Equal(30f, new Vectorf(turn[1].X, turn[1].Y, 0).Length, 3);
+
+                var points = creator.GetPointsAsync(0, 0, 2, CancellationToken.None).Result;
+                AssertPoint(points[0].Value, -30, 0, 50);
+                Assert.False(creator.GetPolylinesAsync(0, -1, 0, false, CancellationToken.None).Result.Single().HasValue);
+            }
+        }
+
+        private static List<MachineMoveSegment> Segments(params (float X, float C)[] values)
+        {
+            return values.Select(v => new MachineMoveSegment(new List<AxisValue> { new AxisValue("X", v.X), new AxisValue("C", v.C) })).ToList();
+        }
+
+        [Fact]
         public void ToolpathCreatorProvider_SharesOneVerifyCreator()
         {
             var data = CreateDataProvider();

@@ -1,0 +1,71 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using MeldeRix.Example;
+using MeldeRix.Simulations;
+using MeldeRix.Streaming;
+using Xunit;
+
+namespace MeldeRix.Tests
+{
+    /// <summary>
+    /// The example host's IOF and machine-simulation sessions on its XYZC machine.
+    /// </summary>
+    public class MachineTests
+    {
+        [Fact]
+        public void IofSessionReplayedFromApiLogMovesTheToolWithTheAxes()
+        {
+            string log = Path.GetTempFileName();
+            Program.StreamIOFSession(new WelrivikUbvs(new ConsoleListener()), log);
+            var ubvs = new WelrivikUbvs(new ConsoleListener());
+
+            ApiLogReader.Read(new MemoryStream(File.ReadAllBytes(log)), ubvs);
+
+            var simulation = (IOFSimulation)ubvs.Simulation;
+            Assert.Equal(3, simulation.CurrentPosition.MoveIndex);
+            Assert.True(simulation.IsAtMaxStep);
+            // The last move puts X at 10 and Z at 10; the tool hangs below them.
+            var tool = simulation.NodeCache.GetNodeByName("Tool").GlobalMatrix;
+            Assert.Equal(10, tool[0, 3], 3);
+            Assert.Equal(10, tool[2, 3], 3);
+        }
+
+        [Fact]
+        public void MoveBeyondAnAxisLimitIsReportedAsOverrun()
+        {
+            var ubvs = new WelrivikUbvs(new ConsoleListener());
+            Program.StreamIOFSession(ubvs, null);
+            var simulation = ubvs.Simulation;
+            var reports = new List<(SimulationPosition Position, ReportItem Item)>();
+            simulation.Report += (sender, e) => reports.Add((e.SimulationPosition, e.ReportItem));
+
+            simulation.ResetSimulation();
+            for (int i = 0; i <= 3; i++)
+            {
+                simulation.NextStep(SimulationPosition.FromIndex(simulation.Operations, i), true);
+            }
+
+            var overrun = (AxisOverrunReportItem)reports.Single(r => r.Item is AxisOverrunReportItem).Item;
+            Assert.Equal("X", overrun.AxisName);
+            Assert.Equal(2, reports.Single(r => r.Item is AxisOverrunReportItem).Position.MoveIndex);
+        }
+
+        [Fact]
+        public void MachineMoveLengthsFollowThePostedAxisValues()
+        {
+            var ubvs = new WelrivikUbvs(new ConsoleListener());
+            Program.StreamMachineSession(ubvs, null);
+            var simulation = (MachineSimulation)ubvs.Simulation;
+
+            Assert.Equal(5, simulation.CurrentPosition.MoveIndex);
+            var tool = simulation.NodeCache.GetNodeByName("Tool").GlobalMatrix;
+            Assert.Equal(30, tool[0, 3], 3);
+            using (var session = ubvs.DataProvider.MachineMoveLengthCalculator.GetLockedSessionAsync().Result)
+            {
+                // 25 down, 50 along X, the arc as two chords of 15.307, 40 along Y, 25 up.
+                Assert.Equal(25 + 50 + 2 * 15.307 + 40 + 25, session.Data.OperationResults.GetResult(0).Result.Length, 2);
+            }
+        }
+    }
+}
