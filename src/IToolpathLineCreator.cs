@@ -23,6 +23,5 @@ namespace MeldeRix {
         /// <param name="isToolContactPoint">if set to <c>true</c> the tool contact points are used.</param>
         /// <returns></returns>
         Optional<Geometry3d> GetGeometry(int opIdx, int toMoveIdx, bool isToolContactPoint);
-        bool HasFinished(int operationIdx, int moveIdx);
     }
 }
