@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
 
 namespace MeldeRix.Example
 {
@@ -18,7 +19,9 @@ namespace MeldeRix.Example
 	/// named on the command line or, with none (or a usage mode such as Verify), a short milling
 	/// session of its own; IOF and MachineSimulation stream sessions of their own on a small
 	/// machine. The plug-in writes the session to example.apilog at EndSession. Then prints what
-	/// the plug-in holds.
+	/// the plug-in holds. With --show SECONDS the host keeps the session (and the plug-in's
+	/// window) open that long once the plug-in has processed it, then has the window save the
+	/// toolpath and the tool and print the view, and then ends the session.
 	/// </summary>
 	public static class Program
 	{
@@ -26,7 +29,21 @@ namespace MeldeRix.Example
 
 		public static int Main(string[] args)
 		{
-			var ubvs = new WelrivikUbvs(new ConsoleListener());
+			var listener = new ConsoleListener();
+			var ubvs = new WelrivikUbvs(listener);
+			int show = Array.IndexOf(args, "--show");
+			if (show >= 0)
+			{
+				int seconds = int.Parse(args[show + 1]);
+				args = args.Where((x, i) => i != show && i != show + 1).ToArray();
+				listener.EndOfProcessing = () =>
+				{
+					Thread.Sleep(seconds * 1000);
+					ubvs.Window.SaveToolpath();
+					ubvs.Window.SaveTool();
+					ubvs.Window.PrintScreenshot();
+				};
+			}
 			if (args.Length > 0 && args[0] == "IOF")
 			{
 				StreamIOFSession(ubvs, ApiLogFile);
@@ -296,10 +313,15 @@ namespace MeldeRix.Example
 	}
 
 	/// <summary>
-	/// Prints each callback; saved toolpaths and tools go to files.
+	/// Prints each callback; saved toolpaths and tools go to files, prints to print.png.
 	/// </summary>
 	public class ConsoleListener : IWelrivikUbvsEventListener
 	{
+		/// <summary>
+		/// What the host does once the plug-in has processed the session, before it goes on.
+		/// </summary>
+		public Action EndOfProcessing { get; set; }
+
 		public void FireOnOpen()
 		{
 			Console.WriteLine("FireOnOpen");
@@ -308,6 +330,7 @@ namespace MeldeRix.Example
 		public void FireOnEndOfProcessing()
 		{
 			Console.WriteLine("FireOnEndOfProcessing");
+			EndOfProcessing?.Invoke();
 		}
 
 		public void FireOnClose()
@@ -351,9 +374,30 @@ namespace MeldeRix.Example
 			Console.WriteLine($"SignalEvent: {categoryName} {eventName}");
 		}
 
+		/// <summary>
+		/// Prints the view on a page of twice its size at 192 dpi, in four tiles, to print.png.
+		/// </summary>
 		public void PrintScreenshot(PrintPreviewInfo previewInfo, IPrintHandler printHandler)
 		{
-			Console.WriteLine($"PrintScreenshot: view {previewInfo.ViewSize}");
+			var page = new Size(2 * previewInfo.ViewSize.Width, 2 * previewInfo.ViewSize.Height);
+			using (var bitmap = new Bitmap(page.Width, page.Height))
+			{
+				using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
+				{
+					IntPtr hdc = graphics.GetHdc();
+					foreach (int x in new[] { 0, page.Width / 2 })
+					{
+						foreach (int y in new[] { 0, page.Height / 2 })
+						{
+							printHandler.GenerateDetailedScreenshot(hdc, page, new Rectangle(x, y, page.Width / 2, page.Height / 2), Rectangle.Empty, 192);
+						}
+					}
+					graphics.ReleaseHdc(hdc);
+				}
+				printHandler.Finish();
+				bitmap.Save("print.png", System.Drawing.Imaging.ImageFormat.Png);
+			}
+			Console.WriteLine($"PrintScreenshot: view {previewInfo.ViewSize}, page {page} to print.png");
 		}
 
 		public void SetUpdateViewFromWelrivikCallback(ISyncViewHandler syncViewHandler)

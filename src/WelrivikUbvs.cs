@@ -160,6 +160,7 @@ namespace MeldeRix
 				}
 				listener.FireOnDumpFinished();
 			}
+			CloseWindow();
 			listener.FireOnClose();
 		}
 
@@ -179,12 +180,14 @@ namespace MeldeRix
 		/// </summary>
 		private void RunSession(SimulationType startupModel, SimulationTypes allowTabsFlags)
 		{
+			CloseWindow();
 			Simulation?.Dispose();
 			Simulation = CreateSimulation(startupModel, new SimStreamParameterAdapter(DataProvider));
 			Simulation.Report += (sender, e) => listener.LogInfo(e.ReportItem.ToDebugString());
 			Simulation.SignalEvent += (sender, e) => listener.SignalEvent(Simulation.GetCategory(), e.Message);
 			Simulation.InitializeSimulation(false);
 			Simulation.InitializeTargets();
+			OpenWindow();
 			if (Simulation.IsAutoStartEnabled)
 			{
 				RunToEnd();
@@ -196,6 +199,28 @@ namespace MeldeRix
 		/// The simulation of the session's usage mode, created by SetUsageMode.
 		/// </summary>
 		public Simulation Simulation { get; private set; }
+
+		/// <summary>
+		/// The window showing the simulation, opened by SetUsageMode and closed by EndSession; null
+		/// while there is none.
+		/// </summary>
+		public SimulationWindow Window { get; private set; }
+
+		/// <summary>
+		/// Opens the window on the session's simulation and hands the host its view handler.
+		/// Headless users override it to open none.
+		/// </summary>
+		protected virtual void OpenWindow()
+		{
+			Window = SimulationWindow.Open(DataProvider, Simulation, listener);
+			listener.SetUpdateViewFromWelrivikCallback(Window);
+		}
+
+		private void CloseWindow()
+		{
+			Window?.CloseWindow();
+			Window = null;
+		}
 
 		/// <summary>
 		/// IOF sessions run on the IOF simulation; otherwise the usage mode picks the simulation.
@@ -234,9 +259,11 @@ namespace MeldeRix
 			while (next.HasValue)
 			{
 				Simulation.NextStep(next.Value, false);
+				Window?.OnSimulationStepped();
 				next = Simulation.CurrentPosition.Next();
 			}
 			Simulation.Flush();
+			Window?.OnSimulationStepped();
 			Simulation.OnSimulationStopped();
 		}
 

@@ -17,8 +17,8 @@ namespace MeldeRix.Tests
         public void IofSessionReplayedFromApiLogMovesTheToolWithTheAxes()
         {
             string log = Path.GetTempFileName();
-            Program.StreamIOFSession(new WelrivikUbvs(new ConsoleListener()), log);
-            var ubvs = new WelrivikUbvs(new ConsoleListener());
+            Program.StreamIOFSession(new HeadlessWelrivikUbvs(new ConsoleListener()), log);
+            var ubvs = new HeadlessWelrivikUbvs(new ConsoleListener());
 
             ApiLogReader.Read(new MemoryStream(File.ReadAllBytes(log)), ubvs);
 
@@ -34,7 +34,7 @@ namespace MeldeRix.Tests
         [Fact]
         public void MoveBeyondAnAxisLimitIsReportedAsOverrun()
         {
-            var ubvs = new WelrivikUbvs(new ConsoleListener());
+            var ubvs = new HeadlessWelrivikUbvs(new ConsoleListener());
             Program.StreamIOFSession(ubvs, null);
             var simulation = ubvs.Simulation;
             var reports = new List<(SimulationPosition Position, ReportItem Item)>();
@@ -54,7 +54,7 @@ namespace MeldeRix.Tests
         [Fact]
         public void MachineMoveLengthsFollowThePostedAxisValues()
         {
-            var ubvs = new WelrivikUbvs(new ConsoleListener());
+            var ubvs = new HeadlessWelrivikUbvs(new ConsoleListener());
             Program.StreamMachineSession(ubvs, null);
             var simulation = (MachineSimulation)ubvs.Simulation;
 

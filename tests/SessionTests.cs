@@ -17,7 +17,7 @@ namespace MeldeRix.Tests
     {
         internal static WelrivikUbvs Stream(SimulationType usageMode, string apiLogFile = null)
         {
-            var ubvs = new WelrivikUbvs(new ConsoleListener());
+            var ubvs = new HeadlessWelrivikUbvs(new ConsoleListener());
             Program.StreamSession(ubvs, apiLogFile, usageMode);
             return ubvs;
         }
@@ -45,7 +45,7 @@ namespace MeldeRix.Tests
             Assert.Equal(10, data.Kinematics.Tools.Values.Single().ToolDiameter, 3);
             Assert.Equal(0.006, (double)data.Settings.Instance.Tolerances.CollisionTolerance, 6);
 
-            var replay = new WelrivikUbvs(new ConsoleListener());
+            var replay = new HeadlessWelrivikUbvs(new ConsoleListener());
             ApiLogReader.Read(new MemoryStream(File.ReadAllBytes(log)), replay);
             Assert.Equal(Describe(data), Describe(replay.DataProvider));
         }

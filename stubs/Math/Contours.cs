@@ -31,6 +31,8 @@ namespace MeldeRix
 
         public int Count => Math.Max(0, points.Count - 1);
 
+        public IReadOnlyList<Point2d<float>> Points => points;
+
         public Point2d<float> StartPoint => points.Count > 0 ? points[0] : null;
 
         public Point2d<float> EndPoint => points.Count > 0 ? points[points.Count - 1] : null;
