@@ -95,7 +95,7 @@ namespace MeldeRix.Example
 		/// </summary>
 		public static void StreamSession(ISimulationStream host, string apiLogFile, SimulationType usageMode)
 		{
-			host.StartSession(Unit.mm, new UbvsStartupInfo { clearCachedOperations = true });
+			host.StartSession(Unit.mm, CreateStartupInfo(false));
 			StreamMillingData(host);
 			host.SetUsageMode(usageMode, SimulationTypes.Backplot | SimulationTypes.Verify);
 			host.EndSession(apiLogFile);
@@ -105,6 +105,8 @@ namespace MeldeRix.Example
 		{
 			host.AddStock(LatheComponents.LeftStock, CreateBlock(new Vectorf(0, 0, -30), new Vectorf(100, 80, 0)), Color.FromArgb(246, 109, 109));
 			host.SetWCSMatrix(TransformationMatrixManaged.Create3dTranslation(10, 5, 0).Cast());
+			host.SetView(new Vectorf(-100, -150, 150), new Vectorf(50, 40, 10), new Vectorf(0, 0, 1), 300,
+				new ColorGradient(ColorGradientType.Vertical, Color.White, Color.LightSteelBlue));
 
 			var holder = new ToolHolder(Unit.mm, new Point2d<double>(16, 0), new Point2d<double>(16, 30), new Point2d<double>(25, 30), new Point2d<double>(25, 60));
 			var toolInfo = new ToolInfo
@@ -141,7 +143,7 @@ namespace MeldeRix.Example
 		/// </summary>
 		public static void StreamIOFSession(ISimulationStream host, string apiLogFile)
 		{
-			host.StartSession(Unit.mm, new UbvsStartupInfo { clearCachedOperations = true, IOFFlavour = true });
+			host.StartSession(Unit.mm, CreateStartupInfo(true));
 			host.SetIOFMachineDefinition(CreateMachine());
 			SetMachineData(host);
 			host.SetIOFStocks(new SerializableDictionary<string, Serializable<Meshf>> { ["Stock"] = CreateBlock(new Vectorf(30, 20, -30), new Vectorf(70, 60, 0)) });
@@ -164,7 +166,7 @@ namespace MeldeRix.Example
 		/// </summary>
 		public static void StreamMachineSession(ISimulationStream host, string apiLogFile)
 		{
-			host.StartSession(Unit.mm, new UbvsStartupInfo { clearCachedOperations = true });
+			host.StartSession(Unit.mm, CreateStartupInfo(false));
 			StreamMillingData(host);
 			host.SetIOFMachineDefinition(CreateMachine());
 			SetMachineData(host);
@@ -235,6 +237,19 @@ namespace MeldeRix.Example
 		private static MachineMoveSegment Posted(float x, float y, float z)
 		{
 			return Segment(x - 50, y - 40, z, 0);
+		}
+
+		/// <summary>
+		/// The settings file beside the program (DorririaSimulatorDefaults.xml) shows the toolpath.
+		/// </summary>
+		private static UbvsStartupInfo CreateStartupInfo(bool iofFlavour)
+		{
+			return new WelrivikStartupInfo
+			{
+				clearCachedOperations = true,
+				IOFFlavour = iofFlavour,
+				PathInfo = new WelrivikPathInfo { PathToXmlSettings = AppDomain.CurrentDomain.BaseDirectory },
+			};
 		}
 
 		private static ToolInfo CreateToolInfo()

@@ -113,6 +113,10 @@ namespace MeldeRix
 				Settings = new SimulationSettingsProvider(units) { Helper = settingsHelper },
 			};
 			DataProvider.Settings.Instance = settingsHelper.CreateDefaults(units);
+			if (startupInfo is WelrivikStartupInfo welrivikStartupInfo && welrivikStartupInfo.PathInfo != null)
+			{
+				LoadSettings(welrivikStartupInfo.PathInfo);
+			}
 			Log(MethodBase.GetCurrentMethod(), units, startupInfo);
 
 			nextToolId = 0;
@@ -162,6 +166,29 @@ namespace MeldeRix
 			}
 			CloseWindow();
 			listener.FireOnClose();
+		}
+
+		/// <summary>
+		/// The host's settings file overrides the defaults; with CreateXmlFile a missing one is
+		/// written with them.
+		/// </summary>
+		private void LoadSettings(WelrivikPathInfo pathInfo)
+		{
+			string path = Path.Combine(pathInfo.PathToXmlSettings, WelrivikPathInfo.XmlSettingsFileName);
+			if (File.Exists(path))
+			{
+				using (var reader = new StreamReader(path))
+				{
+					DataProvider.Settings.Deserialize(reader);
+				}
+			}
+			else if (pathInfo.CreateXmlFile)
+			{
+				using (var writer = new StreamWriter(path))
+				{
+					DataProvider.Settings.Serialize(writer);
+				}
+			}
 		}
 
 		/// <summary>
@@ -420,13 +447,17 @@ namespace MeldeRix
 		public void SetTolerances(float poligonizationTolerance, float meshTolerance, string thirdTabMsg, bool isAllowedToLaunch, bool externalPost)
 		{
 			Log(MethodBase.GetCurrentMethod(), poligonizationTolerance, meshTolerance, thirdTabMsg, isAllowedToLaunch, externalPost);
-			TolerancesSet tolerances = Settings.Tolerances;
-			tolerances.ToolMeshProfileTolerance = poligonizationTolerance;
-			tolerances.CollisionCheckerToolProfileTolerance = poligonizationTolerance;
-			tolerances.CollisionCheckerHolderToolProfileTolerance = poligonizationTolerance;
-			tolerances.ArcInterpolationTolerance = poligonizationTolerance;
-			tolerances.InitialStockToleranceReadOnly = meshTolerance;
-			tolerances.LatheCutOffTolerance = meshTolerance;
+			// The restricted tolerances change only when the host allows it.
+			if (isAllowedToLaunch)
+			{
+				TolerancesSet tolerances = Settings.Tolerances;
+				tolerances.ToolMeshProfileTolerance = poligonizationTolerance;
+				tolerances.CollisionCheckerToolProfileTolerance = poligonizationTolerance;
+				tolerances.CollisionCheckerHolderToolProfileTolerance = poligonizationTolerance;
+				tolerances.ArcInterpolationTolerance = poligonizationTolerance;
+				tolerances.InitialStockToleranceReadOnly = meshTolerance;
+				tolerances.LatheCutOffTolerance = meshTolerance;
+			}
 			DataProvider.ExternalPost = externalPost;
 			SettingsChanged();
 		}
