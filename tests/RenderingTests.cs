@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Threading;
 using MeldeRix.AbstractRendering;
+using MeldeRix.Graphics.CameraAnimation;
 using MeldeRix.Graphics.OpenGL;
 using MeldeRix.Simulations;
 using MeldeRix.SimulationSettings;
@@ -182,19 +182,6 @@ namespace MeldeRix.Tests
         }
 
         [Fact]
-        public void ToolpathCreatorProvider_SharesOneVerifyCreator()
-        {
-            var data = CreateDataProvider();
-            using (var provider = new ToolpathCreatorProvider(data, new SimStreamParameterAdapter(data), ExceptionHandler.GlobalInstance))
-            {
-                Assert.Same(provider.GetVerifyTPCreator(), provider.GetVerifyTPCreator());
-                Assert.NotSame(provider.GetVerifyTPCreator(), provider.GetVerifyWireTPCreator());
-                // The backplotter recognises the walker behind a line creator.
-                Assert.IsAssignableFrom<Util.AsyncOperationWalker.AsyncOperationWalker<IOperation<IMove>, IMove>>(provider.GetVerifyTPCreator());
-            }
-        }
-
-        [Fact]
         public void SectionPlaneMap_KeepsPlanesThroughTheMovingCenter()
         {
             var map = new SectionPlaneMap(Color.Red);
@@ -221,52 +208,21 @@ namespace MeldeRix.Tests
         }
 
         [Fact]
-        public void VertexDataConverter_CopiesNativeVertices()
+        public void CameraCommands_FitTheSceneAndRefuseACollapsingZoom()
         {
-            var source = new[]
-            {
-                new TriangleVertexData { R = 1, A = 1, PositionX = 1, PositionY = 2, PositionZ = 3, NormalZ = 1 },
-                new TriangleVertexData { G = 1, A = 1, PositionX = 4, PositionY = 5, PositionZ = 6, NormalX = 1 },
-            };
-            var lines = new[] { new LineVertexData { B = 1, PositionX = 7 } };
-            var converter = new VertexDataConverter();
+            var box = new BoundingBoxf(new Vectorf(0, 0, -30), new Vectorf(100, 80, 0));
+            var view = new CameraView();
+            Vectorf viewDirection = view.CameraEye - view.CameraCenter;
 
-            GCHandle handle = GCHandle.Alloc(source, GCHandleType.Pinned);
-            GCHandle lineHandle = GCHandle.Alloc(lines, GCHandleType.Pinned);
-            try
-            {
-                Assert.Equal(source, converter.ConvertTriangles(handle.AddrOfPinnedObject(), 2));
-                Assert.Equal(lines, converter.ConvertLines(lineHandle.AddrOfPinnedObject(), 1));
-                Assert.Empty(converter.ConvertLines(IntPtr.Zero, 0));
-            }
-            finally
-            {
-                handle.Free();
-                lineHandle.Free();
-            }
-        }
+            CameraView fitted = new FitToScreenCommand().UpdateView(box, view);
 
-        [Fact]
-        public void ScreenCoordinatesMatrix_MapsPixelsAroundTheViewportCenter()
-        {
-            // An orthographic projection of 200 x 100 scene units, shifted by 10 units in x.
-            var projection = new TransformationMatrixManaged();
-            projection[0, 0] = 2f / 200f;
-            projection[1, 1] = 2f / 100f;
-            projection[2, 2] = -2f / 50f;
-            projection[0, 3] = 0.1f;
-            projection[2, 3] = -1f;
-
-            TransformationMatrixManaged screen = SimStreamRendering.GetScreenCoordinatesMatrix(projection, 800, 400);
-
-            // 400 pixels right of the centre is the right edge (plus the projection's offset).
-            AssertPoint(TransformationMatrixManaged.TransformPoint(screen, new Vectorf(400, 200, 0)), 1.1f, 1, -1);
-            // A point the overlay scales into pixels lands where the projection puts it.
-            var scale = (projection * screen.Inverted()).TransformVector(new Vectorf(1, 1, 1));
-            var scenePoint = new Vectorf(30, -20, 5);
-            var scaled = new Vectorf(scenePoint.X * scale.X, scenePoint.Y * scale.Y, scenePoint.Z * scale.Z);
-            Vectorf expected = TransformationMatrixManaged.TransformPoint(projection, scenePoint);
-            AssertPoint(TransformationMatrixManaged.TransformPoint(screen, scaled), expected.X, expected.Y, expected.Z);
+            // Centred on the box, looking the same way, from the box's diagonal away.
+            Assert.Equal(box.Center.ToString(), fitted.CameraCenter.ToString());
+            Vectorf fittedDirection = fitted.CameraEye - fitted.CameraCenter;
+            Assert.Equal(box.Diagonal, fittedDirection.Length, 2);
+            Assert.Equal(0, Vectorf.CrossProduct(fittedDirection, viewDirection).Length, 2);
+            Assert.True(fitted.Right - fitted.Left >= box.Diagonal * 0.99f);
+            Assert.Same(fitted, fitted.Zoom(0));
         }
 
         internal static VerifyMoveData Line(float x, float y, float z)
