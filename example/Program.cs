@@ -11,6 +11,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Windows.Input;
 
 namespace MeldeRix.Example
 {
@@ -21,7 +22,10 @@ namespace MeldeRix.Example
 	/// machine. The plug-in writes the session to example.apilog at EndSession. Then prints what
 	/// the plug-in holds. With --show SECONDS the host keeps the session (and the plug-in's
 	/// window) open that long once the plug-in has processed it, then has the window save the
-	/// toolpath and the tool and print the view, and then ends the session.
+	/// toolpath and the tool and print the view, and then ends the session; with --section it
+	/// first switches on the primary section plane of the first stock. --dexel has the milling
+	/// session select the dexel (voxel) engine, on which the verification measures with the smart
+	/// measure.
 	/// </summary>
 	public static class Program
 	{
@@ -31,6 +35,9 @@ namespace MeldeRix.Example
 		{
 			var listener = new ConsoleListener();
 			var ubvs = new WelrivikUbvs(listener);
+			bool sectionPlane = args.Contains("--section");
+			bool dexel = args.Contains("--dexel");
+			args = args.Where(x => x != "--section" && x != "--dexel").ToArray();
 			int show = Array.IndexOf(args, "--show");
 			if (show >= 0)
 			{
@@ -38,6 +45,10 @@ namespace MeldeRix.Example
 				args = args.Where((x, i) => i != show && i != show + 1).ToArray();
 				listener.EndOfProcessing = () =>
 				{
+					if (sectionPlane)
+					{
+						ubvs.Window.SetSectionPlaneEnabled(ubvs.Simulation.Stocks.First().Id, true, true);
+					}
 					Thread.Sleep(seconds * 1000);
 					ubvs.Window.SaveToolpath();
 					ubvs.Window.SaveTool();
@@ -63,7 +74,7 @@ namespace MeldeRix.Example
 			}
 			else
 			{
-				StreamSession(ubvs, ApiLogFile, args.Length > 0 ? (SimulationType)Enum.Parse(typeof(SimulationType), args[0]) : SimulationType.Backplot);
+				StreamSession(ubvs, ApiLogFile, args.Length > 0 ? (SimulationType)Enum.Parse(typeof(SimulationType), args[0]) : SimulationType.Backplot, dexel);
 			}
 			PrintSession(ubvs.DataProvider);
 			Console.WriteLine($"  simulation: {ubvs.Simulation?.SimType} at {ubvs.Simulation?.CurrentPosition}, at max step {ubvs.Simulation?.IsAtMaxStep}");
@@ -91,11 +102,18 @@ namespace MeldeRix.Example
 		}
 
 		/// <summary>
-		/// A 100 x 80 x 30 block, a 10 mm end mill, and one pocket pass with an arc.
+		/// A 100 x 80 x 30 block, a 10 mm end mill, and one pocket pass with an arc; the target
+		/// the stock is compared to is the block faced 8 mm deep (inset by 1 mm so that no faces
+		/// meet).
 		/// </summary>
-		public static void StreamSession(ISimulationStream host, string apiLogFile, SimulationType usageMode)
+		public static void StreamSession(ISimulationStream host, string apiLogFile, SimulationType usageMode, bool dexel = false)
 		{
 			host.StartSession(Unit.mm, CreateStartupInfo(false));
+			if (dexel)
+			{
+				host.SelectEngine(true, Optional.None<int>());
+			}
+			host.AddWorkpiece(LatheComponents.LeftStock, CreateBlock(new Vectorf(1, 1, -29), new Vectorf(99, 79, -8)), Color.MediumSeaGreen);
 			StreamMillingData(host);
 			host.SetUsageMode(usageMode, SimulationTypes.Backplot | SimulationTypes.Verify);
 			host.EndSession(apiLogFile);
@@ -241,6 +259,10 @@ namespace MeldeRix.Example
 
 		/// <summary>
 		/// The settings file beside the program (DorririaSimulatorDefaults.xml) shows the toolpath.
+		/// The bindings: the arrows pan (with Ctrl they rotate), + and - on the number pad zoom, F
+		/// fits, Ctrl+1 to Ctrl+7 show the views; dragging with the left button rotates, with
+		/// Shift about the view axis, with X, Y or Z held about that axis; the middle button pans,
+		/// the right button zooms (with Shift the other way).
 		/// </summary>
 		private static UbvsStartupInfo CreateStartupInfo(bool iofFlavour)
 		{
@@ -249,7 +271,49 @@ namespace MeldeRix.Example
 				clearCachedOperations = true,
 				IOFFlavour = iofFlavour,
 				PathInfo = new WelrivikPathInfo { PathToXmlSettings = AppDomain.CurrentDomain.BaseDirectory },
+				KeyBindings = new WelrivikKeyBindings
+				{
+					m_zoomIn = Keystroke(Key.Add, ModifierKeys.None, "Num +"),
+					m_zoomOut = Keystroke(Key.Subtract, ModifierKeys.None, "Num -"),
+					m_paneUp = Keystroke(Key.Up, ModifierKeys.None, "Up"),
+					m_paneDown = Keystroke(Key.Down, ModifierKeys.None, "Down"),
+					m_paneLeft = Keystroke(Key.Left, ModifierKeys.None, "Left"),
+					m_paneRight = Keystroke(Key.Right, ModifierKeys.None, "Right"),
+					m_centerRotateUp = Keystroke(Key.Up, ModifierKeys.Control, "Ctrl+Up"),
+					m_centerRotateDown = Keystroke(Key.Down, ModifierKeys.Control, "Ctrl+Down"),
+					m_centerRotateLeft = Keystroke(Key.Left, ModifierKeys.Control, "Ctrl+Left"),
+					m_centerRotateRight = Keystroke(Key.Right, ModifierKeys.Control, "Ctrl+Right"),
+					m_fitToScreen = Keystroke(Key.F, ModifierKeys.None, "F"),
+					m_viewFront = Keystroke(Key.D1, ModifierKeys.Control, "Ctrl+1"),
+					m_viewBack = Keystroke(Key.D2, ModifierKeys.Control, "Ctrl+2"),
+					m_viewLeft = Keystroke(Key.D3, ModifierKeys.Control, "Ctrl+3"),
+					m_viewRight = Keystroke(Key.D4, ModifierKeys.Control, "Ctrl+4"),
+					m_viewTop = Keystroke(Key.D5, ModifierKeys.Control, "Ctrl+5"),
+					m_viewBottom = Keystroke(Key.D6, ModifierKeys.Control, "Ctrl+6"),
+					m_viewIso = Keystroke(Key.D7, ModifierKeys.Control, "Ctrl+7"),
+				},
+				MouseMoveBindings = new WelrivikMouseBindings
+				{
+					m_rotateMouse = MouseDrag(Key.None, ModifierKeys.None, MouseButtonState.Pressed, MouseButtonState.Released, MouseButtonState.Released, "Left"),
+					m_rotateMouseAxis = MouseDrag(Key.None, ModifierKeys.Shift, MouseButtonState.Pressed, MouseButtonState.Released, MouseButtonState.Released, "Shift+Left"),
+					m_rotateMouseX = MouseDrag(Key.X, ModifierKeys.None, MouseButtonState.Pressed, MouseButtonState.Released, MouseButtonState.Released, "X+Left"),
+					m_rotateMouseY = MouseDrag(Key.Y, ModifierKeys.None, MouseButtonState.Pressed, MouseButtonState.Released, MouseButtonState.Released, "Y+Left"),
+					m_rotateMouseZ = MouseDrag(Key.Z, ModifierKeys.None, MouseButtonState.Pressed, MouseButtonState.Released, MouseButtonState.Released, "Z+Left"),
+					m_paneMouse = MouseDrag(Key.None, ModifierKeys.None, MouseButtonState.Released, MouseButtonState.Pressed, MouseButtonState.Released, "Middle"),
+					m_zoomMouse = MouseDrag(Key.None, ModifierKeys.None, MouseButtonState.Released, MouseButtonState.Released, MouseButtonState.Pressed, "Right"),
+					m_zoomInvertMouse = MouseDrag(Key.None, ModifierKeys.Shift, MouseButtonState.Released, MouseButtonState.Released, MouseButtonState.Pressed, "Shift+Right"),
+				},
 			};
+		}
+
+		private static WelrivikKeyGesture Keystroke(Key key, ModifierKeys modifiers, string text)
+		{
+			return new WelrivikKeyGesture(key, modifiers, MouseButtonState.Released, MouseButtonState.Released, MouseButtonState.Released, text);
+		}
+
+		private static WelrivikKeyGesture MouseDrag(Key key, ModifierKeys modifiers, MouseButtonState left, MouseButtonState middle, MouseButtonState right, string text)
+		{
+			return new WelrivikKeyGesture(key, modifiers, left, middle, right, text);
 		}
 
 		private static ToolInfo CreateToolInfo()

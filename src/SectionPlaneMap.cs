@@ -6,8 +6,9 @@ namespace MeldeRix
 {
     /// <summary>
     /// Keeps the primary and secondary section plane of each stock. New planes pass through the
-    /// given center (primary normal X, secondary normal Y) and start disabled. When a stock's
-    /// center moves, both planes move with it, so their place relative to the stock is kept.
+    /// given center (primary normal X, secondary normal Y) and start disabled; nothing in the
+    /// settings or the stream switches them on, SetEnabled does. When a stock's center moves,
+    /// both planes move with it, so their place relative to the stock is kept.
     /// </summary>
     public class SectionPlaneMap : ISectionPlaneMap
     {
@@ -57,6 +58,22 @@ namespace MeldeRix
             {
                 CreateSectionPlanesIfNotExist(stockId, new Vectorf());
                 return m_entries[stockId].Planes;
+            }
+        }
+
+        /// <summary>
+        /// Switches the primary or the secondary plane of a stock on or off; it keeps its normal,
+        /// shift and colour.
+        /// </summary>
+        public void SetEnabled(StockId stockId, bool primary, bool enabled)
+        {
+            lock (m_lock)
+            {
+                CreateSectionPlanesIfNotExist(stockId, new Vectorf());
+                Entry entry = m_entries[stockId];
+                SectionPlaneDefinition plane = primary ? entry.Planes.First : entry.Planes.Second;
+                plane = new SectionPlaneDefinition(plane.NormalDirection, plane.Shift, enabled, plane.Color);
+                entry.Planes = primary ? new PlanePair(plane, entry.Planes.Second) : new PlanePair(entry.Planes.First, plane);
             }
         }
 

@@ -21,9 +21,10 @@ namespace MeldeRix
 	/// rendering, seen through a <see cref="CameraView"/> that the <see cref="CameraAnimator"/>
 	/// moves. It runs on a UI thread of its own (see <see cref="Open"/>), so the host's thread that
 	/// streams and steps the simulation is not blocked. It applies the views the host sends
-	/// (ISyncViewHandler) and renders the view for the host's print (IPrintHandler).
+	/// (ISyncViewHandler) and renders the view for the host's print (IPrintHandler). Mouse, keys
+	/// and touch are handled in SimulationWindow.Input.cs.
 	/// </summary>
-	public class SimulationWindow : Form, ICameraAnimatorInteractor, ISyncViewHandler, IPrintHandler
+	public partial class SimulationWindow : Form, ICameraAnimatorInteractor, ISyncViewHandler, IPrintHandler
 	{
 		private readonly DataProvider dataProvider;
 		private readonly Simulation simulation;
@@ -42,8 +43,8 @@ namespace MeldeRix
 		/// </summary>
 		private int stepPending;
 
-		// The offscreen buffers print tiles are drawn into; kept while the tiles have one size,
-		// released by Finish.
+		// The offscreen buffers print tiles and the smart measure's stencil pass are drawn into;
+		// kept while they have one size, released by Finish.
 		private int printFramebuffer;
 		private int printColorBuffer;
 		private int printDepthBuffer;
@@ -64,6 +65,7 @@ namespace MeldeRix
 			glControl.Resize += GlControl_Resize;
 			Controls.Add(glControl);
 			cameraAnimator = new CameraAnimator(this);
+			AttachInput();
 		}
 
 		/// <summary>
@@ -117,6 +119,7 @@ namespace MeldeRix
 			rendering.Register(simulation, Optional.None<IMachineDisplayAttributes>(), Optional.None<IToolpathAnalysisChangedNotifier>());
 			simulation.Triangulate();
 			SetInitialView();
+			InitializeInput();
 		}
 
 		/// <summary>
@@ -125,6 +128,7 @@ namespace MeldeRix
 		protected override void OnFormClosed(FormClosedEventArgs e)
 		{
 			rendering.Broadcaster.RedrawRequired -= Broadcaster_RedrawRequired;
+			ReleaseInput();
 			CameraView view = GetCameraView();
 			listener.UpdateLastViewUsed(view.CameraCenter, view.CameraEye, view.CameraUpDir, view.GetVirtualWidth());
 
@@ -185,16 +189,40 @@ namespace MeldeRix
 
 		/// <summary>
 		/// Draws a part of the view into a viewport of the given size: the part is given in
-		/// fractions of the view, from its top left corner (the whole view is 0, 0, 1, 1). The
-		/// projection is the view's orthographic box cut to the part, the modelview the view's
-		/// look-at times the rendering's focus transform.
+		/// fractions of the view, from its top left corner (the whole view is 0, 0, 1, 1). With
+		/// the ini flag DrawInPickingMode the picking pass is shown instead. The smart measure's
+		/// labels are drawn over the scene.
 		/// </summary>
 		private void DrawView(CameraView view, Size viewport, RectangleF part, float dipScalingFactor, bool withGnomon)
 		{
 			GL.Viewport(0, 0, viewport.Width, viewport.Height);
+			if (UbvsIniParams.DrawInPickingMode)
+			{
+				DrawPickingPass(view, viewport, part, new RenderingOptions { IsPicking = true, IdentifyObject = true, DIPScalingFactor = dipScalingFactor });
+				return;
+			}
 			GL.Clear(ClearBufferMask.ColorBufferBit | ClearBufferMask.DepthBufferBit | ClearBufferMask.StencilBufferBit);
 			DrawBackground(part);
 
+			Matrix4 lookAt = LoadView(view, part, out Matrix4 focus);
+			rendering.PrepareDraw(simulation);
+			rendering.Draw(simulation, parameters, new RenderingOptions { DIPScalingFactor = dipScalingFactor });
+			GetSmartMeasure()?.DrawLabels(parameters);
+
+			// The gnomon's letters are drawn by OpenGLText, which calls user32 and wgl: Windows only.
+			if (withGnomon && parameters.GetShowGnomon() && Configuration.RunningOnWindows)
+			{
+				GL.LoadMatrix(ref lookAt);
+				gnomon.ShowCross(view, focus, dataProvider.Wcs.Cast().ConvertToOpenGL());
+			}
+		}
+
+		/// <summary>
+		/// Loads the view's projection (its orthographic box cut to the part) and modelview (its
+		/// look-at times the rendering's focus transform); returns the look-at.
+		/// </summary>
+		private Matrix4 LoadView(CameraView view, RectangleF part, out Matrix4 focus)
+		{
 			float width = view.Right - view.Left;
 			float height = view.Top - view.Bottom;
 			GL.MatrixMode(MatrixMode.Projection);
@@ -205,18 +233,9 @@ namespace MeldeRix
 			GL.MatrixMode(MatrixMode.Modelview);
 			Matrix4 lookAt = Matrix4.LookAt(ToVector3(view.CameraEye), ToVector3(view.CameraCenter), ToVector3(view.CameraUpDir));
 			GL.LoadMatrix(ref lookAt);
-			Matrix4 focus = rendering.GetSimulationRendering(simulation).GetFocusTransform().ConvertToOpenGL();
+			focus = rendering.GetSimulationRendering(simulation).GetFocusTransform().ConvertToOpenGL();
 			GL.MultMatrix(ref focus);
-
-			rendering.PrepareDraw(simulation);
-			rendering.Draw(simulation, parameters, new RenderingOptions { DIPScalingFactor = dipScalingFactor });
-
-			// The gnomon's letters are drawn by OpenGLText, which calls user32 and wgl: Windows only.
-			if (withGnomon && parameters.GetShowGnomon() && Configuration.RunningOnWindows)
-			{
-				GL.LoadMatrix(ref lookAt);
-				gnomon.ShowCross(view, focus, dataProvider.Wcs.Cast().ConvertToOpenGL());
-			}
+			return lookAt;
 		}
 
 		/// <summary>
@@ -501,12 +520,20 @@ namespace MeldeRix
 			var part = new RectangleF((float)tile.X / region.Width, (float)tile.Y / region.Height,
 			                          (float)tile.Width / region.Width, (float)tile.Height / region.Height);
 			DrawView(view, tile.Size, part, dipScalingFactor, withGnomon);
-
-			var image = new Bitmap(tile.Width, tile.Height, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
-			BitmapData bits = image.LockBits(new Rectangle(Point.Empty, tile.Size), ImageLockMode.WriteOnly, image.PixelFormat);
-			GL.ReadPixels(0, 0, tile.Width, tile.Height, OpenTK.Graphics.OpenGL.PixelFormat.Bgra, PixelType.UnsignedByte, bits.Scan0);
-			image.UnlockBits(bits);
+			Bitmap image = ReadImage(tile.Size);
 			GL.BindFramebuffer(FramebufferTarget.Framebuffer, 0);
+			return image;
+		}
+
+		/// <summary>
+		/// The image of the bound framebuffer's lower left part of the given size.
+		/// </summary>
+		private static Bitmap ReadImage(Size size)
+		{
+			var image = new Bitmap(size.Width, size.Height, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
+			BitmapData bits = image.LockBits(new Rectangle(Point.Empty, size), ImageLockMode.WriteOnly, image.PixelFormat);
+			GL.ReadPixels(0, 0, size.Width, size.Height, OpenTK.Graphics.OpenGL.PixelFormat.Bgra, PixelType.UnsignedByte, bits.Scan0);
+			image.UnlockBits(bits);
 			// GL's rows run from the bottom up.
 			image.RotateFlip(RotateFlipType.RotateNoneFlipY);
 			return image;

@@ -28,6 +28,8 @@ namespace MeldeRix
         private readonly ISmartMeasureAccess m_smartMeasureAccess;
         private readonly IEnumerable<Stock> m_stocks;
         private readonly MouseControl m_mouseControl;
+        /// <summary>The window sets here whether Shift is held, which the mouse control does not see.</summary>
+        public MouseControlCallbacks MouseControlCallbacks { get; } = new MouseControlCallbacks();
         private readonly LabelDraw m_labelDraw;
         private SimulationPosition m_previousSimulationPosition;
         private readonly Dictionary<int, SmartMeasureLabel> m_labels;
@@ -42,7 +44,7 @@ namespace MeldeRix
             m_labels = new Dictionary<int, SmartMeasureLabel>();
             m_savingStockLock = savingStockLock;
 
-            m_mouseControl = new MouseControl(m_smartMeasureAccess.GetTool(), new MouseControlCallbacks());
+            m_mouseControl = new MouseControl(m_smartMeasureAccess.GetTool(), MouseControlCallbacks);
 
             m_labelDraw = new LabelDraw();
             m_labelDraw.Style.Font = "Lucida Sans Typewriter";
@@ -93,6 +95,11 @@ namespace MeldeRix
 
         public override void Draw(RenderingOptions renderingOptions, ICollection<RenderableItem> transparentItems, ICollection<IOverlayDrawCallback> overlays)
         {
+            // The measure points are drawn in plain colours, which a picking pass would read as ids.
+            if (renderingOptions.IsPicking)
+            {
+                return;
+            }
             // Set every frame from the DIP factor. It also drives the leader line width and
             // stipple.
             m_smartMeasureAccess.GetTool().DrawStyle.Scale = renderingOptions.DIPScalingFactor;

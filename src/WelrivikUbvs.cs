@@ -201,9 +201,8 @@ namespace MeldeRix
 		}
 
 		/// <summary>
-		/// The session's data is complete here. Creating the simulations of the usage mode (those
-		/// allowTabsFlags allows), the main rendering and the window, and running the simulation
-		/// come in here.
+		/// The session's data is complete here: creates the usage mode's simulation, opens the
+		/// window on it and runs it to the end.
 		/// </summary>
 		private void RunSession(SimulationType startupModel, SimulationTypes allowTabsFlags)
 		{
@@ -336,7 +335,8 @@ namespace MeldeRix
 		}
 
 		/// <summary>
-		/// Acts on the running simulation, which RunSession starts.
+		/// Only logged: the simulation runs to its end within SetUsageMode, so no operation is left
+		/// to skip.
 		/// </summary>
 		public void SkipCurrentOperation()
 		{
@@ -344,7 +344,8 @@ namespace MeldeRix
 		}
 
 		/// <summary>
-		/// Acts on the running simulation, which RunSession starts.
+		/// Only logged: the simulation runs to its end within SetUsageMode, so no operation is left
+		/// to skip.
 		/// </summary>
 		public void SkipAllOperations()
 		{

@@ -467,7 +467,8 @@ namespace MeldeRix.CNCSimVisualization
                 GL.StencilOp(StencilOp.Keep, StencilOp.Keep, StencilOp.Replace);
                 GL.StencilFunc(StencilFunction.Always, (int)Measure.Drawing.GetSurfaceStencilIdx(measureId), 0xFF);
             }
-            if ((mode & DrawMode.MuDrawAsSolidBit) != 0)
+            // A picking pass draws the solids (RenderableNode asks for flat shading and picking only).
+            if ((mode & (DrawMode.MuDrawAsSolidBit | DrawMode.MuDrawPicking)) != 0)
             {
                 if (picking || flat)
                 {

@@ -56,7 +56,8 @@ namespace MeldeRix.Streaming.Model
                 Control = (this.ModifierKeys & ModifierKeys.Control) == ModifierKeys.Control,
                 Shift = (this.ModifierKeys & ModifierKeys.Shift) == ModifierKeys.Shift,
             };
-            Keys key = (Keys)KeyInterop.VirtualKeyFromKey(this.Key);
+            // Key.None maps to no virtual key; KeyInterop is not asked (Mono does not implement it).
+            Keys key = this.Key == Key.None ? Keys.None : (Keys)KeyInterop.VirtualKeyFromKey(this.Key);
             if (key != Keys.None)
                 mi.Keys.Add(key);
             return mi;
