@@ -335,45 +335,15 @@ namespace MeldeRix.CNCSim
         private static void WriteMesh(BinaryWriter writer, Meshf mesh)
         {
             writer.Write(mesh != null);
-            if (mesh == null)
+            if (mesh != null)
             {
-                return;
-            }
-            writer.Write((int)mesh.Units);
-            writer.Write(mesh.PointCount);
-            foreach (Vectorf p in mesh.Points)
-            {
-                writer.Write(p.X);
-                writer.Write(p.Y);
-                writer.Write(p.Z);
-            }
-            writer.Write(mesh.TriangleCount);
-            foreach (MeshTriangle t in mesh.Triangles)
-            {
-                writer.Write(t.Idx1);
-                writer.Write(t.Idx2);
-                writer.Write(t.Idx3);
+                VerifierGeometry.WriteMesh(writer, mesh);
             }
         }
 
         private static Meshf ReadMesh(BinaryReader reader)
         {
-            if (!reader.ReadBoolean())
-            {
-                return null;
-            }
-            var mesh = new Meshf((Unit)reader.ReadInt32());
-            int pointCount = reader.ReadInt32();
-            for (int i = 0; i < pointCount; ++i)
-            {
-                mesh.AddPoint(new Vectorf(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle()));
-            }
-            int triangleCount = reader.ReadInt32();
-            for (int i = 0; i < triangleCount; ++i)
-            {
-                mesh.AddTriangle(reader.ReadInt32(), reader.ReadInt32(), reader.ReadInt32());
-            }
-            return mesh;
+            return reader.ReadBoolean() ? VerifierGeometry.ReadMesh(reader) : null;
         }
     }
 
@@ -387,7 +357,7 @@ namespace MeldeRix.CNCSim
             float bestSq = float.MaxValue;
             foreach (MeshTriangle t in mesh.Triangles)
             {
-                Vectorf q = ClosestPointOnTriangle(p, mesh.Points[t.Idx1], mesh.Points[t.Idx2], mesh.Points[t.Idx3]);
+                Vectorf q = VerifierGeometry.ClosestPointOnTriangle(p, mesh.Points[t.Idx1], mesh.Points[t.Idx2], mesh.Points[t.Idx3]);
                 float sq = (q - p).LengthSq;
                 if (sq < bestSq)
                 {
@@ -396,51 +366,6 @@ namespace MeldeRix.CNCSim
                 }
             }
             return best;
-        }
-
-        /// <summary>Nearest point of triangle abc to p, by the Voronoi region of p.</summary>
-        private static Vectorf ClosestPointOnTriangle(Vectorf p, Vectorf a, Vectorf b, Vectorf c)
-        {
-            Vectorf ab = b - a;
-            Vectorf ac = c - a;
-            Vectorf ap = p - a;
-            float d1 = ab * ap;
-            float d2 = ac * ap;
-            if (d1 <= 0 && d2 <= 0)
-            {
-                return new Vectorf(a);
-            }
-            Vectorf bp = p - b;
-            float d3 = ab * bp;
-            float d4 = ac * bp;
-            if (d3 >= 0 && d4 <= d3)
-            {
-                return new Vectorf(b);
-            }
-            float vc = d1 * d4 - d3 * d2;
-            if (vc <= 0 && d1 >= 0 && d3 <= 0)
-            {
-                return a + ab * (d1 / (d1 - d3));
-            }
-            Vectorf cp = p - c;
-            float d5 = ab * cp;
-            float d6 = ac * cp;
-            if (d6 >= 0 && d5 <= d6)
-            {
-                return new Vectorf(c);
-            }
-            float vb = d5 * d2 - d1 * d6;
-            if (vb <= 0 && d2 >= 0 && d6 <= 0)
-            {
-                return a + ac * (d2 / (d2 - d6));
-            }
-            float va = d3 * d6 - d5 * d4;
-            if (va <= 0 && (d4 - d3) >= 0 && (d5 - d6) >= 0)
-            {
-                return b + (c - b) * ((d4 - d3) / ((d4 - d3) + (d5 - d6)));
-            }
-            float denom = 1 / (va + vb + vc);
-            return a + ab * (vb * denom) + ac * (vc * denom);
         }
     }
 }
