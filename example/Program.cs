@@ -514,7 +514,9 @@ namespace MeldeRix.Example
 		{
 			File.WriteAllLines(path, geometries.Select(x => x.Geometry is Line3d line
 				? $"line {line.Start} {line.End} {x.Color.Name} {x.LineWidth}"
-				: $"{x.Geometry.GetType().Name} length {x.Geometry.Length} {x.Color.Name} {x.LineWidth}"));
+				: x.Geometry is Polyline3dd polyline
+					? $"polyline {string.Join(" ", polyline.Points)} {x.Color.Name} {x.LineWidth}"
+					: $"{x.Geometry.GetType().Name} length {x.Geometry.Length} {x.Color.Name} {x.LineWidth}"));
 		}
 	}
 }
