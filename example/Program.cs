@@ -167,6 +167,11 @@ namespace MeldeRix.Example
 			host.SetIOFStocks(new SerializableDictionary<string, Serializable<Meshf>> { ["Stock"] = CreateBlock(new Vectorf(30, 20, -30), new Vectorf(70, 60, 0)) });
 			host.SetIOFWorkpieces(new SerializableDictionary<string, Serializable<Meshf>> { ["Stock"] = CreateBlock(new Vectorf(35, 25, -30), new Vectorf(65, 55, -5)) });
 			host.SetIOFTool(CreateToolInfo(), CreateEndMill(), "Tool", "Stock");
+			// The arm's toolpath on the stock is exported 100 above the machine's zero.
+			host.SetIOFToolpathExportTransforms(new SerializableDictionary<ArmOrTurretStockPair, Serializable<TransformationMatrixManaged>>
+			{
+				[new ArmOrTurretStockPair("Arm", "Stock")] = TransformationMatrixManaged.Create3dTranslation(0, 0, 100),
+			});
 			host.AddIOFOperation(new OperationInfo { OperationNo = 1, OperationId = new OperationId { Id = 1 } }, Optional.None<IColumnId[]>());
 			host.AddIOFMove(new MoveInfo { type = MoveType.Rapid }, new IOFMoveAttributes(), Segments(Segment(-30, 0, 10, 0)));
 			host.AddIOFMove(new MoveInfo { type = MoveType.Feed }, new IOFMoveAttributes(), Segments(Segment(30, 0, 10, 0)));

@@ -1,0 +1,57 @@
+using System.IO;
+using System.Linq;
+using System.Threading;
+using MeldeRix.Example;
+using Xunit;
+
+namespace MeldeRix.Tests
+{
+    /// <summary>
+    /// The host callbacks that need the plug-in's window (an X display; the README runs the tests
+    /// under Xvfb). The example's listener writes the saved toolpath to toolpath.txt.
+    /// </summary>
+    [Collection("Window")]
+    public class WindowTests
+    {
+        private static string[] SaveToolpath(System.Action<WelrivikUbvs> streamSession)
+        {
+            var listener = new ConsoleListener();
+            var ubvs = new WelrivikUbvs(listener);
+            string[] lines = null;
+            // The window builds the toolpath while it draws, so the host asks until it has one.
+            listener.EndOfProcessing = () =>
+            {
+                for (int i = 0; i < 100 && (lines == null || lines.Length == 0); i++)
+                {
+                    Thread.Sleep(200);
+                    ubvs.Window.SaveToolpath();
+                    lines = File.ReadAllLines("toolpath.txt");
+                }
+            };
+            streamSession(ubvs);
+            return lines;
+        }
+
+        [Fact]
+        public void SavedToolpathHoldsTheLinesOfTheMoves()
+        {
+            string[] lines = SaveToolpath(ubvs => Program.StreamSession(ubvs, null, SimulationType.Backplot));
+
+            Assert.Equal(5, lines.Length);
+            Assert.StartsWith("line (10, 10, 20) (10, 10, -5)", lines[0]);
+            Assert.StartsWith("line (10, 10, -5) (60, 10, -5)", lines[1]);
+            Assert.StartsWith("line (80, 70, -5) (80, 70, 20)", lines[4]);
+        }
+
+        [Fact]
+        public void SavedIofToolpathIsMovedIntoExportSpace()
+        {
+            string[] lines = SaveToolpath(ubvs => Program.StreamIOFSession(ubvs, null));
+
+            // Every point of the arm's toolpath on the stock is lifted by the export transform.
+            Assert.NotEmpty(lines);
+            Assert.All(lines, line => Assert.StartsWith("polyline", line));
+            Assert.Contains(", 110)", lines[0]);
+        }
+    }
+}
