@@ -5,15 +5,17 @@ using System.Linq;
 namespace MeldeRix
 {
     /// <summary>
-    /// A tool holder: a profile revolved around Z, given as (radius, height) points from bottom to
-    /// top in its own unit. A tool places it on top of its arbor.
+    /// A part of a tool given as a profile revolved around Z: (radius, height) points from bottom
+    /// to top in its own unit.
     /// </summary>
-    public class ToolHolder
+    public abstract class RevolvedToolComponent
     {
         private readonly Point2d<double>[] profile;
+        private readonly ToolPartFlags part;
 
-        public ToolHolder(Unit units, params Point2d<double>[] profile)
+        protected RevolvedToolComponent(ToolPartFlags part, Unit units, Point2d<double>[] profile)
         {
+            this.part = part;
             Units = units;
             this.profile = (profile ?? new Point2d<double>[0]).Select(p => new Point2d<double>(p.X, p.Y)).ToArray();
         }
@@ -22,12 +24,23 @@ namespace MeldeRix
 
         internal ToolPart CreatePart(Unit toolUnits, double baseZ)
         {
-            return ToolComponentProfile.CreatePart(ToolPartFlags.Holder, profile, Units, toolUnits, baseZ);
+            return ToolComponentProfile.CreatePart(part, profile, Units, toolUnits, baseZ);
         }
 
         internal void Write(BinaryWriter writer)
         {
             ToolComponentProfile.Write(writer, Units, profile);
+        }
+    }
+
+    /// <summary>
+    /// A tool holder; a tool places it on top of its arbor.
+    /// </summary>
+    public class ToolHolder : RevolvedToolComponent
+    {
+        public ToolHolder(Unit units, params Point2d<double>[] profile)
+            : base(ToolPartFlags.Holder, units, profile)
+        {
         }
 
         internal static ToolHolder Read(BinaryReader reader)
@@ -38,30 +51,14 @@ namespace MeldeRix
     }
 
     /// <summary>
-    /// A tool arbor (adapter) between the tool's shaft and its holder: a profile revolved around
-    /// Z, given as (radius, height) points from bottom to top in its own unit; none for an empty
+    /// A tool arbor (adapter) between the tool's shaft and its holder; no points for an empty
     /// arbor.
     /// </summary>
-    public class ToolArbor
+    public class ToolArbor : RevolvedToolComponent
     {
-        private readonly Point2d<double>[] profile;
-
         public ToolArbor(Unit units, params Point2d<double>[] profile)
+            : base(ToolPartFlags.Arbor, units, profile)
         {
-            Units = units;
-            this.profile = (profile ?? new Point2d<double>[0]).Select(p => new Point2d<double>(p.X, p.Y)).ToArray();
-        }
-
-        internal Unit Units { get; }
-
-        internal ToolPart CreatePart(Unit toolUnits, double baseZ)
-        {
-            return ToolComponentProfile.CreatePart(ToolPartFlags.Arbor, profile, Units, toolUnits, baseZ);
-        }
-
-        internal void Write(BinaryWriter writer)
-        {
-            ToolComponentProfile.Write(writer, Units, profile);
         }
 
         internal static ToolArbor Read(BinaryReader reader)
