@@ -529,8 +529,8 @@ namespace MeldeRix
 
 		/// <summary>
 		/// Runs the smart measure's picking, which draws into depth and stencil and reads them
-		/// back, in the offscreen buffers of the window's size with the window's view: the
-		/// window's own framebuffer need not have a stencil buffer (it has none under Xvfb).
+		/// back, in the offscreen buffers of the window's size with the window's view, so that
+		/// it does not depend on a stencil buffer in the window's own framebuffer.
 		/// </summary>
 		private void InStencilView(Action action)
 		{

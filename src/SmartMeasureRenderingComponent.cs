@@ -95,11 +95,6 @@ namespace MeldeRix
 
         public override void Draw(RenderingOptions renderingOptions, ICollection<RenderableItem> transparentItems, ICollection<IOverlayDrawCallback> overlays)
         {
-            // The measure points are drawn in plain colours, which a picking pass would read as ids.
-            if (renderingOptions.IsPicking)
-            {
-                return;
-            }
             // Set every frame from the DIP factor. It also drives the leader line width and
             // stipple.
             m_smartMeasureAccess.GetTool().DrawStyle.Scale = renderingOptions.DIPScalingFactor;

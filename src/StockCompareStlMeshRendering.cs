@@ -52,8 +52,8 @@ namespace MeldeRix
                 m_renderer.AlphaChannel = SimulationParameters.GetWorkpieceAlpha();
                 // assumes the mesh local and world coordinate systems are identical
                 foreach (LatheComponents components in SimulationData.Kinematics.Stocks.Keys) {
-                    // draw with world axis-alignment; before the first move at the default stock position
-                    var openGLTransform = ManagedConverters.ConvertToOpenGL(SimulationPosition == null ? SimulationData.DefaultStockPosition.Cast() : SimulationData.VerifyOperations[SimulationPosition.OperationIndex][SimulationPosition.MoveIndex].MachinePosition[components]);
+                    // draw with world axis-alignment
+                    var openGLTransform = ManagedConverters.ConvertToOpenGL(SimulationData.VerifyOperations[SimulationPosition.OperationIndex][SimulationPosition.MoveIndex].MachinePosition[components]);
                     // The push and pop keep each stock's machine transform from leaking into the
                     // next stock or into later drawing.
                     OpenTK.Graphics.OpenGL.GL.PushMatrix();

@@ -201,8 +201,8 @@ namespace MeldeRix
 		}
 
 		/// <summary>
-		/// The session's data is complete here: creates the usage mode's simulation, opens the
-		/// window on it and runs it to the end.
+		/// The session's data is complete here: creates the usage mode's simulation, runs it to
+		/// the end and opens the window on it.
 		/// </summary>
 		private void RunSession(SimulationType startupModel, SimulationTypes allowTabsFlags)
 		{
@@ -213,11 +213,11 @@ namespace MeldeRix
 			Simulation.SignalEvent += (sender, e) => listener.SignalEvent(Simulation.GetCategory(), e.Message);
 			Simulation.InitializeSimulation(false);
 			Simulation.InitializeTargets();
-			OpenWindow();
 			if (Simulation.IsAutoStartEnabled)
 			{
 				RunToEnd();
 			}
+			OpenWindow();
 			listener.FireOnEndOfProcessing();
 		}
 
@@ -285,11 +285,9 @@ namespace MeldeRix
 			while (next.HasValue)
 			{
 				Simulation.NextStep(next.Value, false);
-				Window?.OnSimulationStepped();
 				next = Simulation.CurrentPosition.Next();
 			}
 			Simulation.Flush();
-			Window?.OnSimulationStepped();
 			Simulation.OnSimulationStopped();
 		}
 

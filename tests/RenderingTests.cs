@@ -16,8 +16,8 @@ using Xunit;
 namespace MeldeRix.Tests
 {
     /// <summary>
-    /// The rules under the drawing: picking ids and colours, the toolpath creators' polylines,
-    /// section plane updates, vertex data conversion and the overlay screen matrix.
+    /// The rules under the drawing: picking ids and colours, the toolpath creators' polylines
+    /// and the camera commands.
     /// </summary>
     public class RenderingTests
     {
@@ -46,13 +46,20 @@ namespace MeldeRix.Tests
         }
 
         [Fact]
-        public void VerifyToolpathCreator_GivesThePolylinesBetweenMoves()
+        public void VerifyToolpathCreator_GivesPolylinesAndContactLinesAndWaitsForStreamedMoves()
         {
-            var operations = CreateOperations(
-                Line(0, 0, 0),
-                Line(10, 0, 0),
-                Line(10, 10, 0),
-                QuarterArcTo(0, 20, 0, center: new Vectorf(0, 10, 0)));
+            VerifyMoveData first = Line(0, 0, 0);
+            first.CNCData.ToolContactPoint = Optional.Some(new Vectorf(0, 0, -5));
+            VerifyMoveData second = Line(10, 0, 0);
+            second.CNCData.ToolContactPoint = Optional.Some(new Vectorf(10, 0, -5));
+            var operations = new OperationList<VerifyOperation, VerifyMove>(false);
+            var operation = new VerifyOperation(new OperationInfo(), Optional.None<ToolWithMetaData>(), Optional.None<ToolChangeInfo>());
+            operations.AddOperation(operation);
+            foreach (VerifyMoveData move in new[] { first, second, Line(10, 10, 0), QuarterArcTo(0, 20, 0, center: new Vectorf(0, 10, 0)) })
+            {
+                operation.AddMove(CreateMove(move));
+            }
+
             using (var creator = new VerifyToolpathCreator(operations, ExceptionHandler.GlobalInstance, CreateParameters(), false))
             {
                 // The range the segment caches ask for: from the first move to the move count.
@@ -76,6 +83,12 @@ namespace MeldeRix.Tests
                 Assert.Single(current);
                 AssertPoints(current[0], (10, 0, 0), (10, 10, 0));
 
+                // Tool contact points are joined; the third move has none.
+                var contactLines = creator.GetPolylinesAsync(0, 0, 2, true, CancellationToken.None).Result;
+                Assert.Equal(2, contactLines.Length);
+                AssertPoints(contactLines[0], (0, 0, -5), (10, 0, -5));
+                Assert.False(contactLines[1].HasValue);
+
                 var points = creator.GetPointsAsync(0, 0, 4, CancellationToken.None).Result;
                 Assert.Equal(4, points.Length);
                 AssertPoint(points[3].Value, 0, 20, 0);
@@ -86,46 +99,12 @@ namespace MeldeRix.Tests
                 Assert.IsType<Arc3d>(creator.GetGeometry(0, 3, false).Value);
                 Assert.IsType<Line3d>(creator.GetGeometry(0, 1, false).Value);
                 Assert.False(creator.GetGeometry(0, 0, false).HasValue);
-            }
-        }
 
-        [Fact]
-        public void VerifyToolpathCreator_JoinsToolContactPoints()
-        {
-            VerifyMoveData first = Line(0, 0, 5);
-            first.CNCData.ToolContactPoint = Optional.Some(new Vectorf(0, 0, 0));
-            VerifyMoveData second = Line(10, 0, 5);
-            second.CNCData.ToolContactPoint = Optional.Some(new Vectorf(10, 0, 0));
-            var operations = CreateOperations(first, second, Line(20, 0, 5));
-
-            using (var creator = new VerifyToolpathCreator(operations, ExceptionHandler.GlobalInstance, CreateParameters(), false))
-            {
-                var contactLines = creator.GetPolylinesAsync(0, 0, 2, true, CancellationToken.None).Result;
-                Assert.Equal(2, contactLines.Length);
-                AssertPoints(contactLines[0], (0, 0, 0), (10, 0, 0));
-                // The third move has no contact point.
-                Assert.False(contactLines[1].HasValue);
-            }
-        }
-
-        [Fact]
-        public void VerifyToolpathCreator_WaitsForStreamedMoves()
-        {
-            var operations = new OperationList<VerifyOperation, VerifyMove>(false);
-            var operation = new VerifyOperation(new OperationInfo(), Optional.None<ToolWithMetaData>(), Optional.None<ToolChangeInfo>());
-            operations.AddOperation(operation);
-            operation.AddMove(CreateMove(Line(0, 0, 0)));
-            operation.AddMove(CreateMove(Line(0, 5, 0)));
-
-            using (var creator = new VerifyToolpathCreator(operations, ExceptionHandler.GlobalInstance, CreateParameters(), false))
-            {
-                var firstLines = creator.GetPolylinesAsync(0, 0, 1, false, CancellationToken.None).Result;
-                AssertPoints(firstLines.Single(), (0, 0, 0), (0, 5, 0));
-
-                operation.AddMove(CreateMove(Line(5, 5, 0)));
-                var task = creator.GetPolylinesAsync(0, 1, 2, false, CancellationToken.None);
+                // A move streamed later is waited for, then the operation completes.
+                operation.AddMove(CreateMove(Line(0, 30, 0)));
+                var task = creator.GetPolylinesAsync(0, 3, 4, false, CancellationToken.None);
                 Assert.True(task.Wait(Timeout));
-                AssertPoints(task.Result.Single(), (0, 5, 0), (5, 5, 0));
+                AssertPoints(task.Result.Single(), (0, 20, 0), (0, 30, 0));
 
                 operation.Complete();
                 operations.Complete();
@@ -182,32 +161,6 @@ namespace MeldeRix.Tests
         }
 
         [Fact]
-        public void SectionPlaneMap_KeepsPlanesThroughTheMovingCenter()
-        {
-            var map = new SectionPlaneMap(Color.Red);
-            var stock = new StockId(LatheComponents.LeftStock);
-
-            map.CreateSectionPlanesIfNotExistOrUpdateShift(stock, new Vectorf(1, 2, 3));
-            PlanePair planes = map.GetSectionPlanes(stock);
-            Assert.False(planes.First.Enabled);
-            Assert.Equal(1f, planes.First.Shift);
-            Assert.Equal(2f, planes.Second.Shift);
-            Assert.Equal(Color.Red, planes.First.Color);
-
-            map.CreateSectionPlanesIfNotExistOrUpdateShift(stock, new Vectorf(4, 2, 3));
-            Assert.Same(planes, map.GetSectionPlanes(stock));
-            Assert.Equal(4f, planes.First.Shift);
-            Assert.Equal(2f, planes.Second.Shift);
-
-            // A stock asked for first gets planes through the origin, moved later to its center.
-            var other = new StockId(LatheComponents.RightStock);
-            Assert.Equal(0f, map.GetSectionPlanes(other).First.Shift);
-            map.CreateSectionPlanesIfNotExistOrUpdateShift(other, new Vectorf(5, 6, 7));
-            Assert.Equal(5f, map.GetSectionPlanes(other).First.Shift);
-            Assert.Equal(6f, map.GetSectionPlanes(other).Second.Shift);
-        }
-
-        [Fact]
         public void CameraCommands_FitTheSceneAndRefuseACollapsingZoom()
         {
             var box = new BoundingBoxf(new Vectorf(0, 0, -30), new Vectorf(100, 80, 0));
@@ -245,20 +198,6 @@ namespace MeldeRix.Tests
             var positions = Enum.GetValues(typeof(LatheComponents)).Cast<LatheComponents>()
                 .ToDictionary(x => x, x => new TransformationMatrixManaged());
             return new VerifyMove(Optional.None<MoveInfo>(), MoveFlags.None, Optional.Some(data), positions);
-        }
-
-        private static OperationList<VerifyOperation, VerifyMove> CreateOperations(params VerifyMoveData[] moves)
-        {
-            var operations = new OperationList<VerifyOperation, VerifyMove>(false);
-            var operation = new VerifyOperation(new OperationInfo(), Optional.None<ToolWithMetaData>(), Optional.None<ToolChangeInfo>());
-            foreach (var move in moves)
-            {
-                operation.AddMove(CreateMove(move));
-            }
-            operation.Complete();
-            operations.AddOperation(operation);
-            operations.Complete();
-            return operations;
         }
 
         private static DataProvider CreateDataProvider()

@@ -4,7 +4,6 @@ using MeldeRix.CNCSim;
 using MeldeRix.Streaming.Model;
 using MeldeRix.CNCSimVisualization;
 using MeldeRix.Visualization.Framework;
-using OpenTK.Graphics.OpenGL;
 
 namespace MeldeRix.Simulations
 {
@@ -61,25 +60,12 @@ namespace MeldeRix.Simulations
         public TransformationMatrixManaged StockToolpathMatrixForThreadingMove { get; }
 
         /// <summary>
-        /// excludeIPW draws the initial stock instead of the in-process workpiece; useOffset shifts
-        /// the stock back along X by ToolpathOffsetData, as the toolpath is, when UseOffset is set.
+        /// excludeIPW draws the initial stock instead of the in-process workpiece; the only caller
+        /// draws without the toolpath offset (useOffset: false).
         /// </summary>
         public bool DrawStockForBoundingBoxDetection(MachineTreeViewModel viewModel, bool excludeIPW, bool useOffset, out double[] lastStockModelView, out double[] lastStockProjection)
         {
-            bool applyOffset = useOffset && UseOffset;
-            if (applyOffset)
-            {
-                GL.PushMatrix();
-                GL.Translate(-ToolpathOffsetData, 0, 0);
-            }
-
-            bool drawn = viewModel.DrawStockForBoundingBoxDetection(node, excludeIPW, false, out lastStockModelView, out lastStockProjection);
-
-            if (applyOffset)
-            {
-                GL.PopMatrix();
-            }
-            return drawn;
+            return viewModel.DrawStockForBoundingBoxDetection(node, excludeIPW, false, out lastStockModelView, out lastStockProjection);
         }
 
         public bool GetCachedGlobalVisualMatrix(MachineTreeViewModel viewmodel, out TransformationMatrix matrix)

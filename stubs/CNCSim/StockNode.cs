@@ -20,7 +20,6 @@ namespace MeldeRix.CNCSim
     [Flags]
     public enum CollisionMarkingFlags
     {
-        None = 0,
         SimulationTool = 1,
         LocalizeCollisionToToolProfile = 2,
     }

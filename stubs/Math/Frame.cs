@@ -56,22 +56,6 @@ namespace MeldeRix
             return new Quaternion(1 + cos, c.X, c.Y, c.Z);
         }
 
-        /// <summary>The rotation matrix part of this rotation (no translation).</summary>
-        internal TransformationMatrixManaged ToMatrix()
-        {
-            var m = new TransformationMatrixManaged();
-            m[0, 0] = 1 - 2 * (Y * Y + Z * Z);
-            m[0, 1] = 2 * (X * Y - Z * W);
-            m[0, 2] = 2 * (X * Z + Y * W);
-            m[1, 0] = 2 * (X * Y + Z * W);
-            m[1, 1] = 1 - 2 * (X * X + Z * Z);
-            m[1, 2] = 2 * (Y * Z - X * W);
-            m[2, 0] = 2 * (X * Z - Y * W);
-            m[2, 1] = 2 * (Y * Z + X * W);
-            m[2, 2] = 1 - 2 * (X * X + Y * Y);
-            return m;
-        }
-
         /// <summary>The rotation of the upper 3x3 block of the matrix (assumed orthonormal).</summary>
         internal static Quaternion FromMatrix(TransformationMatrixManaged m)
         {

@@ -5,12 +5,9 @@ using OpenTK;
 
 namespace MeldeRix
 {
-    /// <summary>A 4x4 transformation matrix; element [row, col] is element [row * 4 + col].</summary>
+    /// <summary>A 4x4 transformation matrix of float or double elements.</summary>
     public interface ITransformationMatrix<T>
     {
-        T this[int index] { get; set; }
-        T this[int row, int col] { get; set; }
-        T[] GetData();
     }
 
     /// <summary>

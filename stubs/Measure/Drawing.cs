@@ -25,8 +25,6 @@ namespace MeldeRix.Measure
         private Matrix4d clipToScene = Matrix4d.Identity;
         private readonly int[] viewport = new int[4];
 
-        internal bool IsValid => viewport[2] > 0 && viewport[3] > 0;
-
         /// <summary>Screen position and depth (0..1) of a scene point.</summary>
         public void Project(ref System.Windows.Point pointOnScreen, ref double depth, Point3d<double> pointInScene)
         {

@@ -279,7 +279,8 @@ namespace MeldeRix.Measure
         /// <summary>Draws the current measure points, the line between two of them and the highlighted spot into the scene.</summary>
         public void Draw()
         {
-            if (!resourcesInitialized)
+            // A picking pass draws flat-shaded in id colours, which the points' plain colours would spoil.
+            if (!resourcesInitialized || GL.GetInteger(GetPName.ShadeModel) == (int)ShadingModel.Flat)
             {
                 return;
             }

@@ -29,18 +29,6 @@ namespace OpenTK
         }
 
         /// <summary>
-        /// The context of this control; it is created with the window handle.
-        /// </summary>
-        public IGraphicsContext Context
-        {
-            get
-            {
-                EnsureContext();
-                return context;
-            }
-        }
-
-        /// <summary>
         /// Makes the context current on the calling thread, creating the handle and the context
         /// first if needed (the control need not be shown).
         /// </summary>

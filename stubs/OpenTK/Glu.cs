@@ -23,7 +23,6 @@ namespace OpenTK.Graphics
     public enum QuadricNormal
     {
         None = 100002,
-        Flat = 100001,
         Smooth = 100000
     }
 

@@ -11,7 +11,6 @@ namespace MeldeRix
     [Flags]
     public enum ToolPartFlags
     {
-        None = 0,
         Flute = 1,
         Shoulder = 2,
         Shaft = 4,
@@ -46,7 +45,6 @@ namespace MeldeRix
     [Flags]
     public enum ToolPartType
     {
-        None = 0,
         Flute = 1,
         Shaft = 2,
         Arbor = 4,

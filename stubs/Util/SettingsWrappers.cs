@@ -22,8 +22,6 @@ namespace MeldeRix
             this.color = color;
         }
 
-        public Color Color => color;
-
         public static implicit operator DrawingColorWrapper(Color color) => new DrawingColorWrapper(color);
 
         public static implicit operator Color(DrawingColorWrapper wrapper) => wrapper.color;
@@ -73,8 +71,6 @@ namespace MeldeRix
         {
             this.value = value;
         }
-
-        public string Value => value;
 
         public static implicit operator StringSettingsWrapper(string value) => new StringSettingsWrapper(value);
 

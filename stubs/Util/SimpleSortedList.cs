@@ -14,8 +14,6 @@ namespace MeldeRix
 
         public int Count => items.Count;
 
-        public T this[int index] => items[index];
-
         public void Add(T item)
         {
             // Insert after the last item not greater than the new one.

@@ -84,11 +84,6 @@ namespace MeldeRix.CNCSimVisualization
         {
         }
 
-        ~LabelHandler()
-        {
-            Dispose(false);
-        }
-
         protected void SetLabelAppearance(LabelAppearance labelAppearance)
         {
             appearance = labelAppearance;
@@ -290,7 +285,6 @@ namespace MeldeRix.CNCSimVisualization
         public void Dispose()
         {
             Dispose(true);
-            GC.SuppressFinalize(this);
         }
 
         protected virtual void Dispose(bool disposing)
