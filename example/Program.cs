@@ -370,7 +370,7 @@ namespace MeldeRix.Example
 		private static void PrintSession(DataProvider data)
 		{
 			Console.WriteLine("Session in DataProvider:");
-			Console.WriteLine($"  units {data.Units}, IOF flavour {data.IOFFlavour}");
+			Console.WriteLine($"  units {data.Units}, IOF flavour {data.IOFFlavour}, legacy arcs {data.IOFData.LegacyArcs}");
 			foreach (var stock in data.Kinematics.Stocks)
 			{
 				BoundingBoxf box = stock.Value.BoundingBox;

@@ -34,6 +34,17 @@ namespace MeldeRix
 		/// </summary>
 		private CachedSimulation cachedSession;
 
+		/// <summary>
+		/// Whether a session is open (from StartSession to EndSession).
+		/// </summary>
+		private bool sessionOpen;
+
+		/// <summary>
+		/// SetLegacyArcs that came while no session was open (the adapters of older logs send it
+		/// before StartSession): the session that follows takes it.
+		/// </summary>
+		private bool? nextLegacyArcs;
+
 		// State the next verify operation and move take, as the calls before them set it.
 		private int nextToolId;
 		private ToolWithMetaData currentTool;
@@ -142,6 +153,12 @@ namespace MeldeRix
 			NewIOFOperationData();
 			clonings = null;
 			machineCalculatorsStarted = false;
+			sessionOpen = true;
+			if (nextLegacyArcs.HasValue)
+			{
+				SetLegacyArcs(nextLegacyArcs.Value);
+				nextLegacyArcs = null;
+			}
 
 			listener.FireOnOpen();
 		}
@@ -153,6 +170,7 @@ namespace MeldeRix
 		public void EndSession(string apiLogFile)
 		{
 			Log(MethodBase.GetCurrentMethod(), apiLogFile);
+			sessionOpen = false;
 			CompleteVerifyOperations();
 			CompleteMachineOperations();
 			if (apiLogFile != null)
@@ -1070,6 +1088,11 @@ namespace MeldeRix
 
 		public void SetLegacyArcs(bool additiveSimulationOn)
 		{
+			if (!sessionOpen)
+			{
+				nextLegacyArcs = additiveSimulationOn;
+				return;
+			}
 			Log(MethodBase.GetCurrentMethod(), additiveSimulationOn);
 			DataProvider.IOFData.LegacyArcs = additiveSimulationOn;
 		}

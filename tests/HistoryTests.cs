@@ -1,10 +1,14 @@
 using System;
 using System.IO;
+using System.Linq;
+using MeldeRix.Example;
 using MeldeRix.Streaming;
 using MeldeRix.Streaming.Model;
+using MeldeRix.Streaming.Model.Enums;
+using MeldeRix.Util;
 using Xunit;
-using V30 = MeldeRix.Streaming.Model.History.V30;
-using V44 = MeldeRix.Streaming.Model.History.V44;
+using V21 = MeldeRix.Streaming.Model.History.V21;
+using V23 = MeldeRix.Streaming.Model.History.V23;
 using Version = MeldeRix.Streaming.Version;
 
 namespace MeldeRix.Tests
@@ -30,31 +34,37 @@ namespace MeldeRix.Tests
         }
 
         [Fact]
-        public void V30LogReplaysIntoCurrentInterfaceWithConvertedValues()
+        public void V21LogReplaysIntoTheStartAsConvertedSessionWithLegacyArcs()
         {
-            var move = new V30.VerifyMoveData
+            V23.VerifyMoveData Move(float x, bool isRapid) => new V23.VerifyMoveData
             {
-                CNCData = new V30.CNCData { Position = new Vectorf(1, 2, 3), Orientation = new Vectorf(0, 0, 1), FeedRate = 250, IsRapid = true }
+                CNCData = new V23.CNCData { Position = new Vectorf(x, 2, 3), Orientation = new Vectorf(0, 0, 1), FeedRate = 250, IsRapid = isRapid }
             };
-            var log = OldLog((Version)Version.V30, typeof(V30.ISimulationStream),
-                             ("StartSession", new object[] { Unit.INCH, new V44.UbvsStartupInfo { IOFFlavour = true } }),
-                             ("AddMove", new object[] { move, new MoveInfo() }));
-            var recorder = new RecordingStream();
+            var log = OldLog((Version)Version.V21, typeof(V21.ISimulationStream),
+                             ("StartSession", new object[] { Unit.INCH, new UbvsStartupInfo() }),
+                             ("AddOperation", new object[] { new OperationInfo { OperationNo = 1 }, Optional.None<IColumnId[]>() }),
+                             ("AddMove", new object[] { Move(1, true), new MoveInfo { type = MoveType.Rapid } }),
+                             ("AddMove", new object[] { Move(4, false), new MoveInfo { type = MoveType.Feed } }),
+                             ("EndOfToolpath", new object[0]),
+                             ("EndOfWelrivikData", new object[0]),
+                             ("SetUsageMode", new object[] { SimulationType.Backplot, SimulationTypes.Backplot }),
+                             ("EndSession", new object[] { null }));
+            var ubvs = new HeadlessWelrivikUbvs(new ConsoleListener());
+            Program.StreamSession(ubvs, null, SimulationType.Backplot);
 
-            ApiLogReader.Read(log, recorder);
+            ApiLogReader.Read(log, ubvs);
 
-            // Logs before V43 carry legacy arcs, which the V42 and V41 adapters announce first.
-            Assert.Equal(new[] { "SetLegacyArcs", "SetLegacyArcs", "StartSession", "AddMove" }, recorder.Names);
-            Assert.True((bool)recorder.Calls[0].Args[0]);
-            Assert.Equal(Unit.INCH, recorder.Calls[2].Args[0]);
-            var startupInfo = (UbvsStartupInfo)recorder.Calls[2].Args[1];
-            Assert.True(startupInfo.IOFFlavour);
-            Assert.False(startupInfo.GPUSimulation);
-            var converted = (VerifyMoveData)recorder.Calls[3].Args[0];
-            Assert.Equal(2f, converted.CNCData.Position.Y);
-            Assert.Equal(250f, converted.CNCData.FeedRate);
-            Assert.True(converted.CNCData.IsRapid);
-            Assert.False(converted.UpperWireHolderCNCData.HasValue);
+            // Logs before V43 carry legacy arcs, which the V42 and V41 adapters announce before
+            // StartSession; the replayed session, not the one before it, takes them.
+            DataProvider data = ubvs.DataProvider;
+            Assert.True(data.IOFData.LegacyArcs);
+            Assert.Equal(new[] { "StartSession", "SetLegacyArcs", "AddOperation" }, data.ApiLog.CachedApiCalls.Take(3).Select(x => x.Method.Name));
+            Assert.Equal(Unit.INCH, data.Units);
+            Assert.True(data.VerifyOperations.IsComplete);
+            Assert.Equal(2, data.VerifyOperations.NumMoves);
+            Assert.Equal(new Vectorf(4, 2, 3).ToString(), data.VerifyOperations[0][1].GetPosition(false).ToString());
+            Assert.True(data.VerifyOperations[0][0].MoveData.Value.CNCData.IsRapid);
+            Assert.Equal(1, ubvs.Simulation.CurrentPosition.MoveIndex);
         }
 
         [Fact]
