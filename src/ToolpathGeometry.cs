@@ -226,7 +226,7 @@ namespace MeldeRix
             }
         }
 
-        private static void AdjustForRotary(Vectorf pointOrVector, VerifyMove move)
+        private static void AdjustForRotary(Vectorf pointOrVector, VerifyMove move, bool isVector)
         {
             if (move.MoveData.Value.RotaryData != null)
             {
@@ -234,8 +234,9 @@ namespace MeldeRix
                 {
                     var rotaryData = move.MoveData.Value.RotaryData.Value;
                     // Rotating by the negative angle about the same axis and base point undoes the
-                    // rotary motion, bringing the value back into the unrotated frame.
-                    var matrix = TransformationMatrixManaged.Create3dRotation(rotaryData.Axis, rotaryData.BasePoint, -rotaryData.Angle);
+                    // rotary motion, bringing the value back into the unrotated frame; a vector is
+                    // a direction, so it takes the rotation only (about the axis through the origin).
+                    var matrix = TransformationMatrixManaged.Create3dRotation(rotaryData.Axis, isVector ? new Vectorf() : rotaryData.BasePoint, -rotaryData.Angle);
                     pointOrVector.TransformPoint(matrix);
                 }
             }
@@ -243,7 +244,7 @@ namespace MeldeRix
 
         private static void AdjustVector(Vectorf vector, VerifyMove move)
         {
-            AdjustForRotary(vector, move);
+            AdjustForRotary(vector, move, true);
         }
 
         /// <summary>
@@ -254,7 +255,7 @@ namespace MeldeRix
         {
             AdjustForWireHeight(point, move, operation, isUpperWireHolder);
             AdjustForToolCenterOffset(point, move, operation);
-            AdjustForRotary(point, move);
+            AdjustForRotary(point, move, false);
         }
     }
 }

@@ -5,6 +5,8 @@ using MeldeRix.Example;
 using MeldeRix.Simulations;
 using MeldeRix.SimulationSettings;
 using MeldeRix.Streaming;
+using MeldeRix.Streaming.Model;
+using MeldeRix.Util;
 using Xunit;
 
 namespace MeldeRix.Tests
@@ -68,6 +70,21 @@ namespace MeldeRix.Tests
             Assert.Equal(30 - 20 * Math.Sin(Math.PI / 4), halfArc.Y, 2);
             Vectorf halfLine = new VerifyMoveInterpolator(operation[1], operation[2], false).GetInterpolatedMove(0.5f).GetPosition(false);
             Assert.Equal(35, halfLine.X, 3);
+
+            // The same quarter arc inside a rotary move of 30 degrees about an axis through (50, 0, 0):
+            // its normal turns with the rotation only.
+            var ubvs = new HeadlessWelrivikUbvs(new ConsoleListener());
+            ubvs.StartSession(Unit.mm, new UbvsStartupInfo());
+            ubvs.AddOperation(new OperationInfo { OperationNo = 1 }, Optional.None<IColumnId[]>());
+            var rotary = new RotaryData { Angle = 30, Axis = new Vectorf(0, 0, 1), BasePoint = new Vectorf(50, 0, 0) };
+            ubvs.AddMove(new VerifyMoveData { CNCData = new CNCData { Position = new Vectorf(60, 10, -5) }, RotaryData = rotary }, new MoveInfo());
+            var arc = new ArcData { Center = new Vectorf(60, 30, -5), Normal = new Vectorf(0, 0, 1), SweepAngle = 90 };
+            ubvs.AddMove(new VerifyMoveData { CNCData = new CNCData { Position = new Vectorf(80, 30, -5) }, ArcData = arc, RotaryData = rotary }, new MoveInfo());
+            ubvs.EndOfToolpath();
+            using (var session = ubvs.DataProvider.VerifyMoveLengthCalculator.GetLockedSessionAsync().Result)
+            {
+                Assert.Equal(10 * Math.PI, session.Data.OperationResults.GetResult(0).Result.Length, 3);
+            }
         }
 
         [Fact]
