@@ -90,9 +90,14 @@ namespace MeldeRix.Tests
         [Fact]
         public void SettingsDefaultPerUnitAndRoundTripThroughXml()
         {
-            var inch = new SimulationSettingsProvider(Unit.INCH) { Helper = new SimulationSettingsProviderHelper() };
-            inch.Instance = inch.Helper.CreateDefaults(Unit.INCH);
-            Assert.Equal(0.006 / 25.4, (double)inch.Instance.Tolerances.CollisionTolerance, 6);
+            // An inch session writes the missing settings file; the next session, in mm, reads it.
+            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            var startupInfo = new WelrivikStartupInfo { PathInfo = new WelrivikPathInfo { PathToXmlSettings = folder, CreateXmlFile = true } };
+            var ubvs = new HeadlessWelrivikUbvs(new ConsoleListener());
+            ubvs.StartSession(Unit.INCH, startupInfo);
+            Assert.Equal(0.006 / 25.4, (double)ubvs.DataProvider.Settings.Instance.Tolerances.CollisionTolerance, 9);
+            ubvs.StartSession(Unit.mm, startupInfo);
+            Assert.Equal(0.006, (double)ubvs.DataProvider.Settings.Instance.Tolerances.CollisionTolerance, 6);
 
             var provider = Stream(SimulationType.Backplot).DataProvider.Settings;
             provider.Instance.Tolerances.CollisionTolerance = 0.25f;

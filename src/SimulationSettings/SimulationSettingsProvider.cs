@@ -132,7 +132,10 @@ namespace MeldeRix.SimulationSettings
             // is serialized.
             FireBeforeSerialize();
             XmlSerializer serializer = new XmlSerializer(typeof(SimulationSettings), ExtraTypes.ToArray());
+            // The file is in millimetres, the unit Deserialize reads it in.
+            Helper.UpdateUnits(settings, Unit.mm);
             serializer.Serialize(writer, settings);
+            Helper.UpdateUnits(settings, Units);
         }
 
         public void Deserialize(TextReader reader)
