@@ -65,10 +65,12 @@ namespace MeldeRix.Simulations
             m_fixtureIds = new DualDictionary<LatheComponents, int>();
             m_workpieceIds = new Dictionary<LatheComponents, int>();
 
-            Create();
-
+            // Set before the checker exists, so only the flags change; InitObjects adds the
+            // fixtures and workpieces enabled by them.
             SetWorkpiecesEnabled(SimulationParameters.IsToolAgainstWorkpieceEnabled());
             SetFixturesEnabled(SimulationParameters.IsToolAgainstFixtureEnabled());
+
+            Create();
         }
 
         ~CollisionCheckingSimulation()

@@ -1,0 +1,81 @@
+using System.Collections.Generic;
+using System.Drawing;
+using MeldeRix.Example;
+using MeldeRix.Simulations.Verification;
+using MeldeRix.Streaming;
+using MeldeRix.Streaming.Model;
+using MeldeRix.Streaming.Model.Enums;
+using Xunit;
+
+namespace MeldeRix.Tests
+{
+    /// <summary>
+    /// The example host's sessions with a clamp and extra moves put in by a stream proxy; the
+    /// listener keeps the reports the plug-in logs.
+    /// </summary>
+    public class CollisionTests
+    {
+        private class LogListener : ConsoleListener, IWelrivikUbvsEventListener
+        {
+            public readonly List<string> Logs = new List<string>();
+
+            public new void LogInfo(string msgError)
+            {
+                Logs.Add(msgError);
+            }
+        }
+
+        /// <summary>
+        /// Adds a 20 x 20 x 15 clamp on the stock's back left corner and streams the
+        /// moves before the end of the toolpath.
+        /// </summary>
+        private class ClampAndMoves : SimulationStreamProxy
+        {
+            private readonly VerifyMoveData[] moves;
+
+            public ClampAndMoves(ISimulationStream proxy, params VerifyMoveData[] moves) : base(proxy)
+            {
+                this.moves = moves;
+            }
+
+            public override void AddStock(LatheComponents compType, Serializable<Meshf> mesh, Color color)
+            {
+                base.AddStock(compType, mesh, color);
+                Meshf clamp = FixtureMeshCreator.CreateBox(new BoundingBoxf(new Vectorf(0, 60, 0), new Vectorf(20, 80, 15)), Unit.mm);
+                base.AddFixture(LatheComponents.MillFixture, clamp, Color.DimGray);
+            }
+
+            public override bool EndOfToolpath()
+            {
+                foreach (VerifyMoveData move in moves)
+                {
+                    AddMove(move, new MoveInfo { type = MoveType.Rapid });
+                }
+                return base.EndOfToolpath();
+            }
+        }
+
+        private static VerifyMoveData Rapid(float x, float y, float z)
+        {
+            return new VerifyMoveData { CNCData = new CNCData { Position = new Vectorf(x, y, z), Orientation = new Vectorf(0, 0, 1), IsRapid = true } };
+        }
+
+        private static List<string> Stream(SimulationType usageMode, params VerifyMoveData[] moves)
+        {
+            var listener = new LogListener();
+            var ubvs = new HeadlessWelrivikUbvs(listener);
+            Program.StreamSession(new ClampAndMoves(ubvs, moves), null, usageMode);
+            Assert.True(ubvs.Simulation.IsAtMaxStep);
+            Assert.Equal(5 + moves.Length, ubvs.Simulation.CurrentPosition.MoveIndex);
+            return listener.Logs;
+        }
+
+        [Theory]
+        [InlineData(SimulationType.Backplot)]
+        [InlineData(SimulationType.Verify)]
+        public void SessionWithAClampRunsToTheLastMove(SimulationType usageMode)
+        {
+            Stream(usageMode, Rapid(50, 40, 30));
+        }
+    }
+}
