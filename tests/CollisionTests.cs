@@ -70,8 +70,14 @@ namespace MeldeRix.Tests
             return listener.Logs;
         }
 
+        [Fact]
+        public void RapidPassThroughTheClampIsReportedInBackplotNotAbove()
+        {
+            Assert.Equal(new[] { "Collision Fixture - Tool" }, Stream(SimulationType.Backplot, Rapid(-40, 70, 10), Rapid(10, 70, 10), Rapid(60, 70, 10)));
+            Assert.Empty(Stream(SimulationType.Backplot, Rapid(-40, 70, 70), Rapid(10, 70, 70), Rapid(60, 70, 70)));
+        }
+
         [Theory]
-        [InlineData(SimulationType.Backplot)]
         [InlineData(SimulationType.Verify)]
         public void SessionWithAClampRunsToTheLastMove(SimulationType usageMode)
         {

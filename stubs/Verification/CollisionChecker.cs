@@ -1,6 +1,6 @@
 // Stand-in for the maker's collision checker (part of the material-removal engine): plain stand-in written from the project's calls.
-// It keeps the objects, their positions, enable flags and the pairs to check; CheckCollision
-// runs no collision search and so raises no events.
+// It keeps the objects (as their boxes), their positions, enable flags and the pairs to check;
+// CheckCollision compares the paired objects' boxes at their current positions, nothing finer.
 using System;
 using System.Collections.Generic;
 
@@ -42,11 +42,10 @@ namespace MeldeRix.Verify
 
         private class CheckerObject
         {
-            public Meshf Mesh;
-            public Tool Tool;
-            public double ProfileTolerance;
+            /// <summary>The box of the object's mesh, as a mesh of its corners.</summary>
+            public Meshf Box;
             public bool Enabled = true;
-            public TransformationMatrixManaged Position;
+            public Frame Position;
         }
 
         private readonly Dictionary<int, CheckerObject> objects = new Dictionary<int, CheckerObject>();
@@ -66,12 +65,9 @@ namespace MeldeRix.Verify
             CheckBetweenMovesStatic = checkBetweenMovesStatic;
         }
 
-        // The stand-in finds no collisions, so these are never raised.
-#pragma warning disable CS0067
         public event CollisionCheckFailedHandler CollisionCheckFailed;
 
         public event ProximityEventHandler InProximity;
-#pragma warning restore CS0067
 
         public double Tolerance { get; }
         public bool CheckBetweenMovesMoving { get; }
@@ -81,13 +77,13 @@ namespace MeldeRix.Verify
         /// <summary>Adds a mesh object at the identity position; returns its id.</summary>
         public int AddObject(Meshf mesh)
         {
-            return Add(new CheckerObject { Mesh = mesh });
+            return Add(mesh);
         }
 
         /// <summary>Adds a tool object meshed with the profile tolerance; returns its id.</summary>
         public int AddObject(Tool tool, double profileTolerance)
         {
-            return Add(new CheckerObject { Tool = tool, ProfileTolerance = profileTolerance });
+            return Add(tool.CreateToolMeshF(profileTolerance, ToolMeshType.AllAdditive));
         }
 
         /// <summary>Removes the object and every pair it belongs to.</summary>
@@ -127,16 +123,34 @@ namespace MeldeRix.Verify
         {
             if (objects.TryGetValue(id, out CheckerObject obj))
             {
-                obj.Position = to;
+                obj.Position = new Frame(to);
             }
         }
 
         /// <summary>
-        /// Checks the enabled pairs at the current positions; with proximityOnly, collisions are
-        /// not reported. The stand-in searches for no collisions and raises no events.
+        /// Checks the pairs of enabled objects at the current positions: overlapping boxes collide
+        /// (not reported with proximityOnly), boxes less than the pair's safety distance apart are
+        /// in proximity. The stand-in compares boxes only, so a collision has depth 0.
         /// </summary>
         public void CheckCollision(bool proximityOnly)
         {
+            foreach (KeyValuePair<(int, int), double> pair in pairs)
+            {
+                if (objects.TryGetValue(pair.Key.Item1, out CheckerObject first) && first.Enabled
+                    && objects.TryGetValue(pair.Key.Item2, out CheckerObject second) && second.Enabled)
+                {
+                    float gap = VerifierGeometry.Gap(VerifierGeometry.TransformedBox(first.Box, first.Position),
+                                                     VerifierGeometry.TransformedBox(second.Box, second.Position));
+                    if (gap < 0 && !proximityOnly)
+                    {
+                        CollisionCheckFailed?.Invoke(new CollisionInformation(pair.Key.Item1, pair.Key.Item2), 0);
+                    }
+                    else if (gap < pair.Value)
+                    {
+                        InProximity?.Invoke(new CollisionProximityInformation(pair.Key.Item1, pair.Key.Item2, pair.Value));
+                    }
+                }
+            }
         }
 
         public void Dispose()
@@ -150,10 +164,10 @@ namespace MeldeRix.Verify
             disposed = true;
         }
 
-        private int Add(CheckerObject obj)
+        private int Add(Meshf mesh)
         {
             int id = nextId++;
-            objects.Add(id, obj);
+            objects.Add(id, new CheckerObject { Box = VerifierGeometry.CreateBox(mesh.BoundingBox, mesh.Units) });
             return id;
         }
     }

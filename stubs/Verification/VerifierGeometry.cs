@@ -170,13 +170,19 @@ namespace MeldeRix
         /// <summary>True if the boxes overlap or are at most margin apart on every axis.</summary>
         public static bool Overlap(BoundingBoxf a, BoundingBoxf b, float margin)
         {
-            if (a.IsEmpty || b.IsEmpty)
-            {
-                return false;
-            }
-            return a.LowerLeft.X <= b.UpperRight.X + margin && b.LowerLeft.X <= a.UpperRight.X + margin
-                && a.LowerLeft.Y <= b.UpperRight.Y + margin && b.LowerLeft.Y <= a.UpperRight.Y + margin
-                && a.LowerLeft.Z <= b.UpperRight.Z + margin && b.LowerLeft.Z <= a.UpperRight.Z + margin;
+            return !a.IsEmpty && !b.IsEmpty && Gap(a, b) <= margin;
+        }
+
+        /// <summary>
+        /// How far apart the boxes are on the axis that separates them most; negative when they
+        /// overlap, 0 when they touch.
+        /// </summary>
+        public static float Gap(BoundingBoxf a, BoundingBoxf b)
+        {
+            float x = System.Math.Max(b.LowerLeft.X - a.UpperRight.X, a.LowerLeft.X - b.UpperRight.X);
+            float y = System.Math.Max(b.LowerLeft.Y - a.UpperRight.Y, a.LowerLeft.Y - b.UpperRight.Y);
+            float z = System.Math.Max(b.LowerLeft.Z - a.UpperRight.Z, a.LowerLeft.Z - b.UpperRight.Z);
+            return System.Math.Max(x, System.Math.Max(y, z));
         }
 
         public static void WriteMesh(BinaryWriter writer, BaseReadonlyMeshf mesh)
