@@ -77,11 +77,11 @@ namespace MeldeRix.Tests
             Assert.Empty(Stream(SimulationType.Backplot, Rapid(-40, 70, 70), Rapid(10, 70, 70), Rapid(60, 70, 70)));
         }
 
-        [Theory]
-        [InlineData(SimulationType.Verify)]
-        public void SessionWithAClampRunsToTheLastMove(SimulationType usageMode)
+        [Fact]
+        public void RapidIntoTheStockIsReportedInVerifyNotAbove()
         {
-            Stream(usageMode, Rapid(50, 40, 30));
+            Assert.Equal(new[] { "Collision Stock - Flute" }, Stream(SimulationType.Verify, Rapid(50, 40, 30), Rapid(50, 40, -5)));
+            Assert.Empty(Stream(SimulationType.Verify, Rapid(50, 40, 30), Rapid(20, 40, 30)));
         }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the maker's material-removal (verification) engine: plain stand-in written from the project's calls.
-// It keeps the stock mesh as connected chunks, records the moves it is given (no cutting), keeps
-// every setting handed to it, hands its stock to a renderer as triangle groups and can save and
+// It keeps the stock mesh as connected chunks, records the moves it is given (no cutting) with
+// the result of a box check of the tool's parts against the chunks, keeps every setting handed to it, hands its stock to a renderer as triangle groups and can save and
 // load its state for bookmarks.
 using System;
 using System.Collections.Generic;
@@ -25,6 +25,7 @@ namespace MeldeRix
         /// <summary>What the engine keeps of a move: no cutting is done with it.</summary>
         private struct RecordedMove
         {
+            public VerificationResult Result;
             public MoveKind Kind;
             public float MoveId;
             public int Operation;
@@ -52,6 +53,9 @@ namespace MeldeRix
         }
 
         private const int FileVersion = 1;
+
+        /// <summary>The tool parts of the result bits: bit 1 << i is a collision of part i, 16 << i its proximity.</summary>
+        private static readonly ToolPartFlags[] ResultParts = { ToolPartFlags.Tool, ToolPartFlags.Shaft, ToolPartFlags.Arbor, ToolPartFlags.Holder };
 
         private readonly List<Chunk> chunks = new List<Chunk>();
         private int nextChunkId = 1;
@@ -162,7 +166,7 @@ namespace MeldeRix
             collisionColorMode = mode;
         }
 
-        /// <summary>The stand-in finds no collisions on the stock, so it draws nothing in this colour.</summary>
+        /// <summary>The stand-in does not colour collisions on the stock, so it draws nothing in this colour.</summary>
         public void SetCollisionColor(float r, float g, float b, float alpha)
         {
         }
@@ -470,32 +474,32 @@ namespace MeldeRix
         /// <summary>Records a linear move, now or when SimulateBufferedCuts runs; false without stock.</summary>
         public bool Cut(Frame startFrame, Frame endFrame, bool buffered)
         {
-            return Record(MoveKind.Linear, MoveID, RapidMode, buffered);
+            return Record(MoveKind.Linear, MoveID, RapidMode, buffered, endFrame);
         }
 
         public bool ThreadCut(Frame startFrame, Frame endFrame, float pitch, float offset, bool trueHelix, bool buffered)
         {
-            return Record(MoveKind.Thread, MoveID, RapidMode, buffered);
+            return Record(MoveKind.Thread, MoveID, RapidMode, buffered, endFrame);
         }
 
         public bool SimulateMove(VerifierThreadMove threadMove, bool buffered)
         {
-            return Record(MoveKind.ThreadMove, MoveID, RapidMode, buffered);
+            return Record(MoveKind.ThreadMove, MoveID, RapidMode, buffered, threadMove.EndFrame);
         }
 
         public bool CircularSweepCut(Frame startFrame, float sweepAngle, Vectorf circleCenter, Vectorf circlePlaneNormal, float heightChange, float radiusChange, bool buffered)
         {
-            return Record(MoveKind.CircularSweep, MoveID, RapidMode, buffered);
+            return Record(MoveKind.CircularSweep, MoveID, RapidMode, buffered, startFrame);
         }
 
         internal void BufferLinearMove(LinearMove move)
         {
-            Record(MoveKind.Linear, move.moveID, move.rapid, true);
+            Record(MoveKind.Linear, move.moveID, move.rapid, true, move.end);
         }
 
         /// <summary>
-        /// Records the buffered moves. Each gets a clean result: the stand-in removes no material
-        /// and finds no collision.
+        /// Records the buffered moves, each with the result of its box check; the stand-in removes
+        /// no material.
         /// </summary>
         public void SimulateBufferedCuts()
         {
@@ -503,7 +507,7 @@ namespace MeldeRix
             foreach (RecordedMove move in bufferedMoves)
             {
                 moves.Add(move);
-                bufferedResults.Add(new BufferedResult(move.MoveId, VerificationResult.VERIFY_MERGED_BUFFERED_RESULT_OK, false));
+                bufferedResults.Add(new BufferedResult(move.MoveId, move.Result, false));
             }
             bufferedMoves.Clear();
         }
@@ -513,9 +517,10 @@ namespace MeldeRix
             return new List<BufferedResult>(bufferedResults);
         }
 
+        /// <summary>The result of the last recorded move.</summary>
         public VerificationResult GetVerificationResult()
         {
-            return VerificationResult.VERIFY_MERGED_BUFFERED_RESULT_OK;
+            return moves.Count > 0 ? moves[moves.Count - 1].Result : VerificationResult.VERIFY_MERGED_BUFFERED_RESULT_OK;
         }
 
         /// <summary>The run ended: buffered moves are recorded.</summary>
@@ -875,13 +880,13 @@ namespace MeldeRix
             disposed = true;
         }
 
-        private bool Record(MoveKind kind, float moveId, bool rapid, bool buffered)
+        private bool Record(MoveKind kind, float moveId, bool rapid, bool buffered, Frame frame)
         {
             if (!HasStock)
             {
                 return false;
             }
-            var move = new RecordedMove { Kind = kind, MoveId = moveId, Operation = Operation, ToolIndex = CurrentCutTool, Rapid = rapid };
+            var move = new RecordedMove { Kind = kind, MoveId = moveId, Operation = Operation, ToolIndex = CurrentCutTool, Rapid = rapid, Result = Check(frame, rapid) };
             if (buffered)
             {
                 bufferedMoves.Add(move);
@@ -891,6 +896,42 @@ namespace MeldeRix
                 moves.Add(move);
             }
             return true;
+        }
+
+        /// <summary>
+        /// The result bits of the current cut tool at the frame: a part whose box overlaps a
+        /// chunk's box collides, one less than the safety distance from one is in proximity. The
+        /// cutting part (flute and shoulder) counts in rapid mode only, the holder as the tool
+        /// behaviour checks it.
+        /// </summary>
+        private VerificationResult Check(Frame frame, bool rapid)
+        {
+            int result = 0;
+            if (CurrentCutTool < 0 || CurrentCutTool >= tools.Count)
+            {
+                return VerificationResult.VERIFY_MERGED_BUFFERED_RESULT_OK;
+            }
+            for (int i = rapid ? 0 : 1; i < ResultParts.Length; ++i)
+            {
+                BoundingBoxd part = tools[CurrentCutTool].GetToolPartBoundingBox(ResultParts[i]);
+                if (part == null)
+                {
+                    continue;
+                }
+                BoundingBoxf box = VerifierGeometry.TransformedBox(
+                    VerifierGeometry.CreateBox(new BoundingBoxf(new Vectorf(part.LowerLeft), new Vectorf(part.UpperRight)), Unit.mm), frame);
+                float gap = chunks.Select(c => VerifierGeometry.Gap(c.Mesh.BoundingBox, box)).DefaultIfEmpty(float.MaxValue).Min();
+                bool holder = ResultParts[i] == ToolPartFlags.Holder;
+                if (gap < 0 && (!holder || ToolBehavior.Holder.IsCollisionChecked))
+                {
+                    result |= 1 << i;
+                }
+                else if (gap < SafetyDistance && (!holder || ToolBehavior.Holder.IsSafetyDistanceChecked))
+                {
+                    result |= 16 << i;
+                }
+            }
+            return (VerificationResult)result;
         }
 
         private void ReplaceChunks(List<Meshf> parts)
