@@ -83,5 +83,58 @@ namespace MeldeRix.Tests
             Assert.Equal(new[] { "Collision Stock - Flute" }, Stream(SimulationType.Verify, Rapid(50, 40, 30), Rapid(50, 40, -5)));
             Assert.Empty(Stream(SimulationType.Verify, Rapid(50, 40, 30), Rapid(20, 40, 30)));
         }
+
+        /// <summary>
+        /// Before the end of the posted data, moves the machine's tool into the plate beside the
+        /// stock, at X 45, Z -35.
+        /// </summary>
+        private class MoveIntoThePlate : SimulationStreamProxy
+        {
+            private readonly bool iof;
+
+            public MoveIntoThePlate(ISimulationStream proxy, bool iof) : base(proxy)
+            {
+                this.iof = iof;
+            }
+
+            public override void EndOfPostedData()
+            {
+                var segments = new List<MachineMoveSegment> { new MachineMoveSegment(new List<AxisValue> { new AxisValue("X", 45), new AxisValue("Y", 0), new AxisValue("Z", -35), new AxisValue("C", 0) }) };
+                if (iof)
+                {
+                    AddIOFMove(new MoveInfo { type = MoveType.Feed }, new IOFMoveAttributes(), segments);
+                }
+                else
+                {
+                    AddPostedMove(segments, MoveFlags.None, new PostedMoveInfo(), null, new ExtMoveAttributes());
+                }
+                base.EndOfPostedData();
+            }
+        }
+
+        private static List<string> StreamMachine(bool iof, bool intoThePlate)
+        {
+            var listener = new LogListener();
+            ISimulationStream host = new HeadlessWelrivikUbvs(listener);
+            host = intoThePlate ? new MoveIntoThePlate(host, iof) : host;
+            if (iof)
+            {
+                Program.StreamIOFSession(host, null);
+            }
+            else
+            {
+                Program.StreamMachineSession(host, null);
+            }
+            return listener.Logs;
+        }
+
+        [Fact]
+        public void MachineMoveIntoThePlateIsReported()
+        {
+            Assert.Empty(StreamMachine(false, false));
+            // The plate lies under the stock, so the shaft also enters the stock.
+            Assert.Equal(new[] { "Collision Stock - Tool", "Collision Fixture - Tool" }, StreamMachine(false, true));
+            Assert.Equal(new[] { "Axis overrun X (UpperLimit)", "Collision Fixture - Tool" }, StreamMachine(true, true));
+        }
     }
 }

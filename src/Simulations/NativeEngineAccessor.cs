@@ -1,13 +1,15 @@
 using System.Collections.Generic;
 using System.Linq;
 using MeldeRix.CNCSim;
+using MeldeRix.Util.Extensions;
 
 namespace MeldeRix.Simulations
 {
 	/// <summary>
 	/// Sets axis values on the engine's axis nodes, one result per set of values. An axis value
-	/// outside the node's MinValue..MaxValue is reported as a limit violation. The engine is asked
-	/// for no collisions and no material removal here, so results carry none.
+	/// outside the node's MinValue..MaxValue is reported as a limit violation. The collisions are
+	/// the engine's collision pairs whose global bounding boxes overlap then (no finer search); the
+	/// engine is asked for no material removal here, so results carry none.
 	/// </summary>
 	public class NativeEngineAccessor : INativeEngineAccessor
 	{
@@ -15,22 +17,23 @@ namespace MeldeRix.Simulations
 		{
 			// One result per segment, in the order the container lists them, so the results run
 			// parallel to its MovePositionBuffer.
-			return moveCommandsContainer.GetAllSegments().Select(x => SetAxes(simulator, x)).ToArray();
+			return SetAxes(simulator, moveCommandsContainer.GetAllSegments(), moveCommandsContainer.GetAllSegmentsIsRapid());
 		}
 
 		public SetAxesResult[] SetAxes(Simulator simulator,
 			IReadOnlyList<AxisValuePair[]> bufferedAxesValues,
 			IReadOnlyList<bool> moveFeedRapidMOveFlagBuffer)
 		{
-			return bufferedAxesValues.Select(x => SetAxes(simulator, x)).ToArray();
-		}
-
-		public SetAxesResult SetAxes(Simulator simulator, AxisValuePair[] axesValues, bool isRapid)
-		{
-			return SetAxes(simulator, axesValues);
+			// The IOF simulation hands an empty flag buffer: segments without a flag are not rapid.
+			return bufferedAxesValues.Select((x, i) => SetAxes(simulator, x, i < moveFeedRapidMOveFlagBuffer.Count && moveFeedRapidMOveFlagBuffer[i])).ToArray();
 		}
 
 		public SetAxesResult SetAxes(Simulator simulator, AxisValuePair[] axesValues)
+		{
+			return SetAxes(simulator, axesValues, false);
+		}
+
+		public SetAxesResult SetAxes(Simulator simulator, AxisValuePair[] axesValues, bool isRapid)
 		{
 			var violations = new List<AxisLimitViolation>();
 			foreach (AxisValuePair axisValue in axesValues)
@@ -47,7 +50,39 @@ namespace MeldeRix.Simulations
 				}
 			}
 			simulator.SetAxes();
-			return new SetAxesResult(violations.ToArray(), new CollisionInfo[0], false, false);
+			CollisionInfo[] collisions = simulator.Options.IsCollisionCheckingEnabled
+				? simulator.GetCollisionPairs()
+					.Where(x => Overlap(GetGlobalBoundingBox(x.First, x.Second, isRapid), GetGlobalBoundingBox(x.Second, x.First, isRapid)))
+					.Select(x => new CollisionInfo((x.First, x.Second), true, 0))
+					.ToArray()
+				: new CollisionInfo[0];
+			return new SetAxesResult(violations.ToArray(), collisions, false, collisions.Length > 0);
+		}
+
+		/// <summary>
+		/// The node's global box; null without geometry. Outside rapid moves a tool's cutting part
+		/// cuts a stock rather than collides with it, so against a stock only the tool's other
+		/// parts count.
+		/// </summary>
+		private static BoundingBoxf GetGlobalBoundingBox(GeometryNode node, GeometryNode other, bool isRapid)
+		{
+			if (!isRapid && other is StockNode && node is ToolNode toolNode && toolNode.IsToolSet)
+			{
+				BoundingBoxd box = toolNode.GetTool().Tool.GetToolPartBoundingBox(ToolPartFlags.UpperTool | ToolPartFlags.Holder);
+				return box?.Cast().Transformed(node.GlobalMatrix);
+			}
+			return node.GetGlobalBoundingBox();
+		}
+
+		/// <summary>
+		/// True if the boxes share more than a face: a stock resting on a fixture does not collide.
+		/// </summary>
+		private static bool Overlap(BoundingBoxf a, BoundingBoxf b)
+		{
+			return a != null && b != null
+				&& a.LowerLeft.X < b.UpperRight.X && b.LowerLeft.X < a.UpperRight.X
+				&& a.LowerLeft.Y < b.UpperRight.Y && b.LowerLeft.Y < a.UpperRight.Y
+				&& a.LowerLeft.Z < b.UpperRight.Z && b.LowerLeft.Z < a.UpperRight.Z;
 		}
 
 		/// <summary>
