@@ -15,6 +15,9 @@ namespace MeldeRix.Tests
     /// </summary>
     public class CollisionTests
     {
+        /// <summary>
+        /// The example's listener, keeping what the plug-in logs instead of printing it.
+        /// </summary>
         private class LogListener : ConsoleListener, IWelrivikUbvsEventListener
         {
             public readonly List<string> Logs = new List<string>();
@@ -26,8 +29,8 @@ namespace MeldeRix.Tests
         }
 
         /// <summary>
-        /// Adds a 20 x 20 x 15 clamp on the stock's back left corner and streams the
-        /// moves before the end of the toolpath.
+        /// Adds a 20 x 20 x 15 clamp on the stock's back left corner and streams the rapid moves
+        /// before the end of the toolpath.
         /// </summary>
         private class ClampAndMoves : SimulationStreamProxy
         {

@@ -1,7 +1,8 @@
 // Stand-in for the maker's material-removal (verification) engine: plain stand-in written from the project's calls.
 // It keeps the stock mesh as connected chunks, records the moves it is given (no cutting) with
-// the result of a box check of the tool's parts against the chunks, keeps every setting handed to it, hands its stock to a renderer as triangle groups and can save and
-// load its state for bookmarks.
+// the result of a box check of the tool's parts against the chunks, keeps every setting handed
+// to it, hands its stock to a renderer as triangle groups and can save and load its state for
+// bookmarks.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -487,6 +488,7 @@ namespace MeldeRix
             return Record(MoveKind.ThreadMove, MoveID, RapidMode, buffered, threadMove.EndFrame);
         }
 
+        /// <summary>Records an arc, checked where it starts.</summary>
         public bool CircularSweepCut(Frame startFrame, float sweepAngle, Vectorf circleCenter, Vectorf circlePlaneNormal, float heightChange, float radiusChange, bool buffered)
         {
             return Record(MoveKind.CircularSweep, MoveID, RapidMode, buffered, startFrame);
@@ -906,11 +908,11 @@ namespace MeldeRix
         /// </summary>
         private VerificationResult Check(Frame frame, bool rapid)
         {
-            int result = 0;
             if (CurrentCutTool < 0 || CurrentCutTool >= tools.Count)
             {
                 return VerificationResult.VERIFY_MERGED_BUFFERED_RESULT_OK;
             }
+            int result = 0;
             for (int i = rapid ? 0 : 1; i < ResultParts.Length; ++i)
             {
                 BoundingBoxd part = tools[CurrentCutTool].GetToolPartBoundingBox(ResultParts[i]);
