@@ -156,8 +156,8 @@ namespace MeldeRix.Example
 
 		/// <summary>
 		/// An IOF session on the machine of <see cref="CreateMachine"/>: a 40 mm block stock, the
-		/// end mill on the spindle, and one operation of X and C moves 10 above the stock, the third
-		/// beyond X's upper limit.
+		/// end mill on the spindle, and one operation, with the setup 10 lower, of X and C moves 20
+		/// above the stock, the third beyond X's upper limit.
 		/// </summary>
 		public static void StreamIOFSession(ISimulationStream host, string apiLogFile)
 		{
@@ -172,6 +172,8 @@ namespace MeldeRix.Example
 			{
 				[new ArmOrTurretStockPair("Arm", "Stock")] = TransformationMatrixManaged.Create3dTranslation(0, 0, 100),
 			});
+			// The operation clamps the setup 10 lower than the machine definition puts it.
+			host.SetIOFTransforms(new SerializableDictionary<string, Serializable<TransformationMatrixManaged>> { ["Setup"] = TransformationMatrixManaged.Create3dTranslation(-50, -40, -10) });
 			host.AddIOFOperation(new OperationInfo { OperationNo = 1, OperationId = new OperationId { Id = 1 } }, Optional.None<IColumnId[]>());
 			host.AddIOFMove(new MoveInfo { type = MoveType.Rapid }, new IOFMoveAttributes(), Segments(Segment(-30, 0, 10, 0)));
 			host.AddIOFMove(new MoveInfo { type = MoveType.Feed }, new IOFMoveAttributes(), Segments(Segment(30, 0, 10, 0)));

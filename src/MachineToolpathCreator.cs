@@ -112,6 +112,11 @@ namespace MeldeRix
                         m_mountInfos.Add(mountInfo);
                     }
                 }
+                foreach (KeyValuePair<string, TransformationMatrixManaged> transform in machineOperation.Transforms)
+                {
+                    foreach (CNCSim.TransformationNode node in m_simulator.GetNodesByName(transform.Key).OfType<CNCSim.TransformationNode>())
+                        node.BaseMatrix = transform.Value;
+                }
 
                 m_toolNode = Settings.FindToolNode(m_simulator, machineOperation);
                 m_stockNode = Settings.FindStockNode(m_simulator);

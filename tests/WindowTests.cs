@@ -48,10 +48,11 @@ namespace MeldeRix.Tests
         {
             string[] lines = SaveToolpath(ubvs => Program.StreamIOFSession(ubvs, null));
 
-            // Every point of the arm's toolpath on the stock is lifted by the export transform.
+            // The tool runs 20 above the stock of the operation's lowered setup; every point of the
+            // arm's toolpath on the stock is lifted by the export transform.
             Assert.NotEmpty(lines);
             Assert.All(lines, line => Assert.StartsWith("polyline", line));
-            Assert.Contains(", 110)", lines[0]);
+            Assert.StartsWith("polyline (20, 40, 120) (80, 40, 120)", lines[0]);
         }
     }
 }
