@@ -67,6 +67,8 @@ namespace MeldeRix
 			KeyPreview = true;
 			KeyDown += Window_KeyDown;
 			KeyUp += Window_KeyUp;
+			// Keys WinForms keeps for navigation (the arrows) reach KeyDown once a binding uses them.
+			glControl.PreviewKeyDown += (sender, e) => e.IsInputKey |= bindings.FindCameraMode(e.KeyData).HasValue;
 			Deactivate += (sender, e) => heldKeys.OnLostFocus(e);
 			glControl.MouseDown += GlControl_MouseDown;
 			glControl.MouseMove += GlControl_MouseMove;
