@@ -108,7 +108,7 @@ namespace MeldeRix.Example
 		/// </summary>
 		public static void StreamSession(ISimulationStream host, string apiLogFile, SimulationType usageMode, bool dexel = false)
 		{
-			host.StartSession(Unit.mm, CreateStartupInfo(false));
+			StartSession(host, false);
 			if (dexel)
 			{
 				host.SelectEngine(true, Optional.None<int>());
@@ -119,6 +119,16 @@ namespace MeldeRix.Example
 			host.EndSession(apiLogFile);
 		}
 
+		/// <summary>
+		/// Starts the session and sends the tolerances, allowed to change the restricted ones: arcs
+		/// and tool profiles are made into lines within 0.01 mm.
+		/// </summary>
+		private static void StartSession(ISimulationStream host, bool iofFlavour)
+		{
+			host.StartSession(Unit.mm, CreateStartupInfo(iofFlavour));
+			host.SetTolerances(0.01f, 0.01f, "", true, false);
+		}
+
 		private static void StreamMillingData(ISimulationStream host)
 		{
 			host.AddStock(LatheComponents.LeftStock, CreateBlock(new Vectorf(0, 0, -30), new Vectorf(100, 80, 0)), Color.FromArgb(246, 109, 109));
@@ -126,18 +136,7 @@ namespace MeldeRix.Example
 			host.SetView(new Vectorf(-100, -150, 150), new Vectorf(50, 40, 10), new Vectorf(0, 0, 1), 300,
 				new ColorGradient(ColorGradientType.Vertical, Color.White, Color.LightSteelBlue));
 
-			var holder = new ToolHolder(Unit.mm, new Point2d<double>(16, 0), new Point2d<double>(16, 30), new Point2d<double>(25, 30), new Point2d<double>(25, 60));
-			var toolInfo = new ToolInfo
-			{
-				ToolNumber = 1,
-				ToolLabel = "T1 end mill D10",
-				ActiveOperationCuttingTool = true,
-				CuttingPartColor = Color.Gold,
-				ShaftColor = Color.Gray,
-				ArborColor = Color.DimGray,
-				HolderColor = Color.SteelBlue,
-			};
-			host.SetTool(toolInfo, new EndMill(10, holder, 20, 50, new ToolArbor(Unit.mm), Unit.mm), 0);
+			host.SetTool(CreateToolInfo(), CreateEndMill(), 0);
 
 			var operationInfo = new OperationInfo { OperationNo = 1, OperationId = new OperationId { Id = 1 } };
 			host.AddOperation(operationInfo, Optional.None<IColumnId[]>());
@@ -161,7 +160,7 @@ namespace MeldeRix.Example
 		/// </summary>
 		public static void StreamIOFSession(ISimulationStream host, string apiLogFile)
 		{
-			host.StartSession(Unit.mm, CreateStartupInfo(true));
+			StartSession(host, true);
 			host.SetIOFMachineDefinition(CreateMachine());
 			SetMachineData(host);
 			host.SetIOFStocks(new SerializableDictionary<string, Serializable<Meshf>> { ["Stock"] = CreateBlock(new Vectorf(30, 20, -30), new Vectorf(70, 60, 0)) });
@@ -191,7 +190,7 @@ namespace MeldeRix.Example
 		/// </summary>
 		public static void StreamMachineSession(ISimulationStream host, string apiLogFile)
 		{
-			host.StartSession(Unit.mm, CreateStartupInfo(false));
+			StartSession(host, false);
 			StreamMillingData(host);
 			host.SetIOFMachineDefinition(CreateMachine());
 			SetMachineData(host);
@@ -323,9 +322,33 @@ namespace MeldeRix.Example
 			return new WelrivikKeyGesture(key, modifiers, left, middle, right, text);
 		}
 
+		/// <summary>
+		/// The end mill's profiles (radius, height): the cutter's outline, and above it the holder's.
+		/// </summary>
 		private static ToolInfo CreateToolInfo()
 		{
-			return new ToolInfo { ToolNumber = 1, ToolLabel = "T1 end mill D10", ActiveOperationCuttingTool = true, CuttingPartColor = Color.Gold };
+			return new ToolInfo
+			{
+				ToolNumber = 1,
+				ToolLabel = "T1 end mill D10",
+				ActiveOperationCuttingTool = true,
+				CuttingPartColor = Color.Gold,
+				ShaftColor = Color.Gray,
+				ArborColor = Color.DimGray,
+				HolderColor = Color.SteelBlue,
+				ToolProfile = Profile(0, 0, 5, 0, 5, 50, 0, 50),
+				HolderProfile = Profile(0, 50, 16, 50, 16, 80, 25, 80, 25, 110, 0, 110),
+			};
+		}
+
+		private static Contour2df Profile(params float[] xy)
+		{
+			var profile = new Contour2df();
+			for (int i = 0; i < xy.Length; i += 2)
+			{
+				profile.AddPoint(xy[i], xy[i + 1]);
+			}
+			return profile;
 		}
 
 		private static EndMill CreateEndMill()

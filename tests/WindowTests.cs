@@ -44,6 +44,21 @@ namespace MeldeRix.Tests
         }
 
         [Fact]
+        public void SavedToolHoldsTheLinesOfItsProfilesWhereItStands()
+        {
+            var listener = new ConsoleListener();
+            var ubvs = new WelrivikUbvs(listener);
+            listener.EndOfProcessing = () => ubvs.Window.SaveTool();
+            Program.StreamSession(ubvs, null, SimulationType.Backplot);
+
+            // The cutter's outline and the holder's above it, at the end of the last move.
+            string[] lines = File.ReadAllLines("tool.txt");
+            Assert.Equal(8, lines.Length);
+            Assert.StartsWith("line (80, 70, 20) (85, 70, 20) Gold", lines[0]);
+            Assert.StartsWith("line (105, 70, 130) (80, 70, 130) SteelBlue", lines[7]);
+        }
+
+        [Fact]
         public void SavedIofToolpathIsMovedIntoExportSpace()
         {
             string[] lines = SaveToolpath(ubvs => Program.StreamIOFSession(ubvs, null));
