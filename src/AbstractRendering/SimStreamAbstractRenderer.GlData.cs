@@ -14,10 +14,10 @@ namespace MeldeRix.AbstractRendering
     {
         /// <summary>
         /// Brings the GL objects in line with the groups: changed and new groups are (re)loaded,
-        /// groups that are gone are deleted, and the draw list is refilled. With VBOs the vertex
-        /// array goes into one buffer in its native layout (as DrawDisplayListData reads it) and the
-        /// indices, if any, into an index buffer; otherwise two display lists are recorded, with
-        /// and without the vertex colours.
+        /// groups that are gone or deleted (the renderer keeps a deleted group as null) are deleted,
+        /// and the draw list is refilled. With VBOs the vertex array goes into one buffer in its
+        /// native layout (as DrawDisplayListData reads it) and the indices, if any, into an index
+        /// buffer; otherwise two display lists are recorded, with and without the vertex colours.
         /// </summary>
         private void UpdateGlDataSet<TVertexData>(Dictionary<int, RenderableGroup<TVertexData>> groups,
             Dictionary<int, GlData> glDataByGroups,
@@ -28,7 +28,7 @@ namespace MeldeRix.AbstractRendering
         {
             var removedGroups = new List<int>();
             foreach (var entry in glDataByGroups) {
-                if (!groups.ContainsKey(entry.Key)) {
+                if (!groups.TryGetValue(entry.Key, out var group) || group == null) {
                     this.FreeGroup(entry.Value);
                     removedGroups.Add(entry.Key);
                 }
@@ -39,6 +39,9 @@ namespace MeldeRix.AbstractRendering
 
             foreach (var entry in groups) {
                 RenderableGroup<TVertexData> group = entry.Value;
+                if (group == null) {
+                    continue;
+                }
                 GlData glData;
                 bool isNew = !glDataByGroups.TryGetValue(entry.Key, out glData);
                 if (isNew) {
