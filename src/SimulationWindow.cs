@@ -38,10 +38,6 @@ namespace MeldeRix
 		private CameraView cameraView = new CameraView();
 		private SimStreamRendering rendering;
 		private Thread uiThread;
-		/// <summary>
-		/// 1 while a triangulation and redraw for simulation steps waits on the UI thread.
-		/// </summary>
-		private int stepPending;
 
 		// The offscreen buffers print tiles and the smart measure's stencil pass are drawn into;
 		// kept while they have one size, released by Finish.
@@ -138,24 +134,6 @@ namespace MeldeRix
 			rendering.FreeResources();
 			rendering.Dispose();
 			base.OnFormClosed(e);
-		}
-
-		/// <summary>
-		/// Called on the simulation's thread after a step: the stocks are triangulated and the view
-		/// redrawn on the UI thread, once for all steps made before that runs. Nothing once the
-		/// window is closed.
-		/// </summary>
-		public void OnSimulationStepped()
-		{
-			if (IsHandleCreated && !IsDisposed && Interlocked.Exchange(ref stepPending, 1) == 0)
-			{
-				BeginInvoke((Action)(() =>
-				{
-					Interlocked.Exchange(ref stepPending, 0);
-					simulation.Triangulate();
-					glControl.Invalidate();
-				}));
-			}
 		}
 
 		private void Broadcaster_RedrawRequired(object sender, EventArgs e)

@@ -89,7 +89,7 @@ namespace MeldeRix.Tests
 
         /// <summary>
         /// Before the end of the posted data, moves the machine's tool into the plate beside the
-        /// stock, at X 45, Z -35.
+        /// stock, at X 45, Z -45.
         /// </summary>
         private class MoveIntoThePlate : SimulationStreamProxy
         {
@@ -102,7 +102,7 @@ namespace MeldeRix.Tests
 
             public override void EndOfPostedData()
             {
-                var segments = new List<MachineMoveSegment> { new MachineMoveSegment(new List<AxisValue> { new AxisValue("X", 45), new AxisValue("Y", 0), new AxisValue("Z", -35), new AxisValue("C", 0) }) };
+                var segments = new List<MachineMoveSegment> { new MachineMoveSegment(new List<AxisValue> { new AxisValue("X", 45), new AxisValue("Y", 0), new AxisValue("Z", -45), new AxisValue("C", 0) }) };
                 if (iof)
                 {
                     AddIOFMove(new MoveInfo { type = MoveType.Feed }, new IOFMoveAttributes(), segments);

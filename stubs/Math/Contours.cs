@@ -80,10 +80,6 @@ namespace MeldeRix
     {
         private readonly List<Point2d<double>> points = new List<Point2d<double>>();
 
-        public Contour2d()
-        {
-        }
-
         public int Count => Math.Max(0, points.Count - 1);
 
         public Point2d<double> StartPoint => points.Count > 0 ? points[0] : null;
@@ -101,11 +97,6 @@ namespace MeldeRix
                 }
                 return box;
             }
-        }
-
-        public void AddPoint(double x, double y)
-        {
-            points.Add(new Point2d<double>(x, y));
         }
     }
 
@@ -151,10 +142,6 @@ namespace MeldeRix
     {
         private readonly List<Vectorf> points = new List<Vectorf>();
 
-        public Polyline3df()
-        {
-        }
-
         /// <summary>Reads a polyline written by <see cref="Serialize"/>.</summary>
         public Polyline3df(Stream stream)
         {
@@ -181,11 +168,6 @@ namespace MeldeRix
                 }
                 return box;
             }
-        }
-
-        public void AddPoint(Point3d<float> p)
-        {
-            points.Add(new Vectorf(p));
         }
 
         public void Dispose()
