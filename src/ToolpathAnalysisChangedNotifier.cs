@@ -1,5 +1,4 @@
 using System;
-using MeldeRix.Rendering.Toolpath;
 using MeldeRix.Util;
 
 namespace MeldeRix
@@ -7,15 +6,15 @@ namespace MeldeRix
     /// <summary>
     /// Tells the backplotters that the toolpath analysis (colouring by feed rate, operation, tool,
     /// segment length or WCS) changed. The main rendering hands one out when a simulation is
-    /// registered without a notifier of its own.
+    /// registered without a notifier of its own; nothing in the plug-in changes the analysis, so
+    /// it never fires.
     /// </summary>
     public class ToolpathAnalysisChangedNotifier : IToolpathAnalysisChangedNotifier
     {
-        public event EventHandler<ToolpathAnalysisChangedEventArgs> Changed;
-
-        public void NotifyChanged(ToolpathAnalysisOptions toolpathAnalysisOptions)
+        public event EventHandler<ToolpathAnalysisChangedEventArgs> Changed
         {
-            Changed?.Invoke(this, new ToolpathAnalysisChangedEventArgs(toolpathAnalysisOptions));
+            add { }
+            remove { }
         }
     }
 }

@@ -28,13 +28,7 @@ namespace MeldeRix.CNCSim
     {
         public GeometryDependentValuef(float value, InterpretationType interpretation)
         {
-            Value = value;
-            Interpretation = interpretation;
         }
-
-        public float Value { get; }
-
-        public InterpretationType Interpretation { get; }
     }
 
     /// <summary>How a geometry that turns with a spindle is turned into a solid of revolution.</summary>
@@ -42,10 +36,7 @@ namespace MeldeRix.CNCSim
     {
         public GeometryRevolvingStrategy(GeometryRevolvingStrategyStrategy strategy)
         {
-            Strategy = strategy;
         }
-
-        public GeometryRevolvingStrategyStrategy Strategy { get; }
 
         public GeometryDependentValuef Tolerance { get; set; }
     }
@@ -221,11 +212,9 @@ namespace MeldeRix.CNCSim
 
         public override NodeType NodeType => NodeType.AdditiveTool;
 
-        internal ReadonlyMeshf AdditiveGeometryMesh { get; private set; }
-
+        /// <summary>The stand-in draws no additive geometry.</summary>
         public void SetAdditiveGeometryMesh(ReadonlyMeshf mesh)
         {
-            AdditiveGeometryMesh = mesh != null ? new Meshf(mesh) : null;
         }
     }
 }

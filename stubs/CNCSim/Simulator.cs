@@ -57,17 +57,15 @@ namespace MeldeRix.CNCSim
         public float CollisionDetectionTolerance { get; set; } = 0.01f;
     }
 
-    /// <summary>Engine features set per stock node.</summary>
+    /// <summary>Engine features set per stock node; the stand-in's box checks take no tolerances.</summary>
     public class ExperimentalFeatures
     {
         public void SetCollisionTolerance(StockNode stockNode, float tolerance)
         {
-            stockNode.CollisionTolerance = tolerance;
         }
 
         public void SetRapidCollisionTolerance(StockNode stockNode, float tolerance)
         {
-            stockNode.RapidCollisionTolerance = tolerance;
         }
     }
 

@@ -125,14 +125,6 @@ namespace MeldeRix.CNCSim
 
         public int NumberOfTriangles => stockMesh?.TriangleCount ?? 0;
 
-        internal IReadOnlyDictionary<int, Color> CustomColorScheme { get; private set; } = new Dictionary<int, Color>();
-
-        internal IReadOnlyList<Pair<float, Color>> DeviationColorScheme { get; private set; } = new List<Pair<float, Color>>();
-
-        internal float CollisionTolerance { get; set; }
-
-        internal float RapidCollisionTolerance { get; set; }
-
         /// <summary>Sets the stock; the collision tolerance the stock is modelled with does not change the mesh here.</summary>
         public void SetStockMesh(ReadonlyMeshf mesh, float tolerance)
         {
@@ -232,14 +224,13 @@ namespace MeldeRix.CNCSim
         {
         }
 
+        /// <summary>The stand-in draws the stock in its own colour, so the colour schemes are not kept.</summary>
         public void AdjustCustomColorScheme(Dictionary<int, Color> colors)
         {
-            CustomColorScheme = new Dictionary<int, Color>(colors);
         }
 
         public void AdjustDeviationColorScheme(IEnumerable<Pair<float, Color>> colors)
         {
-            DeviationColorScheme = colors.ToList();
         }
 
         /// <summary>No material is removed, so there are no gouges.</summary>

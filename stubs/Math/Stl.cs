@@ -6,10 +6,9 @@ using System.Text;
 
 namespace MeldeRix
 {
-    /// <summary>What the 80-byte header of a binary STL file held, filled by a read.</summary>
+    /// <summary>What the 80-byte header of a binary STL file held; nothing reads it, so the stand-in keeps none.</summary>
     public class HeaderDataf
     {
-        public string Header { get; set; } = string.Empty;
     }
 
     /// <summary>Reads and writes meshes as binary STL (little-endian floats).</summary>
@@ -28,10 +27,6 @@ namespace MeldeRix
             if (headerBytes.Length < HeaderSize)
             {
                 throw new InvalidDataException("The STL stream is shorter than its header.");
-            }
-            if (header != null)
-            {
-                header.Header = Encoding.ASCII.GetString(headerBytes).TrimEnd('\0', ' ');
             }
             uint count = reader.ReadUInt32();
             var index = new Dictionary<(float, float, float), int>();

@@ -54,24 +54,17 @@ namespace MeldeRix.Verify
         private bool disposed;
 
         /// <summary>
-        /// Tolerance of the checks; the log file (may be null) is not written by the stand-in. The
-        /// two flags switch checking of the swept volume between two positions for moving and
-        /// static objects.
+        /// The stand-in checks boxes at the current positions only, so it takes neither the
+        /// tolerance, the log file nor the flags for checking between two positions.
         /// </summary>
         public CollisionChecker(double tolerance, string logFile, bool checkBetweenMovesMoving, bool checkBetweenMovesStatic)
         {
-            Tolerance = tolerance;
-            CheckBetweenMovesMoving = checkBetweenMovesMoving;
-            CheckBetweenMovesStatic = checkBetweenMovesStatic;
         }
 
         public event CollisionCheckFailedHandler CollisionCheckFailed;
 
         public event ProximityEventHandler InProximity;
 
-        public double Tolerance { get; }
-        public bool CheckBetweenMovesMoving { get; }
-        public bool CheckBetweenMovesStatic { get; }
         public bool ForceStaticModeForPairsWithoutTools { get; set; }
 
         /// <summary>Adds a mesh object at the identity position; returns its id.</summary>

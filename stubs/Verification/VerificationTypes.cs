@@ -74,23 +74,15 @@ namespace MeldeRix
         public VerifierToolElementBehavior Holder { get; set; } = new VerifierToolElementBehavior();
     }
 
-    /// <summary>A threading move with spindle angles in radians.</summary>
+    /// <summary>A threading move with spindle angles in radians; the stand-in keeps where it ends.</summary>
     public class VerifierThreadMove
     {
         public VerifierThreadMove(Frame startFrame, Frame endFrame, float startSpindleAngle, float endSpindleAngle, bool trueHelix)
         {
-            StartFrame = startFrame;
             EndFrame = endFrame;
-            StartSpindleAngle = startSpindleAngle;
-            EndSpindleAngle = endSpindleAngle;
-            TrueHelix = trueHelix;
         }
 
-        public Frame StartFrame { get; }
         public Frame EndFrame { get; }
-        public float StartSpindleAngle { get; }
-        public float EndSpindleAngle { get; }
-        public bool TrueHelix { get; }
     }
 
     /// <summary>A chunk of the stock touching a collision mesh.</summary>
