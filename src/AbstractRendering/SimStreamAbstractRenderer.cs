@@ -350,7 +350,6 @@ namespace MeldeRix.AbstractRendering
                 if (bBox != null) {
                     result.BoundingBox = bBox;
                 }
-                GL.PopAttrib();
             }
 
             return result;
