@@ -289,7 +289,7 @@ namespace MeldeRix
             Task<Optional<Vectorf[]>[]> task = lineCreator.GetPolylinesAsync(simulationPosition.OperationIndex, simulationPosition.MoveIndex - 1, simulationPosition.MoveIndex, isToolContactPoint, System.Threading.CancellationToken.None);
             // The task is never waited on, so a slow polyline never stalls the frame. The
             // highlight simply appears on a later Draw.
-            if (task.IsCompleted && !task.IsCanceled &&
+            if (task.IsCompleted && !task.IsCanceled && !task.IsFaulted &&
                 task.Result.First().HasValue)
             {
                 var points = task.Result.First().Value;
