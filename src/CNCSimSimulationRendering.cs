@@ -345,7 +345,7 @@ namespace MeldeRix
 		{
 			bool isSynced = true;
 
-			((MachineItemNode)_simulation.Simulator.MachineDefinition).DoForEachBelow<GeometryNode>(SubtreeSearchType.Self, geometryNode =>
+			((MachineItemNode)_simulation.Simulator.MachineDefinition).DoForEachBelow<GeometryNode>(SubtreeSearchType.All, geometryNode =>
 			{
 				if (_simulation.NodeTags.TryGetValue(geometryNode.Id, out var node))
 				{
