@@ -11,6 +11,7 @@ namespace MeldeRix
 	public class CNCSimSmartMeasureAccess : ISmartMeasureAccess, IDisposable
 	{
 		private bool disposed = false;
+		private readonly object m_lock = new object();
 		private readonly MachineTreeViewModel m_machineTreeViewModel;
 
 		private MeldeRix.CNCSimVisualization.Experimental.AdvancedSmartMeasure m_smartMeasure;
@@ -79,7 +80,7 @@ namespace MeldeRix
 
 		public override object GetLock()
 		{
-			return new object();
+			return m_lock;
 		}
 
 		public void SynchronizeFromViewModel()
