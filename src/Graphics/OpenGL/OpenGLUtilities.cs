@@ -198,9 +198,9 @@ namespace MeldeRix.Graphics.OpenGL
 			GL.ReadPixels((int) winX, (int) winY, 1, 1, PixelFormat.Green, PixelType.Float, ref dPickedColorGreen);
 			GL.ReadPixels((int) winX, (int) winY, 1, 1, PixelFormat.Blue, PixelType.Float, ref dPickedColorBlue);
 			// Channels are read as floats in 0..1 and scaled back to bytes before decoding the id.
-			byte pickedColorRed = (byte) (dPickedColorRed * 255.0f);
-			byte pickedColorGreen = (byte) (dPickedColorGreen * 255.0f);
-			byte pickedColorBlue = (byte) (dPickedColorBlue * 255.0f);
+			byte pickedColorRed = (byte) (dPickedColorRed * 255.0f + 0.5f);
+			byte pickedColorGreen = (byte) (dPickedColorGreen * 255.0f + 0.5f);
+			byte pickedColorBlue = (byte) (dPickedColorBlue * 255.0f + 0.5f);
 			int pickedId;
 			ColorToId(out pickedId, pickedColorRed, pickedColorGreen, pickedColorBlue);
 			pickingInfo = new OpenGLUtilities.PickingInfo
