@@ -275,7 +275,8 @@ namespace MeldeRix.Graphics
 			{
 				cancellationTokenSource = new CancellationTokenSource();
 				var cancellationToken = cancellationTokenSource.Token;
-				// The token is checked again by Task.Run before the delegate starts.
+				// The delegate always starts, so its finally block runs even if the token is
+				// cancelled before the thread pool picks it up.
 				preprocessTask = Task.Run(async () =>
 				{
 					try
@@ -306,7 +307,7 @@ namespace MeldeRix.Graphics
 							cancellationTokenSource = null;
 						}
 					}
-				}, cancellationToken);
+				});
 
 				return preprocessTask;
 			}
