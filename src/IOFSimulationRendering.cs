@@ -289,7 +289,7 @@ namespace MeldeRix
         // one.
         if (stock.StockToolpathMatrixForThreadingMove != null)
         {
-          stockTransformForToolpath = stock.StockToolpathMatrixForThreadingMove;
+          stockTransformForToolpath = stock.StockToolpathMatrixForThreadingMove.Clone();
         }
         else
         {
