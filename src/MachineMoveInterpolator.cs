@@ -21,6 +21,11 @@ namespace MeldeRix
         public MachineMoveInterpolator(MachineMove previousMove, MachineMove move)
         {
             m_previousMove = previousMove;
+            if (previousMove == null)
+            {
+                m_move = move;
+                return;
+            }
             var previousAxisNames = previousMove.Segments.Last().AxisValues.Select(x => x.Name);
             var moveAxisNames = move.Segments.Last().AxisValues.Select(x => x.Name);
 
@@ -218,13 +223,12 @@ namespace MeldeRix
             double factorPerSegmentLength = 0;
             if (fromLength != 0)
             {
-                // This equals lengthBeforeMoveToBeAdded / moveLength, the share of the total
-                // length already covered by whole segments. For example, with lengths 2, 3, 5 and
-                // factor 0.4, fromLength is 4. Segment 0 is taken whole, lengthBeforeMoveToBeAdded
-                // is 2, this value is 0.2, and factorInRemainingSegment is 0.2.
-                factorPerSegmentLength = (factor * lengthBeforeMoveToBeAdded) / fromLength;
+                // This is the share of the target segment's length that lies before fromLength.
+                // For example, with lengths 2, 3, 5 and factor 0.4, fromLength is 4. Segment 0 is
+                // taken whole, lengthBeforeMoveToBeAdded is 2, and this value is 2 / 3.
+                factorPerSegmentLength = (fromLength - lengthBeforeMoveToBeAdded) / m_move.Segments[Math.Min(toSegmentIndex, m_move.Segments.Count - 1)].MaxLength;
             }
-            var factorInRemainingSegment = factor - factorPerSegmentLength;
+            var factorInRemainingSegment = fromLength != 0 ? factorPerSegmentLength : factor;
 
             // The index is clamped because the search can run past the end when fromLength is at
             // least the summed lengths.
@@ -376,8 +380,8 @@ namespace MeldeRix
             {
                 newSegment = new MachineMoveSegment(CNCSimNodeUtils.ConvertAxisValues(simulation.Simulator, interpolatedAxisValuePair).ToList());
 
-                var timeToBeAdded = TimeSpan.FromMilliseconds((long)(duration.TotalMilliseconds * (1 / interpolatedMove.Count())));
-                var lengthToBeAdded = maxLength * (1 / interpolatedMove.Count());
+                var timeToBeAdded = TimeSpan.FromMilliseconds((long)(duration.TotalMilliseconds * (1.0 / interpolatedMove.Count())));
+                var lengthToBeAdded = maxLength * (1.0 / interpolatedMove.Count());
 
                 newSegment.Duration = timeToBeAdded;
                 newSegment.MaxLength = lengthToBeAdded;
