@@ -226,7 +226,7 @@ namespace MeldeRix
             if (gl_VboTriangleVertices != -1 || gl_VboTriangleData != -1)
             {
                 GL.EnableClientState(ArrayCap.VertexArray);
-                GL.EnableClientState(ArrayCap.NormalArray);
+                GL.DisableClientState(ArrayCap.NormalArray);
                 GL.DisableClientState(ArrayCap.ColorArray);
 
                 if (gl_VboTriangleData != -1)
@@ -300,7 +300,8 @@ namespace MeldeRix
             else
             {
                 // neither vbo nor display lists are supported--> use immediate mode
-                DrawMeshLines();
+                if (meshVNorm != null)
+                    DrawMeshLines();
             }
             return true;
         }
@@ -772,7 +773,8 @@ namespace MeldeRix
                 else
                 {
                     // neither vbo nor display lists are supported--> use immediate mode
-                    DrawMeshLines();
+                    if (meshVNorm != null)
+                        DrawMeshLines();
                 }
 
                 OglEdgeOffset.PopOffset();
