@@ -997,15 +997,15 @@ namespace MeldeRix
                     }
                 }
 
-                // Entries are set to 0 rather than removed, so the verifiers stay listed in the
-                // store after a round finishes.
+                // Entries are removed, so the store is empty after a round finishes and the
+                // next round sends a combined Started.
                 if (clear)
                 {
-                    // The keys are copied first because assigning through the indexer while
-                    // enumerating Keys throws InvalidOperationException on .NET Framework.
+                    // The keys are copied first because removing entries while
+                    // enumerating Keys throws InvalidOperationException.
                     foreach (var key in store.Keys.ToArray())
                     {
-                        store[key] = 0.0f;
+                        store.Remove(key);
                     }
                 }
             }
