@@ -15,6 +15,7 @@ namespace MeldeRix.OpenGl
         /// </summary>
         private static readonly float[] offset3d = new float[3];
         private static readonly float[] lastModelViewMatrix = new float[16];
+        private static float lastProjScale;
 
         /// <summary>
         /// Translates the position matrix by a certain offset. Must always be called together
@@ -62,10 +63,16 @@ namespace MeldeRix.OpenGl
                 }
             }
 
+            Matrix4 projMat;
+            GL.GetFloat(GetPName.ProjectionMatrix, out projMat);
+            if (projMat[0, 0] != lastProjScale)
+            {
+                isModelViewMatrixDifferent = true;
+                lastProjScale = projMat[0, 0];
+            }
+
             if (isModelViewMatrixDifferent)
             {
-                Matrix4 projMat;
-                GL.GetFloat(GetPName.ProjectionMatrix, out projMat);
                 // Scales the offset with zoom. A smaller projMat[0,0], which means a wider view,
                 // gives a larger offset.
                 var zoomFactor = 2.0f / projMat[0, 0];
