@@ -152,7 +152,6 @@ namespace MeldeRix
                     // otherwise the cast gives null.
                     foreach (KeyValuePair<string, ToolJob> tool in (ops as MachineOperation).Tools)
                     {
-                        ToolWithMetaData t = ops.Tool.Value;
                         // A match needs both the same key and IsTheSameTool on the tool info.
                         if (entry.Key == tool.Key && entry.Value.Tool.ToolInfo.IsTheSameTool(tool.Value.Tool.ToolInfo))
                         {
@@ -305,6 +304,10 @@ namespace MeldeRix
         {
             lock (this)
             {
+                if (IsComplete && Count > 0)
+                {
+                    Enumerable.Last(this).MoveAdded += new EventHandler(Operation_MoveAdded);
+                }
                 IsComplete = false;
             }
             // Raised outside the lock so handlers can call back into the list.
