@@ -89,7 +89,7 @@ namespace MeldeRix
                                 // beyond moveIdx, so with moveForerun 2 and 5 moves known only
                                 // indices 0 to 2 run. Once the operation is complete, the lead is
                                 // ignored and the rest are drained.
-                                if (operation.IsComplete || moveIdx < operation.Count - moveForerun)
+                                if (moveIdx < operation.Count && (operation.IsComplete || moveIdx < operation.Count - moveForerun))
                                 {
                                     var move = operation[moveIdx];
                                     await ProcessMove(token, operation, opIdx, move, moveIdx);
