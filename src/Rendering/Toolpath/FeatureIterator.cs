@@ -45,7 +45,7 @@ namespace MeldeRix.Rendering.Toolpath
 
             // The && binds tighter than ||, so attribute changes matter only when a lookup
             // function is given.
-            if (segs > this.maxItemsPerGroup || isLast || getLineDisplayAttributesFunc != null && !LineDisplayAttributesEqual(this.lineDisplayAttributes, nextLineDisplayAttributes))
+            if (segs >= this.maxItemsPerGroup || isLast || getLineDisplayAttributesFunc != null && !LineDisplayAttributesEqual(this.lineDisplayAttributes, nextLineDisplayAttributes))
             {
                 // When a lookup function is given, groups whose attributes are null are dropped
                 // and never reach the callback.
