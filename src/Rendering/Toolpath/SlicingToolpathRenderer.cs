@@ -27,6 +27,7 @@ namespace MeldeRix.Rendering.Toolpath
         private readonly List<ToolpathSliceRenderer> slicesTCP = new List<ToolpathSliceRenderer>();
         private readonly object slicesLock = new object();
         private readonly object slicesTCPLock = new object();
+        private int boundingBoxSliceCount;
 
         public SlicingToolpathRenderer(IOperationList<IOperation<IMove>, IMove> operations,
                                        int opIdx,
@@ -145,13 +146,13 @@ namespace MeldeRix.Rendering.Toolpath
 
         /// <summary>
         /// The result is cached under the start position, the stop position and the visibleOnly
-        /// flag. Slices added later do not clear the cache, so a key that was already computed
-        /// keeps returning its earlier box.
+        /// flag. The box is computed again when the number of slices has changed since the
+        /// cached value was stored.
         /// </summary>
         public BoundingBoxf GetBoundingBox(bool visibleOnly)
         {
             var key = Tuple.Create(PositionToStartFrom, PositionToStopAfter, visibleOnly);
-            if (!this.boundingBoxCache.HasValueForState(key))
+            if (!this.boundingBoxCache.HasValueForState(key) || this.boundingBoxSliceCount != this.slices.Count)
             {
                 lock (slicesLock)
                 {
@@ -163,6 +164,7 @@ namespace MeldeRix.Rendering.Toolpath
                     }
 
                     this.boundingBoxCache.SetValue(calculator.BoundingBox, key);
+                    this.boundingBoxSliceCount = slices.Count;
                 }
             }
 
@@ -319,9 +321,9 @@ namespace MeldeRix.Rendering.Toolpath
                 {
                     cancellationToken.ThrowIfCancellationRequested();
 
+                    await Task.Delay(100).ConfigureAwait(false);
                     isCompleteSnapshot = Operation.IsComplete; //here we need to recapture it
                     isLast = (toIndex + 1) >= Operation.Count;
-                    await Task.Delay(100).ConfigureAwait(false);
 
                 }
 
