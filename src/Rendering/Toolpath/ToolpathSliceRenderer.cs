@@ -123,9 +123,9 @@ namespace MeldeRix.Rendering.Toolpath
                     {
                         // Prepare VBOs
                         bool isSuccess = true;
-                        // The left operand is always true, so a fresh position buffer is generated
-                        // on every rebuild, even when positionVboId already holds one.
-                        if (isSuccess || this.positionVboId == -1)
+                        // A position buffer is only generated when none exists yet, so a rebuild
+                        // refills the buffer that positionVboId already holds.
+                        if (isSuccess && this.positionVboId == -1)
                         {
                             this.positionVboId = GL.GenBuffer();
                             isSuccess = this.positionVboId >= 0;
