@@ -96,9 +96,13 @@ namespace MeldeRix.Rendering.Toolpath
                 var pointAndVector = this.pointsAndOrientations[i - this.FirstIndex];
                 if (pointAndVector.HasValue)
                 {
-                    calculator.Add(pointAndVector.Value.Item1);
-                    // Adds the raw orientation as a point, not the point plus the orientation.
-                    calculator.Add(pointAndVector.Value.Item2);
+                    var point = pointAndVector.Value.Item1;
+                    calculator.Add(point);
+                    // Adds the tip of the drawn tool vector, the point plus the scaled orientation.
+                    var via = pointAndVector.Value.Item2;
+                    via.Normalize();
+                    via.MultiplyThis((float) this.Container.Parameters.GetToolVectorLength());
+                    calculator.Add(point + via);
                 }
             }
 
