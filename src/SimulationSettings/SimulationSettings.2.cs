@@ -337,8 +337,8 @@ namespace MeldeRix.SimulationSettings
             upd.Update(ref this.AutoBookmarkConditions.CheckChangeXDelta, false);
             upd.Update(ref this.AutoBookmarkConditions.CheckChangeYDelta, false);
             upd.Update(ref this.AutoBookmarkConditions.CheckChangeZDelta, false);
-            // Unlike StopConditions, MoveBreakpoint gets no default here, so it keeps whatever
-            // value it had.
+            // Like StopConditions, MoveBreakpoint gets a default here.
+            upd.Update(ref this.AutoBookmarkConditions.MoveBreakpoint, false);
             upd.Update(ref this.AutoBookmarkConditions.ChangeStep, false);
 
             upd.Update(ref this.AutoBookmarkConditions.ChangeXValue, 0.0);
