@@ -14,6 +14,24 @@ namespace MeldeRix.SimulationSettings
     {
         private SimulationSettings instance;
 
+        private static readonly Dictionary<string, XmlSerializer> serializerCache = new Dictionary<string, XmlSerializer>();
+
+        private XmlSerializer GetSerializer()
+        {
+            Type[] types = ExtraTypes.ToArray();
+            string key = string.Join("|", Array.ConvertAll(types, t => t.AssemblyQualifiedName));
+            lock (serializerCache)
+            {
+                XmlSerializer serializer;
+                if (!serializerCache.TryGetValue(key, out serializer))
+                {
+                    serializer = new XmlSerializer(typeof(SimulationSettings), types);
+                    serializerCache[key] = serializer;
+                }
+                return serializer;
+            }
+        }
+
 
 
         public SimulationSettingsProvider(Unit unit)
@@ -131,7 +149,7 @@ namespace MeldeRix.SimulationSettings
             // Raised first so that custom settings can write their state into the object before it
             // is serialized.
             FireBeforeSerialize();
-            XmlSerializer serializer = new XmlSerializer(typeof(SimulationSettings), ExtraTypes.ToArray());
+            XmlSerializer serializer = GetSerializer();
             // The file is in millimetres, the unit Deserialize reads it in.
             Helper.UpdateUnits(settings, Unit.mm);
             serializer.Serialize(writer, settings);
@@ -141,7 +159,7 @@ namespace MeldeRix.SimulationSettings
         public void Deserialize(TextReader reader)
         {
             // Types of classes inheriting from SimulationSettings have to be manually specified as extra types when instantiating the serializer.
-            XmlSerializer ser = new XmlSerializer(typeof(SimulationSettings), ExtraTypes.ToArray());
+            XmlSerializer ser = GetSerializer();
             // Loading always starts from constructed defaults. The XML then overwrites those
             // values, so elements missing from the file are already filled.
             SimulationSettings newSimulationSettings = (SimulationSettings)ser.Deserialize(reader);
