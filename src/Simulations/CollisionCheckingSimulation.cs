@@ -113,12 +113,13 @@ namespace MeldeRix.Simulations
         /// </summary>
         private void RemoveAllCollisionCheckingAgainstWorkpiece()
         {
+            if (m_collisionChecker != null)
+                InternalFlush();
+
             lock (m_collCheckLock)
             {
                 if (m_collisionChecker != null)
                 {
-                    InternalFlush();
-
                     foreach (LatheComponents component in SimulationData.Kinematics.Workpieces.Keys)
                     {
                         if (m_workpieceIds.ContainsKey(component))
@@ -302,6 +303,9 @@ namespace MeldeRix.Simulations
 
         protected override void InternalRecreateEngine()
         {
+            if (m_collisionChecker != null)
+                InternalFlush();
+
             lock (m_collCheckLock)
             {
                 Destroy();
@@ -315,6 +319,9 @@ namespace MeldeRix.Simulations
         /// </summary>
         protected override void InternalResetSimulation()
         {
+            if (m_collisionChecker != null)
+                InternalFlush();
+
             lock (m_collCheckLock)
             {
                 Destroy();
@@ -342,6 +349,8 @@ namespace MeldeRix.Simulations
             // skips it, so this is the only place that sets its state while stepping.
             if (m_enableToolAgainstFixture)
             {
+                InternalFlush();
+
                 lock(m_collCheckLock)
                 {
                     foreach (var comp in SimulationData.Kinematics.Items)
@@ -554,6 +563,8 @@ namespace MeldeRix.Simulations
         /// </summary>
         private void UpdateCollisionCheckerObjectsFixture(Dictionary<LatheComponents, Meshf> meshReplacements)
         {
+            InternalFlush();
+
             lock (m_collCheckLock)
             {
                 foreach (var entry in SimulationData.Kinematics.Items)
@@ -1054,12 +1065,13 @@ namespace MeldeRix.Simulations
             {
                 m_enableToolAgainstFixture = enabled;
 
+                if (m_collisionChecker != null)
+                    InternalFlush();
+
                 lock(m_collCheckLock)
                 {
                     if (m_collisionChecker != null)
                     {
-                        InternalFlush();
-
                         foreach (var entry in SimulationData.Kinematics.Items)
                         {
                             if (entry.IsFixture)
@@ -1088,12 +1100,13 @@ namespace MeldeRix.Simulations
             {
                 m_enableToolAgainstWorkpiece = enabled;
 
+                if (m_collisionChecker != null)
+                    InternalFlush();
+
                 lock(m_collCheckLock)
                 {
                     if (m_collisionChecker != null)
                     {
-                        InternalFlush();
-
                         foreach (var entry in m_workpieceIds.Values)
                         {
                             m_collisionChecker.EnableObject(entry, enabled);
