@@ -1061,9 +1061,9 @@ namespace MeldeRix.Simulations
                 {
                     // Spinning stocks are moved to the transfer angle before the cut-off, so the
                     // part is cut at the programmed rotation.
+                    Flush();
                     AlignSpindleAxisValuesIfAreSpinning(move);
 
-                    Flush();
                     ExecuteStockTransferCommand(move.StockTransferCommand.Value, false);
                 }
                 else // we create the cut off internally
@@ -2880,7 +2880,11 @@ namespace MeldeRix.Simulations
             {
                 if (!stock.IsEmpty)
                 {
-                    stockTransferCommand = GetTransferCommandIfStockClampedInTwoChucks(stock);
+                    Optional<StockTransferCommand> foundCommand = GetTransferCommandIfStockClampedInTwoChucks(stock);
+                    if (foundCommand.HasValue)
+                    {
+                        stockTransferCommand = foundCommand;
+                    }
                 }
             }
 
