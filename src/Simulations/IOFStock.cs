@@ -247,9 +247,9 @@ namespace MeldeRix.Simulations
 				{
 					var stream = new MemoryStream();
 					m_stockNode.SaveStockBinary(stream);
-					// GetBuffer returns the whole internal buffer, which can be longer than the
-					// written data, so any trailing bytes are kept as well.
-					byte[] data = stream.GetBuffer();
+					// ToArray copies only the written data, not the unused part of the internal
+					// buffer.
+					byte[] data = stream.ToArray();
 
 					var headNode = m_stockNode.FindFirstAbove<MachineItemNode>(CNCSimNodeUtils.IsHeadNode);
 					TransformationMatrixManaged adapterMatrix = headNode.FindFirstAbove<TransformationNode>().LocalMatrix;
