@@ -305,6 +305,10 @@ namespace MeldeRix.Simulations
 
                 // Chunk meshes are exported in stock coordinates and are moved into place by the
                 // default stock position.
+                if (exportMesh == null)
+                {
+                    return null;
+                }
                 var transformationMatrix = Simulation.SimulationData.DefaultStockPosition.Cast();
                 exportMesh.Transform(transformationMatrix);
                 return exportMesh;
@@ -410,7 +414,7 @@ namespace MeldeRix.Simulations
                     {
                         var stockStream = new MemoryStream();
                         chunk.SaveStockBinary(stockStream);
-                        data = stockStream.GetBuffer();
+                        data = stockStream.ToArray();
                     }
 
                     chunkData.Add(data);
