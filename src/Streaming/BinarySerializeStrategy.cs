@@ -351,9 +351,9 @@ namespace MeldeRix.Streaming
         // replace the legacy type names with the new ones, together with what follows them up to the next bracket
         foreach(var typeMapping in backwardsMapping)
         {
-          var classMatcher = new Regex(typeMapping.Key + "[^\\[\\]]*");
+          var classMatcher = new Regex(typeMapping.Key + "(?!\\w)[^\\[\\]]*");
           transformedTypeName = classMatcher.Replace(transformedTypeName, typeMapping.Value.FullName);
-          transformedTypeName = transformedTypeName.Replace(typeMapping.Key, typeMapping.Value.FullName);
+          transformedTypeName = Regex.Replace(transformedTypeName, Regex.Escape(typeMapping.Key) + "(?!\\w)", typeMapping.Value.FullName);
         }
 
         var transformedType = System.Type.GetType(transformedTypeName);
