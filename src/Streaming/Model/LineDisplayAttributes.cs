@@ -42,7 +42,14 @@ namespace MeldeRix.Streaming.Model
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            unchecked
+            {
+                int hash = 17;
+                hash = hash * 31 + this.Color.GetHashCode();
+                hash = hash * 31 + this.LineStyle.GetHashCode();
+                hash = hash * 31 + this.LineWidth;
+                return hash;
+            }
         }
 
         private bool Equals(LineDisplayAttributes other)
