@@ -16,7 +16,7 @@ namespace MeldeRix.Streaming.Model.MachineTree
         /// Its id is always "magazine".
         /// </summary>
         public MagazineNode(RootNode parent)
-            : base(parent, "magazine")
+            : base(EnsureNoMagazine(parent), "magazine")
         {
             // The base constructor has already added this node to the parent, so the count
             // includes it.
@@ -29,6 +29,15 @@ namespace MeldeRix.Streaming.Model.MachineTree
         public override void AcceptVisitor(INodeVisitor nodeVisitor)
         {
             nodeVisitor.Visit(this);
+        }
+
+        private static RootNode EnsureNoMagazine(RootNode parent)
+        {
+            if (parent != null && parent.Children.OfType<MagazineNode>().Any())
+            {
+                throw new InvalidOperationException("RootNode may only contain one MagazineNode");
+            }
+            return parent;
         }
     }
 }
