@@ -53,12 +53,12 @@ namespace MeldeRix.Streaming.Model
             this.moveLabel = mm.moveLabel;
         }
         /// <summary>
-        /// Only the base fields are taken over in this overload; the move-specific fields stay at
-        /// their defaults.
+        /// This overload takes over the base fields and the move-specific fields, the same as
+        /// the base-type overload.
         /// </summary>
         public void ConvertFrom(History.V17.WelrivikMoveInfo source)
         {
-            base.ConvertFrom(source);
+            ConvertFrom((History.V17.MoveInfo)source);
         }
         #endregion
 
