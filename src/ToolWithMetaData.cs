@@ -119,7 +119,7 @@ namespace MeldeRix
         /// <summary>
         /// Gets the mapping of indexes to drilltools for a block drill tool
         /// </summary>
-        public ReadOnlyDictionary<int, BlockDrillTool> BlockDrillTools => new ReadOnlyDictionary<int, BlockDrillTool>(blockDrillTools);
+        public ReadOnlyDictionary<int, BlockDrillTool> BlockDrillTools => new ReadOnlyDictionary<int, BlockDrillTool>(blockDrillTools ?? new Dictionary<int, BlockDrillTool>());
         /// <summary>
         /// The added tool at the specified id. 
         /// </summary>
