@@ -352,6 +352,8 @@ namespace MeldeRix.Util.AsyncOperationWalker
                 ExceptionUtils.EatCancellation(() => CollectingTask.Wait(), out bool _);
                 CollectingTask.Dispose();
                 IsRunning = false;
+                cancellationTokenSource.Dispose();
+                cancellationTokenSource = new CancellationTokenSource();
             }
         }
 
@@ -406,8 +408,9 @@ namespace MeldeRix.Util.AsyncOperationWalker
                 currentSession = CreateWalk(settings);
                 // The new walk is chained after the old task whatever its outcome, so two walks
                 // never run on the list at once. If a further reset cancels the token first, the
-                // continuation is cancelled and the unwrapped task ends cancelled.
-                var task = CollectingTask.ContinueWith((_) => CreateOperationWalkingTask(token), token);
+                // continuation is cancelled once the old task has ended, and the unwrapped task ends cancelled.
+                var task = CollectingTask.ContinueWith((_) => CreateOperationWalkingTask(token), token,
+                    TaskContinuationOptions.LazyCancellation, TaskScheduler.Default);
                 CollectingTask = task.Unwrap();
             }
         }
