@@ -24,12 +24,11 @@ namespace MeldeRix.Util.Extensions
         }
 
         /// <summary>
-        /// This is a full copy of src; the assignments below rewrite the same values, so the
-        /// rotation block is not cleared.
+        /// Keeps the translation column of src on an identity matrix.
         /// </summary>
         public static TransformationMatrixManaged GetTranslationPart(this TransformationMatrixManaged src)
         {
-            return new TransformationMatrixManaged(src)
+            return new TransformationMatrixManaged()
             {
                 [0, 3] = src[0, 3],
                 [1, 3] = src[1, 3],
