@@ -94,12 +94,14 @@ namespace MeldeRix.Util
             {
                 // The loop exits at its next pass. Items still queued are not processed.
                 disposingStarted = true;
+                Thread threadToJoin;
                 lock (syncObjectForJobQueue)
                 {
-                    if (queueProcessingThread != null)
-                    {
-                        queueProcessingThread.Join();
-                    }
+                    threadToJoin = queueProcessingThread;
+                }
+                if (threadToJoin != null)
+                {
+                    threadToJoin.Join();
                 }
                 disposingCompleted = true;
             }
