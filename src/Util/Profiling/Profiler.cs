@@ -93,13 +93,16 @@ namespace MeldeRix.Util.Profiling
         /// </summary>
         public double GetMiliseconds(string name)
         {
-            // Reads the dictionary without taking instanceLock.
-            if (!scopeInfos.TryGetValue(name, out var info))
+            // Reads the dictionary under instanceLock.
+            lock (instanceLock)
             {
-                return 0;
-            }
+                if (!scopeInfos.TryGetValue(name, out var info))
+                {
+                    return 0;
+                }
 
-            return info.TotalDuration.TotalMilliseconds;
+                return info.TotalDuration.TotalMilliseconds;
+            }
         }
 
         public static string FormatScopeInfos(IEnumerable<ScopeInfo> scopeInfos, TimeSpan totalDuration, int maxNameLength)
