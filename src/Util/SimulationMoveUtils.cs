@@ -57,8 +57,8 @@ namespace MeldeRix.Util
         }
 
         /// <summary>
-        /// Only mounted stocks under the named spindle axis are touched, and only while they hold
-        /// no threading matrix yet.
+        /// Only mounted stocks under the named spindle axis are touched; a matrix is only set
+        /// while they hold no threading matrix yet.
         /// </summary>
         public static void SetStockToolpathMatrixForThreading(IEnumerable<IOFStock> Stocks, string ThreadSpindleAxis, bool setWithNull)
         {
@@ -68,10 +68,9 @@ namespace MeldeRix.Util
                 {
                     var rotAxis = stock.Node.FindFirstAbove<RotationAxisNode>();
 
-                    // Because of the null check, a call with setWithNull true never changes a
-                    // stock whose matrix is already set; it only writes null over null and sets
-                    // the display mode to None.
-                    if (rotAxis != null && rotAxis.Name == ThreadSpindleAxis && stock.StockToolpathMatrixForThreadingMove == null)
+                    // A call with setWithNull true always clears the matrix and sets the display
+                    // mode to None; a set call leaves an already set matrix alone.
+                    if (rotAxis != null && rotAxis.Name == ThreadSpindleAxis && (setWithNull || stock.StockToolpathMatrixForThreadingMove == null))
                     {
                         if (setWithNull)
                         {
@@ -102,7 +101,7 @@ namespace MeldeRix.Util
                 //the only or the first stock node is fine.
                 var rotAxis = stock.Chunks.ElementAt(0).FindFirstAbove<RotationAxisNode>();
 
-                if (rotAxis != null && rotAxis.Name == ThreadSpindleAxis && stock.StockToolpathMatrixForThreadingMove == null)
+                if (rotAxis != null && rotAxis.Name == ThreadSpindleAxis && (setWithNull || stock.StockToolpathMatrixForThreadingMove == null))
                 {
                     if (setWithNull)
                     {
