@@ -277,9 +277,9 @@ namespace MeldeRix.Util
         /// </summary>
         public CameraView SetVirtualHeight(float virtualHeight)
         {
-            // Bottom - Top is negative whenever Top > Bottom, and Zoom ignores factors <= 0. The
-            // order of the subtraction therefore decides whether this call has any effect.
-            float factor = virtualHeight / (Bottom - Top);
+            // Top - Bottom is positive for a normally fitted view, so the factor is the ratio of
+            // the new height to the current one. Zoom ignores factors <= 0.
+            float factor = virtualHeight / (Top - Bottom);
             return this.Zoom(factor);
         }
 
