@@ -145,11 +145,12 @@ namespace MeldeRix
 			}
 
 			(ObjectCache<Frame, float> cache, float lastZOffset) = caches.BlockDrills[toolIdx];
-			// A changed enable offset makes the cached frames stale. The stored offset itself is
-			// not updated here.
+			// A changed enable offset makes the cached frames stale. The stored offset is
+			// updated to the current one.
 			if (lastZOffset != zOffset)
 			{
 				cache.Clear();
+				caches.BlockDrills[toolIdx] = (cache, zOffset);
 			}
 
 			GetFrames(
