@@ -666,7 +666,7 @@ namespace MeldeRix
 
                 // The current cut mesh is passed back in, so material removed so far is kept. Only
                 // the bounds the engine may work in change.
-                InternalVerifier.SetStockMesh(mesh, tolerance, inflatedBb.LowerLeft, inflatedBb.UpperRight);
+                InternalVerifier.SetStockMesh(mesh, tolerance, inflatedBb.LowerLeft, newUpperLimit);
                 HasAdditiveMesh = true;
             }
         }
@@ -922,7 +922,7 @@ namespace MeldeRix
             using (MemoryStream result = new MemoryStream())
             {
                 InternalVerifier.SaveSimulation(result);
-                return result.GetBuffer();
+                return result.ToArray();
             }
         }
         public void LoadSimulation(byte[] data)
@@ -1020,7 +1020,7 @@ namespace MeldeRix
 
         public void FireRedrawNeeded()
         {
-            RedrawNeeded(this, EventArgs.Empty);
+            RedrawNeeded?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>
