@@ -139,7 +139,7 @@ namespace MeldeRix.Util.AsyncOperationWalker
                                 // Unless the operation is complete, MoveForerun moves are kept
                                 // back. With Count 10 and MoveForerun 3, moves 0 to 6 are
                                 // processed and index 7 waits for more moves or completion.
-                                if (operation.IsComplete || moveIdx < operation.Count - settings.MoveForerun)
+                                if (moveIdx < operation.Count && (operation.IsComplete || moveIdx < operation.Count - settings.MoveForerun))
                                 {
                                     var move = operation[moveIdx];
                                     await copiedResultData.ProcessMoveAsync(operation, opIdx, move, moveIdx, token);
