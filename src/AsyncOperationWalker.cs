@@ -8,7 +8,7 @@ namespace MeldeRix {
         private bool disposed;
         private Task collectingTask;
         private readonly object instanceLock = new object();
-        private readonly CancellationTokenSource cancellationTokenSource;
+        private CancellationTokenSource cancellationTokenSource;
         private readonly int moveForerun;
 
         public TimeSpan IdleDuration { get; set; } = TimeSpan.FromMilliseconds(100);
@@ -76,7 +76,7 @@ namespace MeldeRix {
                                 // moves behind its end. With Count 10 and moveForerun 3, moves 0
                                 // to 6 are processed, then it polls until more moves arrive or the
                                 // operation completes, which releases the rest.
-                                if (operation.IsComplete || moveIdx < operation.Count - moveForerun) {
+                                if (moveIdx < operation.Count && (operation.IsComplete || moveIdx < operation.Count - moveForerun)) {
                                     TMove move = operation[moveIdx];
                                     await ProcessMove(operation, opIdx, move, moveIdx);
                                     moveIdx++;
@@ -157,6 +157,8 @@ namespace MeldeRix {
                     collectingTask.Wait();
                     collectingTask.Dispose();
                     IsRunning = false;
+                    cancellationTokenSource.Dispose();
+                    cancellationTokenSource = new CancellationTokenSource();
                 }
             }
         }
