@@ -114,6 +114,23 @@ namespace MeldeRix.Tests
         }
 
         [Fact]
+        public void OperationList_MachineOperationsWithoutOwnToolShareTheColourOfTheSameTool()
+        {
+            var operations = new OperationList<MachineOperation, MachineMove>(false);
+            for (int i = 0; i < 2; i++)
+            {
+                // As SetMachineSimulationOperation builds it when the posted operation has no tool.
+                var operation = new MachineOperation(new OperationInfo(), Optional.None<ToolWithMetaData>(), Optional.None<ToolChangeInfo>());
+                operation.Tools["Tool"] = new ToolJob(new ToolWithMetaData(i, new ToolInfo { ToolNumber = 1 }), Optional.None<string>());
+                operation.Complete();
+                operations.AddOperation(operation);
+            }
+
+            Assert.Equal(2, operations.Count);
+            Assert.Equal(operations.ToolColorIndex[0], operations.ToolColorIndex[1]);
+        }
+
+        [Fact]
         public void MachineToolpathCreator_FollowsTheToolInTheStockFrame()
         {
             // Stock on a rotary table C (about Z); tool 50 above the table on a linear axis X.
