@@ -9,10 +9,10 @@ namespace MeldeRix
     [Serializable]
     public class MagazineNode : Node
     {
-        public MagazineNode(RootNode parent) : base(parent, "magazine")
+        public MagazineNode(RootNode parent) : base(EnsureNoMagazine(parent), "magazine")
         {
             // The base constructor has already added this node, so a count of two means a second
-            // magazine; the new node stays attached even when the throw happens.
+            // magazine.
             if (parent.Children.OfType<MagazineNode>().Count() >= 2)
             {
                 throw new InvalidOperationException("RootNode may only contain one MagazineNode");
@@ -22,6 +22,15 @@ namespace MeldeRix
         public override void AcceptVisitor(INodeVisitor nodeVisitor)
         {
             nodeVisitor.Visit(this);
+        }
+
+        private static RootNode EnsureNoMagazine(RootNode parent)
+        {
+            if (parent != null && parent.Children.OfType<MagazineNode>().Any())
+            {
+                throw new InvalidOperationException("RootNode may only contain one MagazineNode");
+            }
+            return parent;
         }
     }
 }

@@ -318,15 +318,23 @@ namespace MeldeRix.Streaming.Model.History
         public class MagazineNode : Node
         {
             public MagazineNode(RootNode parent)
-                : base(parent, "magazine")
+                : base(EnsureNoMagazine(parent), "magazine")
             {
                 // The base constructor has already added this node to the root, so a count of 2
-                // means a second magazine. The exception leaves that second magazine attached to
-                // the root.
+                // means a second magazine.
                 if (parent.Children.OfType<MagazineNode>().Count() >= 2)
                 {
                     throw new InvalidOperationException("RootNode may only contain one MagazineNode");
                 }
+            }
+
+            private static RootNode EnsureNoMagazine(RootNode parent)
+            {
+                if (parent != null && parent.Children.OfType<MagazineNode>().Any())
+                {
+                    throw new InvalidOperationException("RootNode may only contain one MagazineNode");
+                }
+                return parent;
             }
         }
 

@@ -267,15 +267,23 @@ namespace MeldeRix.Streaming.Model.History.V27
     {
         /// <summary>
         /// The constructor adds this node to the root before this check runs, so a count of 2 means
-        /// this node is the second magazine. The check throws, but this node stays attached to the
-        /// root.
+        /// this node is the second magazine.
         /// </summary>
-        public MagazineNode(RootNode parent) : base(parent, "magazine")
+        public MagazineNode(RootNode parent) : base(EnsureNoMagazine(parent), "magazine")
         {
             if (parent.Children.OfType<MagazineNode>().Count() >= 2)
             {
                 throw new InvalidOperationException("RootNode may only contain one MagazineNode");
             }
+        }
+
+        private static RootNode EnsureNoMagazine(RootNode parent)
+        {
+            if (parent != null && parent.Children.OfType<MagazineNode>().Any())
+            {
+                throw new InvalidOperationException("RootNode may only contain one MagazineNode");
+            }
+            return parent;
         }
     }
     [Runtime.DataContract(Namespace = "http://schemas.datacontract.org/2004/07/MeldeRix.Streaming.Model")]
