@@ -37,11 +37,12 @@ namespace MeldeRix.Streaming.Model
             StreamsInfos = new Dictionary<int, StreamWelrivikOperationInfo>(mop.StreamsInfos);
         }
         /// <summary>
-        /// Only base fields are converted through this overload; name and stream infos are not set.
+        /// This overload converts the base fields, the name and the stream infos, the same as the
+        /// base-type overload.
         /// </summary>
         public void ConvertFrom(History.V17.WelrivikOperationInfo source)
         {
-            base.ConvertFrom(source);
+            ConvertFrom((History.V17.OperationInfo)source);
         }
 
         #endregion
