@@ -26,13 +26,16 @@ namespace MeldeRix
             return Equals(other as LineDisplayAttributes);
         }
 
-        /// <summary>
-        /// Reference-based hash, so equal instances can hash differently; hashed collections will
-        /// not treat them as the same key.
-        /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            unchecked
+            {
+                int hash = 17;
+                hash = hash * 31 + this.Color.GetHashCode();
+                hash = hash * 31 + this.LineStyle.GetHashCode();
+                hash = hash * 31 + this.LineWidth;
+                return hash;
+            }
         }
 
         private bool Equals(LineDisplayAttributes other)
