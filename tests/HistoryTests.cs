@@ -83,6 +83,13 @@ namespace MeldeRix.Tests
         }
 
         [Fact]
+        public void LegacyToolInfoBaseNameBindsToToolInfoBase()
+        {
+            Assert.Equal(typeof(ToolInfoBase), BinarySerializeStrategy.BackwardsBinder.FindTypeInBackwardsMapping("MeldeRix.ToolInfoBase"));
+            Assert.Equal(typeof(ToolInfo), BinarySerializeStrategy.BackwardsBinder.FindTypeInBackwardsMapping("MeldeRix.ToolInfo"));
+        }
+
+        [Fact]
         public void LogOfV17IsRefusedForItsNamespaceUpdate()
         {
             var log = new MemoryStream();

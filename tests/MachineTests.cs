@@ -4,6 +4,7 @@ using System.Linq;
 using MeldeRix.Example;
 using MeldeRix.Simulations;
 using MeldeRix.Streaming;
+using MeldeRix.Util.Extensions;
 using Xunit;
 
 namespace MeldeRix.Tests
@@ -29,6 +30,20 @@ namespace MeldeRix.Tests
             var tool = simulation.NodeCache.GetNodeByName("Tool").GlobalMatrix;
             Assert.Equal(10, tool[0, 3], 3);
             Assert.Equal(10, tool[2, 3], 3);
+        }
+
+        [Fact]
+        public void TranslationPartOfARotatedMatrixKeepsOnlyTheShift()
+        {
+            // A stock turned a quarter about Z and shifted, as on a rotary table.
+            var matrix = TransformationMatrixManaged.Create3dTranslation(5, 6, 7) * TransformationMatrixManaged.Create3dRotation(new Vectorf(0, 0, 1), new Vectorf(0, 0, 0), 90);
+
+            var translation = matrix.GetTranslationPart();
+
+            Assert.Equal(1, translation[0, 0], 5);
+            Assert.Equal(0, translation[0, 1], 5);
+            Assert.Equal(5, translation[0, 3], 5);
+            Assert.Equal(7, translation[2, 3], 5);
         }
 
         [Fact]
