@@ -1,9 +1,13 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using MeldeRix.Example;
 using MeldeRix.Simulations;
 using MeldeRix.Streaming;
+using MeldeRix.Streaming.Model;
+using MeldeRix.Streaming.Model.Enums;
+using MeldeRix.Util;
 using MeldeRix.Util.Extensions;
 using Xunit;
 
@@ -64,6 +68,36 @@ namespace MeldeRix.Tests
             var overrun = (AxisOverrunReportItem)reports.Single(r => r.Item is AxisOverrunReportItem).Item;
             Assert.Equal("X", overrun.AxisName);
             Assert.Equal(2, reports.Single(r => r.Item is AxisOverrunReportItem).Position.MoveIndex);
+        }
+
+        [Fact]
+        public void RtcpPartialMoveCutsTheTargetSegmentByItsOwnShare()
+        {
+            var ubvs = new HeadlessWelrivikUbvs(new ConsoleListener());
+            Program.StreamMachineSession(ubvs, null);
+            MachineMoveSegment Segment(float x, double length, int milliseconds) =>
+                new MachineMoveSegment(new List<AxisValue> { new AxisValue("X", x) }, TimeSpan.FromMilliseconds(milliseconds)) { MaxLength = length };
+            var previous = MachineMove.CreateForIOF(new MoveInfo(), new List<MachineMoveSegment> { Segment(0, 0, 0) }, MoveFlags.None);
+            var move = MachineMove.CreateForIOF(new MoveInfo(), new List<MachineMoveSegment> { Segment(2, 2, 200), Segment(5, 3, 300), Segment(10, 5, 500) }, MoveFlags.None);
+
+            // 0.4 of 10 is 4: segment 0 whole, then 2 of segment 1's 3.
+            var last = new MachineMoveInterpolator(previous, move).GetRTCPInterpolatedMove(0f, 0.4f, (MachineSimulation)ubvs.Simulation).Segments.Last();
+
+            Assert.Equal(4, last.AxisValues.Single(a => a.Name == "X").Value, 3);
+            Assert.Equal(2, last.MaxLength, 3);
+        }
+
+        [Fact]
+        public void ReleasingTheThreadSpindleClearsTheStockToolpathMatrix()
+        {
+            var ubvs = new HeadlessWelrivikUbvs(new ConsoleListener());
+            Program.StreamMachineSession(ubvs, null);
+            var stocks = ((MachineSimulation)ubvs.Simulation).Stocks.ToList();
+
+            SimulationMoveUtils.SetStockToolpathMatrixForThreading(stocks, "C", false);
+            Assert.NotNull(stocks.Single().StockToolpathMatrixForThreadingMove);
+            SimulationMoveUtils.SetStockToolpathMatrixForThreading(stocks, "C", true);
+            Assert.Null(stocks.Single().StockToolpathMatrixForThreadingMove);
         }
 
         [Fact]
