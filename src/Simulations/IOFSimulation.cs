@@ -2686,13 +2686,13 @@ namespace MeldeRix.Simulations
                     if (source.GetTargetMesh() != null)
                     {
                         // this is the mesh that should be tracked
-                        MachineGeometryNode mgeometryNode = target.WorkpieceNode;
+                        MachineGeometryNode workpieceNode = target.WorkpieceNode;
                         // we want to replace the workpiece
                         MachineGeometryNode replacingNode = source.WorkpieceNode;
                         // in the user story stock will stay in the same place and workpiece will move to the jaws position
                         source.WorkpieceNode = Simulator.NodeFactory.CreateMachineGeometryNode();
                         target.WorkpieceNode = replacingNode;
-                        Simulator.RemoveNode(mgeometryNode);
+                        Simulator.RemoveNode(workpieceNode);
 
                         target.WorkpieceOffsetFromLeftEdgeOfStock = source.WorkpieceOffsetFromLeftEdgeOfStock;
                         target.WorkpieceOffsetFromRightEdgeOfStock = source.WorkpieceOffsetFromRightEdgeOfStock;

@@ -196,10 +196,10 @@ namespace MeldeRix.Simulations
         {
             var top = new Vectorf();
             var bot = new Vectorf();
-            float? thickness = 0f;
+            float? moveId = 0f;
             float? deviation = 0f;
             // The ref values start at these defaults and the verifier overwrites them on a hit.
-            int? moveId = 0;// will be replaced with -1 by the RI when no tool is cutting at the given position
+            int? partId = 0;// will be replaced with -1 by the RI when no tool is cutting at the given position
             int? toolId = 0;// " "
             bool? isTopChunk = false;// " "
             bool? isToolCollision = false;// " "
@@ -208,7 +208,7 @@ namespace MeldeRix.Simulations
             bool? isTriangleNearOtherCuttingTriangle = false;// " "
 
             // The last argument is close to the lowest float value and is passed as is.
-            var foundSurfaceInfo = m_verifier.SelectSufaceInfo3d(new Vectorf(point), ref top, ref bot, ref thickness, ref deviation, ref moveId, ref toolId, ref isTopChunk, ref isToolCollision, ref cuttingTriangleArea, ref isInCutSim, ref isTriangleNearOtherCuttingTriangle, -3e+38f);
+            var foundSurfaceInfo = m_verifier.SelectSufaceInfo3d(new Vectorf(point), ref top, ref bot, ref moveId, ref deviation, ref partId, ref toolId, ref isTopChunk, ref isToolCollision, ref cuttingTriangleArea, ref isInCutSim, ref isTriangleNearOtherCuttingTriangle, -3e+38f);
 
             if (foundSurfaceInfo)
             {
@@ -216,7 +216,7 @@ namespace MeldeRix.Simulations
                 {
                     Collision = isToolCollision.Value,
                     Deviation = deviation.Value,
-                    MoveId = Optional.Some((int)thickness.Value)
+                    MoveId = Optional.Some((int)moveId.Value)
                 };
 
                 // A tool id of -1 means no tool is cutting at the point, which becomes None.

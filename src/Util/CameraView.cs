@@ -29,12 +29,12 @@ namespace MeldeRix.Util
         /// Upper limit for any ortho extent in Zoom. A zoom that would push Left, Right, Top or
         /// Bottom past this magnitude is rejected.
         /// </summary>
-        private const float EPSILON1 = 1e+6f;
+        private const float MaxOrthoExtent = 1e+6f;
         /// <summary>
         /// Lower limit for the ortho window width and height in Zoom. A zoom that would shrink
         /// either below this is rejected.
         /// </summary>
-        private const float EPSILON2 = 1e-6f;
+        private const float MinOrthoSize = 1e-6f;
         private static readonly Vectorf worldCenter = new Vectorf(0, 0, 0);
         
         public float Left { get; private set; }
@@ -204,7 +204,7 @@ namespace MeldeRix.Util
         /// <summary>
         /// Panning in focus plane (Screen Space)
         /// </summary>
-        public CameraView PaneGlobal(Vector2f from, Vector2f to) // local space
+        public CameraView PaneGlobal(Vector2f from, Vector2f to)
         {
             // The screen delta is converted to world units of the current ortho window before
             // panning.
@@ -216,23 +216,22 @@ namespace MeldeRix.Util
         /// </summary>
         public CameraView PaneLocal(Vector2f delta)
         {
-            Vectorf camVector = CameraEye;
+            Vectorf eye = CameraEye;
             Vectorf camCenter = CameraCenter;
-            Vectorf newCamVector = new Vectorf(CameraUpDir);
+            Vectorf upDir = new Vectorf(CameraUpDir);
 
             // The horizontal screen axis is the up direction crossed with the view direction. Eye
             // and center move together by the same amount, so the view direction is unchanged.
-            Vectorf horVector = Vectorf.CrossProduct(newCamVector, camVector - camCenter);
+            Vectorf horVector = Vectorf.CrossProduct(upDir, eye - camCenter);
             horVector.Normalize();
-            newCamVector.Normalize();
+            upDir.Normalize();
             // Both components are negated so that the scene follows the cursor, while the camera
             // moves the opposite way.
-            Vectorf horTransVector = horVector * (-delta.X);
-            Vectorf transVector = horTransVector;
-            transVector += (-delta.Y) * newCamVector;
+            Vectorf transVector = horVector * (-delta.X);
+            transVector += (-delta.Y) * upDir;
 
             CameraView copy = this.Clone();
-            copy.CameraEye = camVector + transVector;
+            copy.CameraEye = eye + transVector;
             copy.CameraCenter = camCenter + transVector;
 
             return copy;
@@ -339,12 +338,12 @@ namespace MeldeRix.Util
                 #region ZOOM VALIDITY CHECK:
                 // Both checks run on the scaled copy. If either fails, the whole zoom is dropped
                 // and the previous view is kept.
-                if (Math.Abs(copy.Left) > EPSILON1 || Math.Abs(copy.Right) > EPSILON1 || Math.Abs(copy.Top) > EPSILON1 ||
-                    Math.Abs(copy.Bottom) > EPSILON1)
+                if (Math.Abs(copy.Left) > MaxOrthoExtent || Math.Abs(copy.Right) > MaxOrthoExtent || Math.Abs(copy.Top) > MaxOrthoExtent ||
+                    Math.Abs(copy.Bottom) > MaxOrthoExtent)
                 {
                     return this; // bigger than allow max boundings
                 }
-                if (copy.Right - copy.Left < EPSILON2 || copy.Top - copy.Bottom < EPSILON2)
+                if (copy.Right - copy.Left < MinOrthoSize || copy.Top - copy.Bottom < MinOrthoSize)
                 {
                     return this; // smaller than allow min boundings
                 }

@@ -72,24 +72,24 @@ namespace MeldeRix.Util
         public static Meshf CreateBentArrowsAroundXAxis()
         {
             var xArr = CreateArrowInXAxis();
-            var cent = CreateBentArrow();
+            var bentArrow = CreateBentArrow();
 
             // Each bent arrow is first turned so that its arc curls around the X axis.
-            cent.Transform(TransformationMatrixManaged.Create3dRotation(new Vectorf(0,1,0), -90, AngleUnit.Degree));
+            bentArrow.Transform(TransformationMatrixManaged.Create3dRotation(new Vectorf(0,1,0), -90, AngleUnit.Degree));
 
-            var cent2 = CreateBentArrow();
+            var bentArrow2 = CreateBentArrow();
             // The three bent arrows are spread 120° apart around X.
-            cent2.Transform(TransformationMatrixManaged.Create3dRotation(new Vectorf(1, 0, 0), 120, AngleUnit.Degree)*
+            bentArrow2.Transform(TransformationMatrixManaged.Create3dRotation(new Vectorf(1, 0, 0), 120, AngleUnit.Degree)*
                 TransformationMatrixManaged.Create3dRotation(new Vectorf(0, 1, 0), -90, AngleUnit.Degree));
-            var cent3 = CreateBentArrow();
-            cent3.Transform(TransformationMatrixManaged.Create3dRotation(new Vectorf(1, 0, 0), 240, AngleUnit.Degree) *
+            var bentArrow3 = CreateBentArrow();
+            bentArrow3.Transform(TransformationMatrixManaged.Create3dRotation(new Vectorf(1, 0, 0), 240, AngleUnit.Degree) *
                 TransformationMatrixManaged.Create3dRotation(new Vectorf(0, 1, 0), -90, AngleUnit.Degree));
 
 
 
-            Meshf mesh = new Meshf(cent);
-            mesh.AddMesh(cent2);
-            mesh.AddMesh(cent3);
+            Meshf mesh = new Meshf(bentArrow);
+            mesh.AddMesh(bentArrow2);
+            mesh.AddMesh(bentArrow3);
 
             mesh.Scale(0.5f);
 

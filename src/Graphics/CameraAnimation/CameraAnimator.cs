@@ -22,7 +22,7 @@ namespace MeldeRix.Graphics.CameraAnimation
 
         private bool isThreadRunning;
 
-        private Thread bgwCameraAnimator;
+        private Thread animationThread;
 
         private bool interruptAnimation;
 
@@ -53,12 +53,12 @@ namespace MeldeRix.Graphics.CameraAnimation
             if (!isThreadRunning)
             {
                 isThreadRunning = true;
-                bgwCameraAnimator = new Thread(BgwCameraAnimator_DoWork);
-                bgwCameraAnimator.Start();
+                animationThread = new Thread(RunAnimations);
+                animationThread.Start();
             }
         }
 
-        private void BgwCameraAnimator_DoWork()
+        private void RunAnimations()
         {
             try
             {
