@@ -61,7 +61,7 @@ namespace MeldeRix
           if (boundingBoxCalculator.BoundingBox != null)
           {
             var centerMatrix = TransformationMatrix.Create3dTranslation((Point3d<float>)boundingBoxCalculator.BoundingBox.Center);
-            globalMat = centerMatrix * (TransformationMatrix)globalMat;
+            globalMat = centerMatrix * globalMat;
           }
         }
       }

@@ -14,7 +14,7 @@ namespace MeldeRix.Graphics.CameraAnimation
         /// <summary>
         /// Animation length in milliseconds; a length of 0 makes the view jump at once.
         /// </summary>
-        private const int DefaultAnimationLength = 600;
+        private const int DefaultAnimationLength = AnimationLength.Normal;
 
         private readonly List<DecoratedCameraAnimatorCommand> cameraAnimations = new List<DecoratedCameraAnimatorCommand>();
 
@@ -36,7 +36,7 @@ namespace MeldeRix.Graphics.CameraAnimation
 
         public void AddAnimation(ICameraAnimatorCommand animation, bool animate)
         {
-            AddAnimation(animation, animate ? DefaultAnimationLength : 0);
+            AddAnimation(animation, animate ? DefaultAnimationLength : AnimationLength.Immediate);
         }
 
         public void AddAnimation(ICameraAnimatorCommand animatorCommand, int animationLength)

@@ -170,7 +170,7 @@ namespace MeldeRix.Graphics.OpenGL
 			// Window y runs downwards while OpenGL y runs upwards from the bottom edge. Example:
 			// with a viewport height of 600, y=0 becomes row 599.
 			float winY = (float) viewport[3] - (float) y - 1;
-			float winZ = (float) 0.0f;
+			float winZ = 0.0f;
 			// Pixels outside the current viewport are rejected before any read.
 			if (winX < viewport[0] || winX >= viewport[0] + viewport[2] || winY < viewport[1] || winY >= viewport[1] + viewport[3])
 			{
@@ -191,9 +191,9 @@ namespace MeldeRix.Graphics.OpenGL
 			{
 				return false;
 			}
-			float dPickedColorRed = (float) 0.0f;
-			float dPickedColorGreen = (float) 0.0f;
-			float dPickedColorBlue = (float) 0.0f;
+			float dPickedColorRed = 0.0f;
+			float dPickedColorGreen = 0.0f;
+			float dPickedColorBlue = 0.0f;
 			GL.ReadPixels((int) winX, (int) winY, 1, 1, PixelFormat.Red, PixelType.Float, ref dPickedColorRed);
 			GL.ReadPixels((int) winX, (int) winY, 1, 1, PixelFormat.Green, PixelType.Float, ref dPickedColorGreen);
 			GL.ReadPixels((int) winX, (int) winY, 1, 1, PixelFormat.Blue, PixelType.Float, ref dPickedColorBlue);
@@ -416,7 +416,7 @@ namespace MeldeRix.Graphics.OpenGL
 		/// <param name="displayList">The display list reference.</param>
 		public static void SafeCreateDisplayList(ref int displayList)
 		{
-			if (displayList != (int) NoDisplayList)
+			if (displayList != NoDisplayList)
 			{
 				return;
 			}
@@ -432,14 +432,14 @@ namespace MeldeRix.Graphics.OpenGL
 		/// <param name="displayList">The display list reference.</param>
 		public static void SafeDeleteDisplayList(ref int displayList)
 		{
-			if (displayList == (int) NoDisplayList)
+			if (displayList == NoDisplayList)
 			{
 				return;
 			}
 
 			GL.DeleteLists(displayList, 1);
 			// Resetting the handle makes a second delete call a no-op.
-			displayList = (int) NoDisplayList;
+			displayList = NoDisplayList;
 		}
 
 		/// <summary>
@@ -449,14 +449,14 @@ namespace MeldeRix.Graphics.OpenGL
 		/// <param name="vboIndex">The vbo index.</param>
 		public static void SafeDeleteVertexBufferObject(ref int vboIndex)
 		{
-			if (vboIndex == (int) NoVbo)
+			if (vboIndex == NoVbo)
 			{
 				return;
 			}
 
 			GL.DeleteBuffers(1, new int[] { vboIndex });
 			// Resetting the handle makes a second delete call a no-op.
-			vboIndex = (int) NoVbo;
+			vboIndex = NoVbo;
 		}
 
 		/// <summary>
@@ -468,7 +468,7 @@ namespace MeldeRix.Graphics.OpenGL
 		/// <param name="vboIndex">The vbo index.</param>
 		public static void SafeCreateVertexBufferObject(ref int vboIndex)
 		{
-			if (vboIndex != (int) NoVbo)
+			if (vboIndex != NoVbo)
 			{
 				return;
 			}
@@ -486,8 +486,7 @@ namespace MeldeRix.Graphics.OpenGL
 		/// </summary>
 		public static void CheckDisplayListReleased(int displayList)
 		{
-			// Uses the literal 0, which equals NoDisplayList.
-			if (displayList == 0)
+			if (displayList == NoDisplayList)
 			{
 				return;
 			}
@@ -502,7 +501,7 @@ namespace MeldeRix.Graphics.OpenGL
 		/// <param name="vbo">The vbo to check.</param>
 		public static void CheckVertexBufferObject(int vbo)
 		{
-			if (vbo == (int) NoVbo)
+			if (vbo == NoVbo)
 			{
 				return;
 			}
@@ -521,7 +520,7 @@ namespace MeldeRix.Graphics.OpenGL
 			SafeCreateVertexBufferObject(ref vbo);
 			// The buffer stays bound to ElementArrayBuffer after return. BufferData replaces the
 			// whole store, and sizeInBytes must not exceed the memory at newData.
-			GL.BindBuffer(BufferTarget.ElementArrayBuffer, (int)vbo);
+			GL.BindBuffer(BufferTarget.ElementArrayBuffer, vbo);
 
 			GL.BufferData(BufferTarget.ElementArrayBuffer,
 				(IntPtr)sizeInBytes,
@@ -536,7 +535,7 @@ namespace MeldeRix.Graphics.OpenGL
 		public static void SafeUpdateVertexBufferObjectElementArrayBuffer(ref int vbo, int[] newData)
 		{
 			SafeCreateVertexBufferObject(ref vbo);
-			GL.BindBuffer(BufferTarget.ElementArrayBuffer, (int)vbo);
+			GL.BindBuffer(BufferTarget.ElementArrayBuffer, vbo);
 
 
 			// Copy facet data to GPU
@@ -558,7 +557,7 @@ namespace MeldeRix.Graphics.OpenGL
 			SafeCreateVertexBufferObject(ref vbo);
 			// The buffer stays bound to ArrayBuffer after return. The whole store is replaced with
 			// sizeInBytes bytes.
-			GL.BindBuffer(BufferTarget.ArrayBuffer, (int)vbo);
+			GL.BindBuffer(BufferTarget.ArrayBuffer, vbo);
 
 			GL.BufferData(BufferTarget.ArrayBuffer,
 				(IntPtr)sizeInBytes,
@@ -574,7 +573,7 @@ namespace MeldeRix.Graphics.OpenGL
 		public static void SafeUpdateVertexBufferObjectArrayBuffer(ref int vbo, float[] newData)
 		{
 			SafeCreateVertexBufferObject(ref vbo);
-			GL.BindBuffer(BufferTarget.ArrayBuffer, (int)vbo);
+			GL.BindBuffer(BufferTarget.ArrayBuffer, vbo);
 
 
 			// Copy facet data to GPU

@@ -536,7 +536,7 @@ namespace MeldeRix.Rendering.Toolpath
                     // The length comes from segment moveIdx - 1, which is the polyline ending at
                     // this move, summed point by point. For example, points (0,0,0), (3,0,0),
                     // (3,4,0) give 3 + 4 = 7. Move 0 or a missing polyline gives 0.
-                    if (moveIdx > 0 && lines[(int)moveIdx - 1] is Optional<Vectorf[]> cutMove && cutMove.HasValue)
+                    if (moveIdx > 0 && lines[moveIdx - 1] is Optional<Vectorf[]> cutMove && cutMove.HasValue)
                     {
                         Vectorf previousPoint = null;
                         foreach (Vectorf point in cutMove.Value)

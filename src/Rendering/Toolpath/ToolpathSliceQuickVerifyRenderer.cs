@@ -154,7 +154,7 @@ namespace MeldeRix.Rendering.Toolpath
             int arcSegments = 1;
             if (to.Flags.HasFlag(MoveFlags.Arc))
                 arcSegments = moveInterpolator.GetNumArcSegments(Container.Parameters.GetArcInterpolationTolerance(), false);
-            List<VerifyMove> interpolatedMoves = moveInterpolator.GetInterpolatedMoves((int)arcSegments);
+            List<VerifyMove> interpolatedMoves = moveInterpolator.GetInterpolatedMoves(arcSegments);
 
             //draw interpolated points
             var prev = from;
@@ -189,7 +189,7 @@ namespace MeldeRix.Rendering.Toolpath
             int arcSegments = 1;
             if (to.Flags.HasFlag(MoveFlags.Arc))
                 arcSegments = moveInterpolator.GetNumArcSegments(Container.Parameters.GetArcInterpolationTolerance(), false);
-            List<VerifyMove> interpolatedMoves = moveInterpolator.GetInterpolatedMoves((int)arcSegments);
+            List<VerifyMove> interpolatedMoves = moveInterpolator.GetInterpolatedMoves(arcSegments);
 
             //draw interpolated points
             var prev = from;
