@@ -282,8 +282,7 @@ namespace MeldeRix
       if (stockTransform != null)
       {
         // Bring back the calculated transform to WorkingCoordinate system 
-        var transformInWCS = SimulationData.Wcs.Cast() * stockTransform.Inverted();
-        return transformInWCS;
+        return SimulationData.Wcs.Cast() * stockTransform.Inverted();
       }
       return null;
     }

@@ -62,11 +62,7 @@ namespace MeldeRix
 
     public override Vectorf GetCenterPoint()
     {
-      var position = GetPosition();
-
-      var transformedPoint = centerPoint.TransformedPoint(position);
-
-      return transformedPoint;
+      return centerPoint.TransformedPoint(GetPosition());
     }
 
     public override void Draw(RenderingOptions renderingOptions)

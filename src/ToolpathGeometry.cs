@@ -93,8 +93,7 @@ namespace MeldeRix
         {
             // The contact point is returned without wire-height, centre-offset or rotary
             // adjustment, unlike GetPosition.
-            var result = new Vectorf(move.GetToolContactPoint());
-            return result;
+            return new Vectorf(move.GetToolContactPoint());
         }
 
         public static Vectorf GetBlockDrillPosition(VerifyMove move, Point2d<float> offset, float zOffset, OperationInfo operation)

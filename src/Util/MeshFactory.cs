@@ -19,8 +19,7 @@ namespace MeldeRix.Util
             pl.AddPoint(65, 0);
             // The profile runs along X: a shaft of radius 3 up to x = 50, a head widening to
             // radius 7, then a tip at x = 65. It is revolved around X to form the arrow.
-            var arr= Meshf.CreateRevolved(Unit.Millimeter, pl, 10, Axis.X, false);
-            return arr;
+            return Meshf.CreateRevolved(Unit.Millimeter, pl, 10, Axis.X, false);
         }
         /// <summary>
         /// Returns the unsliced arrow, which points along +X, runs 65 long, and has its base at the

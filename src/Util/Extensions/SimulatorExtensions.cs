@@ -33,8 +33,7 @@ namespace MeldeRix.Util.Extensions
                 throw new Exception($"Mounting point \"{name}\" is not unique.");
             }
 
-            var entity = nodesByName.First();
-            return entity;
+            return nodesByName.First();
         }
 
         /// <summary>
@@ -56,8 +55,7 @@ namespace MeldeRix.Util.Extensions
             }
             else
             {
-                var entity = nodesByName.First();
-                return entity;
+                return nodesByName.First();
             }
         }
 
