@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using MeldeRix.Example;
 using MeldeRix.Streaming;
 using MeldeRix.Streaming.Model;
@@ -80,6 +81,16 @@ namespace MeldeRix.Tests
 
             Assert.Equal(new[] { "SetLegacyArcs", "SetLegacyArcs", "SetMaxMoveLength", "EndOfWelrivikData" }, recorder.Names);
             Assert.Equal(4.5f, recorder.Calls[2].Args[0]);
+        }
+
+        [Fact]
+        public void BinaryLogWhoseParameterNamesATypeOutsideTheModelIsRefused()
+        {
+            var v16Interface = typeof(ApiLogReader).Assembly.GetType("MeldeRix.Streaming.Model.History.V16.ISimulationStream");
+            var log = OldLog((Version)Version.V16, v16Interface,
+                             ("DebugLog", new object[] { new System.Text.StringBuilder("message") }));
+
+            Assert.Throws<SerializationException>(() => ApiLogReader.Read(log, new RecordingStream()));
         }
 
         [Fact]

@@ -331,12 +331,38 @@ namespace MeldeRix.Streaming
         {
           // try to just resolve it as a normal type name
           var clr = Assembly.CreateQualifiedName(assemblyName, typeName);
-          return System.Type.GetType(clr, true, true) ?? throw new SerializationException("Type not found: " + clr);
+          return AllowedInLog(System.Type.GetType(clr, true, true) ?? throw new SerializationException("Type not found: " + clr));
         }
         else
         {
-          return backwards;
+          return AllowedInLog(backwards);
         }
+      }
+
+      /// <summary>
+      /// Lets through only the types a log's parameters are made of: the maker's own types,
+      /// primitives, enums, strings, colours, time spans and the generic collections, also as
+      /// arrays and type arguments. Any other type, a delegate among them, is refused, so a log
+      /// cannot make the formatter build it.
+      /// </summary>
+      private static System.Type AllowedInLog(System.Type type)
+      {
+        return IsLogType(type) ? type : throw new SerializationException("Type not allowed in a log: " + type.AssemblyQualifiedName);
+      }
+
+      private static bool IsLogType(System.Type type)
+      {
+        if (type.IsArray)
+        {
+          return IsLogType(type.GetElementType());
+        }
+        if (type.IsGenericType && !type.GetGenericArguments().All(IsLogType))
+        {
+          return false;
+        }
+        return type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(TimeSpan) || type == typeof(System.Drawing.Color)
+          || (type.Namespace != null && type.Namespace.StartsWith("MeldeRix"))
+          || (type.Namespace == "System.Collections.Generic" && type.Assembly == typeof(object).Assembly);
       }
       
       public static System.Type FindTypeInBackwardsMapping(string typeName)
