@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using MeldeRix.Example;
 using MeldeRix.Simulations;
 using MeldeRix.SimulationSettings;
@@ -85,6 +86,31 @@ namespace MeldeRix.Tests
             {
                 Assert.Equal(10 * Math.PI, session.Data.OperationResults.GetResult(0).Result.Length, 3);
             }
+        }
+
+        [Fact]
+        public void FrameListKeepsEveryConcurrentAddAndAWalkEndsAtClear()
+        {
+            // Room for every item, so each add writes a free slot of the same array.
+            var frames = new ThreadSafeSlimList<object>(200000);
+            var start = new Barrier(4);
+            var threads = Enumerable.Range(0, 4).Select(_ => new Thread(() =>
+            {
+                start.SignalAndWait();
+                for (int i = 0; i < 50000; i++)
+                    frames.Add(new object());
+            })).ToList();
+            threads.ForEach(thread => thread.Start());
+            threads.ForEach(thread => thread.Join());
+            Assert.Equal(200000, frames.Distinct().Count());
+
+            int walked = 0;
+            foreach (var frame in frames)
+            {
+                if (++walked == 2)
+                    frames.Clear();
+            }
+            Assert.Equal(2, walked);
         }
 
         [Fact]

@@ -56,12 +56,12 @@ namespace MeldeRix.Util
 
             /// <summary>
             /// Reads the live Count on every step, so items added during the walk are visited as
-            /// well.
+            /// well, and a Clear during the walk ends it.
             /// </summary>
             public bool MoveNext()
             {
                 index++;
-                if (index == list.Count)
+                if (index >= list.Count)
                     reachedEnd = true;
                 return !reachedEnd;
             }
@@ -120,13 +120,21 @@ namespace MeldeRix.Util
             }
             else
             {
-                // Two adds that reuse the same array may both write the same slot; only one
-                // compare-exchange wins, and the loser retries with the new state.
+                // Adds that reuse the same array take turns on the snapshot, and only while it is
+                // still the published state does an add write the free slot and publish; the others
+                // retry with the new state, so no published item is written over.
                 lock (localState)
                 {
-                    localState.Array[localState.Count] = item;
+                    if (state == localState)
+                    {
+                        localState.Array[localState.Count] = item;
+                        newState = new State(localState.Array, localState.Count + 1);
+                        if (Interlocked.CompareExchange(ref state, newState, localState) == localState)
+                            return;
+                    }
                 }
-                newState = new State(localState.Array, localState.Count + 1);
+                Add(item);
+                return;
             }
 
             // If another thread published first, the add runs again against the fresh state.
