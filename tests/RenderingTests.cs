@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using MeldeRix.AbstractRendering;
 using MeldeRix.Graphics.CameraAnimation;
 using MeldeRix.Graphics.OpenGL;
@@ -128,6 +130,35 @@ namespace MeldeRix.Tests
 
             Assert.Equal(2, operations.Count);
             Assert.Equal(operations.ToolColorIndex[0], operations.ToolColorIndex[1]);
+        }
+
+        [Fact]
+        public void AbstractRenderer_GroupsDrawnConcurrentlyGetDistinctModificationCounts()
+        {
+            var renderer = new SimStreamAbstractRendererImpl(false, new VertexDataConverter());
+            // Indices are copied before the lock, as from a native buffer.
+            IntPtr indices = Marshal.AllocHGlobal(4000);
+            try
+            {
+                Parallel.For(0, 40000, new ParallelOptions { MaxDegreeOfParallelism = 4 },
+                             groupId => renderer.DrawTriangles(groupId, IntPtr.Zero, 0, true, indices, 1000, IntPtr.Zero));
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(indices);
+            }
+            renderer.EndTriangulation();
+
+            TriangulationSet output = renderer.GetOutputData(out bool outdated, out int _);
+            try
+            {
+                Assert.False(outdated);
+                Assert.Equal(40000, output.Triangles.Values.Select(group => group.ModCount).Distinct().Count());
+            }
+            finally
+            {
+                renderer.ReleaseOutputData();
+            }
         }
 
         [Fact]

@@ -33,7 +33,7 @@ namespace MeldeRix.AbstractRendering {
 
         /// <summary>
         /// Converts and copies the native buffers before taking the lock, so the lock is held only
-        /// for the dictionary updates.
+        /// for the counts and the dictionary updates.
         /// </summary>
         public override void DrawTriangles(int groupId, IntPtr pTriangleVertices, int vertexCount, bool indicesValid, IntPtr pIndices, int indexCount, IntPtr pAttributes) {
             TriangleVertexData[] vertices = m_converter.ConvertTriangles(pTriangleVertices, vertexCount);
@@ -43,10 +43,10 @@ namespace MeldeRix.AbstractRendering {
                 indices = new int[indexCount];
                 Marshal.Copy(pIndices, indices, 0, indexCount);
             }
-            // The modification count is incremented outside the lock, so concurrent draw calls may
-            // not get distinct or ordered counts.
-            RenderableGroup<TriangleVertexData> geoGroup = new RenderableGroup<TriangleVertexData>(vertices, indices, ++m_uiModCount);
             lock (m_sync) {
+                // Counted under the lock, so concurrent draw calls get distinct counts in the
+                // order their groups are stored.
+                RenderableGroup<TriangleVertexData> geoGroup = new RenderableGroup<TriangleVertexData>(vertices, indices, ++m_uiModCount);
                 // Every renderer call bumps this counter; GetOutputData compares it with the value
                 // saved at EndTriangulation to tell whether a pass is still in flight.
                 m_uiArCallCounter++;
@@ -69,8 +69,8 @@ namespace MeldeRix.AbstractRendering {
                 indices = new int[indexCount];
                 Marshal.Copy(pIndices, indices, 0, indexCount);
             }
-            RenderableGroup<LineVertexData> geoGroup = new RenderableGroup<LineVertexData>(vertices, indices, ++m_uiModCount);
             lock (m_sync) {
+                RenderableGroup<LineVertexData> geoGroup = new RenderableGroup<LineVertexData>(vertices, indices, ++m_uiModCount);
                 m_uiArCallCounter++;
                 TriangulationSet data = GetIncomingData();
                 data.Lines[groupId] = geoGroup;
