@@ -15,6 +15,10 @@ namespace MeldeRix.Simulations
         public IReadOnlyDictionary<StockId, IOFStockState> Stocks { get; }
         public IReadOnlyDictionary<string, IOFToolState> Tools { get; }
 
+        /// <summary>
+        /// The dictionaries are kept as passed, not copied, so later changes by their owner show
+        /// through.
+        /// </summary>
         public IOFSimulationState(IReadOnlyDictionary<StockId, IOFStockState> stockStates, IReadOnlyDictionary<string, IOFToolState> toolState)
         {
             Stocks = stockStates;
